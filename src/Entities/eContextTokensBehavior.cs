@@ -1,0 +1,25 @@
+using SelteRo.Common.ConfigurationSettings.UI.Helpers;
+using SelteRo.Common.HelpersAndExtensions.NewtonSoft.Json;
+using SelteRo.Common.Types;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types.Extensions;
+using PlantAnApp.Lib.MetaDataAttributes;
+using PlantAnApp.Lib.Orm;
+using PlantAnApp.Lib.Orm.MetaAttributes;
+using PlantAnApp.Lib.Orm.TypeMappings;
+
+namespace SelteRo.Common.Actions.Entities
+{
+    /// <summary>
+    /// Controls which context tokens are refreshed after entity properties change; stored as
+    /// numbers, so the values must stay fixed.
+    /// </summary>
+    public enum eContextTokensBehavior
+    {
+        UpdateAllTokens = 0,
+        NoPreserve = 1,
+        UpdateInitialContextTokens = 2
+    }
+}

@@ -1,0 +1,20 @@
+using SelteRo.Common.HelpersAndExtensions.WebApi;
+using Newtonsoft.Json;
+using PlantAnApp.Lib.Helpers.Types.Extensions;
+using PlantAnApp.Lib.Orm;
+using PlantAnApp.Lib.Orm.MetaAttributes;
+using PlantAnApp.Lib.Orm.TypeMappings;
+using System.ComponentModel.DataAnnotations;
+
+namespace SelteRo.Common.Actions.Entities
+{
+    /// <summary>
+    /// Saved settings hold these numbers, so keep them fixed.
+    /// </summary>
+    public enum ePropType
+    {
+        Property = 0,
+        ListProperty = 1,
+        ObjectProperty = 2
+    }
+}

@@ -1,0 +1,21 @@
+using SelteRo.Common.Actions.ClientActions;
+using SelteRo.Common.Lib;
+using SelteRo.Common.Lib.JavascriptSnippets;
+using ElveZa.Exceptions;
+using ElveZa.Lib.Helpers.Types;
+using BasicMivovoApiCallClient = SelteRo.Common.Actions.ClientActions.BasicMivovoApiCall;
+using InModuleMivovoApiCallClient = SelteRo.Common.Actions.ClientActions.InModuleMivovoApiCall;
+
+namespace SelteRo.Common.Actions
+{
+    /// <summary>
+    /// Same flow as the base call; only the client action type created differs.
+    /// </summary>
+    public class InModuleMivovoApiCall : BasicMivovoApiCall
+    {
+        protected override BasicMivovoApiCallClient CreateClientAction()
+        {
+            return new InModuleMivovoApiCallClient();
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using SelteRo.Common.ConfigurationSettings.UI.Helpers;
+using SelteRo.Common.HelpersAndExtensions.NewtonSoft.Json;
+using Newtonsoft.Json;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types.Extensions;
+using PlantAnApp.Lib.MetaDataAttributes;
+using System.ComponentModel.DataAnnotations;
+
+namespace SelteRo.Common.Actions.UserManagement
+{
+    /// <summary>
+    /// Unit for a date offset; stored as numbers, so keep the values fixed.
+    /// </summary>
+    public enum eDateOffsetType { 
+        Minute = 0,
+        Hour = 1,
+        Day = 2
+    }
+}
