@@ -1,9 +1,9 @@
 using SelteRo.Common.Actions.ClientActions;
 using SelteRo.Common.Lib;
 using SelteRo.Common.Lib.JavascriptSnippets;
-using ElveZa.Abstractions.Extensions;
-using ElveZa.Exceptions;
-using ElveZa.Lib.Helpers.Types;
+using PlantAnApp.Abstractions.Extensions;
+using PlantAnApp.Exceptions;
+using PlantAnApp.Lib.Helpers.Types;
 using System.Collections.Generic;
 using BasicMivovoApiCallClient = SelteRo.Common.Actions.ClientActions.BasicMivovoApiCall;
 

@@ -11,12 +11,12 @@ using DotNetNuke.Entities.Modules;
 using DotNetNuke.Entities.Portals;
 using DotNetNuke.Framework;
 using DotNetNuke.Security;
-using ElveZa.Abstractions.Extensions;
-using ElveZa.Abstractions.Licensing;
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Lib.Helpers.Types.Extensions;
-using ElveZa.Licensing;
-using ElveZa.Licensing.Model;
+using PlantAnApp.Abstractions.Extensions;
+using PlantAnApp.Abstractions.Licensing;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types.Extensions;
+using PlantAnApp.Licensing;
+using PlantAnApp.Licensing.Model;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -24,7 +24,7 @@ using System.Collections.Specialized;
 using System.Web;
 using SelteRo.Common.ItemDataSources;
 using System.Web.UI;
-using ElveZa.Logging;
+using PlantAnApp.Logging;
 
 // ReSharper disable once CheckNamespace
 
@@ -96,7 +96,7 @@ namespace SelteRo.Common.Actions
             // Deleted modules are treated as missing, so a copied module that still points at its
             // source's ID fails here.
             if (module == null || module.IsDeleted)
-                throw new ElveZa.Exceptions.InternalException($"Error filtering ActionGrid #{moduleId}. " +
+                throw new PlantAnApp.Exceptions.InternalException($"Error filtering ActionGrid #{moduleId}. " +
                                     $"It was not found on the current page. If this was a copied module, change to correct ModuleId."
                     , "There was an error filtering.");
 

@@ -1,7 +1,7 @@
 using SelteRo.Common.Actions.ClientActions;
 using SelteRo.Common.Lib;
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Lib.Logging;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Lib.Logging;
 using BasicMivovoApiCallClient = SelteRo.Common.Actions.ClientActions.BasicMivovoApiCall;
 using ShowGridMivovoApiCallClient = SelteRo.Common.Actions.ClientActions.ShowGridMivovoApiCall;
 

@@ -1,8 +1,8 @@
 using SelteRo.Common.Actions.ClientActions;
 using SelteRo.Common.Lib;
 using SelteRo.Common.Lib.JavascriptSnippets;
-using ElveZa.Exceptions;
-using ElveZa.Lib.Helpers.Types;
+using PlantAnApp.Exceptions;
+using PlantAnApp.Lib.Helpers.Types;
 using System.Collections.Generic;
 using TabsProChangeTabClient = SelteRo.Common.Actions.ClientActions.TabsProChangeTab;
 

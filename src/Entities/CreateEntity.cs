@@ -1,4 +1,4 @@
-using ElveZa.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types;
 using System.Collections.Generic;
 
 namespace SelteRo.Common.Actions.Entities

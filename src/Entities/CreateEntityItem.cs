@@ -1,5 +1,5 @@
-using ElveZa.Lib.Helpers.Enums;
-using ElveZa.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Enums;
+using PlantAnApp.Lib.Helpers.Types;
 using System;
 using System.Collections.Generic;
 

@@ -3,15 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using Newtonsoft.Json.Linq;
-using ElveZa.Lib.Orm.Utils;
-using ElveZa.Lib.Helpers.Types;
+using PlantAnApp.Lib.Orm.Utils;
+using PlantAnApp.Lib.Helpers.Types;
 using System.Runtime.Caching;
-using ElveZa.Actions.Models;
-using ElveZa.Connectors.Services;
+using PlantAnApp.Actions.Models;
+using PlantAnApp.Connectors.Services;
 using System.Data.Common;
 using DotNetNuke.Entities.Modules;
-using ElveZa.Exceptions;
-using ElveZa.Lib.Helpers.Types.Extensions;
+using PlantAnApp.Exceptions;
+using PlantAnApp.Lib.Helpers.Types.Extensions;
 
 namespace SelteRo.Common.Actions.Entities
 {
@@ -111,7 +111,7 @@ namespace SelteRo.Common.Actions.Entities
                     }
                 }
 
-                context.Log(ElveZa.Logging.eLogLevel.E, "Failed parsing JsonModel: " + JsonModel + ". " + ex.FlattenException());
+                context.Log(PlantAnApp.Logging.eLogLevel.E, "Failed parsing JsonModel: " + JsonModel + ". " + ex.FlattenException());
                 // The original exception reaches the caller only in debug mode or for
                 // administrators; others get a generic message while the details go to the log.
                 if (context.IsDebug || context?.User?.IsInRole("Administrators") == true)

@@ -3,16 +3,16 @@ using SelteRo.Common.Actions.Models;
 using DotNetNuke.Entities.Portals;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ElveZa.Actions;
-using ElveZa.Actions.Models;
-using ElveZa.Connectors.Helpers;
-using ElveZa.Connectors.Services;
-using ElveZa.Exceptions;
-using ElveZa.Lib.Helpers.Extensions;
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Lib.Helpers.Types.Extensions;
-using ElveZa.Lib.Orm.Utils;
-using ElveZa.UI.API;
+using PlantAnApp.Actions;
+using PlantAnApp.Actions.Models;
+using PlantAnApp.Connectors.Helpers;
+using PlantAnApp.Connectors.Services;
+using PlantAnApp.Exceptions;
+using PlantAnApp.Lib.Helpers.Extensions;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types.Extensions;
+using PlantAnApp.Lib.Orm.Utils;
+using PlantAnApp.UI.API;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -65,7 +65,7 @@ namespace SelteRo.Common.Actions.Entities
 		/// <summary>
 		/// Executes a direct SQL query (select) and saves the data in the entity list
 		/// </summary>
-		/// <exception cref="ElveZa.Exceptions.InternalException"></exception>
+		/// <exception cref="PlantAnApp.Exceptions.InternalException"></exception>
 		public IActionResult Execute(ActionContext context)
 		{
 			// Without ClearBeforeLoad, new rows are appended to an existing list of the same name.
@@ -162,7 +162,7 @@ namespace SelteRo.Common.Actions.Entities
 					}
 				}
 
-				context.Log(ElveZa.Logging.eLogLevel.E, ex.FlattenException());
+				context.Log(PlantAnApp.Logging.eLogLevel.E, ex.FlattenException());
 				// Unlike the JSON loader, only debug mode rethrows the original exception.
 				if (context.IsDebug)
 					throw;

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using ElveZa.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types;
 
 namespace SelteRo.Common.Actions.Entities
 {

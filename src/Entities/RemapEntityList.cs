@@ -1,6 +1,6 @@
 using SelteRo.Common.Actions.Entities.Models;
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Lib.Helpers.Types.Extensions;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -112,7 +112,7 @@ namespace SelteRo.Common.Actions.Entities.Models
         /// Filtering is ignored and the full list is always returned, so criteria-based actions
         /// leave it unchanged.
         /// </summary>
-        public override ContextCollection Filter(ElveZa.Lib.Orm.Criteria.ICriteria criteria)
+        public override ContextCollection Filter(PlantAnApp.Lib.Orm.Criteria.ICriteria criteria)
         {
             return this;
         }

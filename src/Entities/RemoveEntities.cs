@@ -1,5 +1,5 @@
-using ElveZa.Lib.Orm.Criteria;
-using ElveZa.Lib.Helpers.Types;
+using PlantAnApp.Lib.Orm.Criteria;
+using PlantAnApp.Lib.Helpers.Types;
 using System.Collections.Generic;
 
 namespace SelteRo.Common.Actions.Entities

@@ -1,8 +1,8 @@
 using DotNetNuke.Entities.Modules;
 using DotNetNuke.Services.Exceptions;
-using ElveZa.Exceptions;
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Lib.Helpers.Types.Extensions;
+using PlantAnApp.Exceptions;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types.Extensions;
 using System;
 
 namespace SelteRo.Common.Actions.Flow

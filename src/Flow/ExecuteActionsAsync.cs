@@ -2,6 +2,7 @@ using System;
 using SelteRo.Common;
 using System.Web;
 using System.Threading;
+using PlantAnApp.Lib.Helpers.Types;
 
 namespace SelteRo.Common.Actions.Flow
 {

@@ -1,5 +1,5 @@
 using SelteRo.Common.Actions.Result;
-using ElveZa.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types;
 
 namespace SelteRo.Common.Actions.Flow
 {

@@ -1,5 +1,5 @@
-using ElveZa.Exceptions;
-using ElveZa.Lib.Helpers.Types;
+using PlantAnApp.Exceptions;
+using PlantAnApp.Lib.Helpers.Types;
 
 namespace SelteRo.Common.Actions.Flow
 {

@@ -1,5 +1,5 @@
 using System.Threading;
-using ElveZa.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types;
 
 namespace SelteRo.Common.Actions.Flow
 {

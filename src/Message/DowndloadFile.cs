@@ -3,7 +3,7 @@ using SelteRo.Common.Services;
 using SelteRo.Common.Extensions;
 using DotNetNuke.Common.Utilities;
 using DotNetNuke.Entities.Portals;
-using ElveZa.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -11,10 +11,10 @@ using System.Text;
 using System.Web;
 using SelteRo.Common2.IoC;
 using SelteRo.Common2.Services.Dnn;
-using ElveZa.Extensions;
-using ElveZa.Framework.IoC;
-using ElveZa.Lib.Helpers.Json;
-using ElveZa.Lib.Helpers.Types.Extensions;
+using PlantAnApp.Extensions;
+using PlantAnApp.Framework.IoC;
+using PlantAnApp.Lib.Helpers.Json;
+using PlantAnApp.Lib.Helpers.Types.Extensions;
 
 namespace SelteRo.Common.Actions.Message
 {

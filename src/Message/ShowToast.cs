@@ -1,10 +1,10 @@
 using System;
 using SelteRo.Common.Extensions;
-using ElveZa.Extensions;
-using ElveZa.Framework.IoC;
-using ElveZa.Lib.Helpers.Json;
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Lib.Helpers.Types.Extensions;
+using PlantAnApp.Extensions;
+using PlantAnApp.Framework.IoC;
+using PlantAnApp.Lib.Helpers.Json;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types.Extensions;
 using System.Collections.Generic;
 using System.Runtime.ConstrainedExecution;
 

@@ -1,3 +1,5 @@
+using PlantAnApp.Lib.Helpers.Types;
+
 namespace SelteRo.Common.Actions.Message
 {
     public class ShowToastAndContinue : ShowToast

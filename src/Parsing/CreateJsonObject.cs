@@ -3,8 +3,8 @@ using System.Linq;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Logging;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Logging;
 
 namespace SelteRo.Common.Actions.Parsing
 {

@@ -1,8 +1,8 @@
 using System;
-using ElveZa.Exceptions;
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Logging;
-using ElveZa.Lib.Helpers.Json;
+using PlantAnApp.Exceptions;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Logging;
+using PlantAnApp.Lib.Helpers.Json;
 using System.Web.UI;
 
 namespace SelteRo.Common.Actions.Parsing

@@ -1,7 +1,7 @@
-using ElveZa.Exceptions;
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Logging;
-using ElveZa.Lib.Helpers.Json;
+using PlantAnApp.Exceptions;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Logging;
+using PlantAnApp.Lib.Helpers.Json;
 using System.Xml;
 using System.Web.UI;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Logging;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Logging;
 
 
 

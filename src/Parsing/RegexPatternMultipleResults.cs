@@ -1,7 +1,6 @@
-using SelteRo.Common.Extensions;
-using ElveZa.Lib.Helpers.Json;
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Lib.Helpers.Types.Extensions;
+using PlantAnApp.Lib.Helpers.Json;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types.Extensions;
 using System;
 using System.Collections;
 using System.Collections.Generic;

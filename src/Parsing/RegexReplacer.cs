@@ -1,5 +1,4 @@
-using SelteRo.Common.Extensions;
-using ElveZa.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Lib.Helpers.Types.Extensions;
-using ElveZa.Lists.Models;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types.Extensions;
+using PlantAnApp.Lists.Models;
 
 namespace SelteRo.Common.Actions.Redirect
 {
@@ -13,7 +13,7 @@ namespace SelteRo.Common.Actions.Redirect
     /// </summary>
     public class RedirectToFileAction : IActionImpl
     {
-        public ElveZa.Lists.Models.ListItem PortalFile { get; set; }
+        public PlantAnApp.Lists.Models.ListItem PortalFile { get; set; }
 
         public bool Force { get; set; }
 
@@ -26,7 +26,7 @@ namespace SelteRo.Common.Actions.Redirect
         [ActionParameter(Scope = eActionParameterScope.Parameters)]
         public bool OpenInNewTab { get; set; }
 
-        public void Init(ElveZa.Lib.Helpers.Types.StringsDictionary settings, ElveZa.Lib.Helpers.Types.SettingsDictionary parameters)
+        public void Init(PlantAnApp.Lib.Helpers.Types.StringsDictionary settings, PlantAnApp.Lib.Helpers.Types.SettingsDictionary parameters)
         {
             // Falls back to reading the setting as an object array when the list form yields
             // nothing.

@@ -4,8 +4,8 @@ using DotNetNuke.Common;
 using DotNetNuke.Entities.Portals;
 using DotNetNuke.Entities.Tabs;
 using DotNetNuke.Framework;
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Logging;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Logging;
 
 namespace SelteRo.Common.Actions.Redirect
 {

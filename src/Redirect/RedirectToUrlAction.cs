@@ -1,8 +1,8 @@
 using System.Web;
 using System.Web.UI;
 using DotNetNuke.Common;
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Lib.Helpers.Types.Extensions;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types.Extensions;
 
 namespace SelteRo.Common.Actions.Redirect
 {

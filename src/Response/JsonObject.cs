@@ -6,8 +6,8 @@ using System.Text.RegularExpressions;
 using System.Web;
 using SelteRo.Common;
 using SelteRo.Common.Actions;
-using ElveZa.Lib.Helpers.Json;
-using ElveZa.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Json;
+using PlantAnApp.Lib.Helpers.Types;
 
 
 namespace SelteRo.Common.Actions.Response
@@ -34,7 +34,7 @@ namespace SelteRo.Common.Actions.Response
             @"^[A-Za-z_$][A-Za-z0-9_$]*(\.[A-Za-z_$][A-Za-z0-9_$]*)*$",
             RegexOptions.CultureInvariant);
 
-        public void Init(ElveZa.Lib.Helpers.Types.StringsDictionary settings, ElveZa.Lib.Helpers.Types.SettingsDictionary parameters)
+        public void Init(PlantAnApp.Lib.Helpers.Types.StringsDictionary settings, PlantAnApp.Lib.Helpers.Types.SettingsDictionary parameters)
         {
         }
 

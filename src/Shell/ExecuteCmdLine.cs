@@ -1,3 +1,5 @@
+using PlantAnApp.Lib.Helpers.Types;
+
 namespace SelteRo.Common.Actions.Shell
 {
     public class ExecuteCmdLine : ExecuteProcess
@@ -5,7 +7,7 @@ namespace SelteRo.Common.Actions.Shell
         [ActionParameter(Scope = eActionParameterScope.Both, ApplyTokens =true)]
         public string Command { get; set; }
 
-        public override void Init(ElveZa.Lib.Helpers.Types.StringsDictionary settings, ElveZa.Lib.Helpers.Types.SettingsDictionary parameters)
+        public override void Init(PlantAnApp.Lib.Helpers.Types.StringsDictionary settings, PlantAnApp.Lib.Helpers.Types.SettingsDictionary parameters)
         {
             base.Init(settings, parameters);
 
@@ -19,7 +21,7 @@ namespace SelteRo.Common.Actions.Shell
             {
                 base.Execute(context);
             }
-            catch(ElveZa.Exceptions.InternalException iex)
+            catch(PlantAnApp.Exceptions.InternalException iex)
             {
                 if (!string.IsNullOrEmpty(OutputTokenName))
                     context[OutputTokenName] = "Command line execution error:\n" + iex.Message;

@@ -1,10 +1,10 @@
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Lib.Logging;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Lib.Logging;
 using System;
 using SelteRo.Common.Misc;
 using DotNetNuke.Entities.Users;
-using ElveZa.Licensing;
-using ElveZa.Licensing.Model;
+using PlantAnApp.Licensing;
+using PlantAnApp.Licensing.Model;
 
 namespace SelteRo.Common.Actions.User
 {

@@ -1,14 +1,14 @@
 using SelteRo.Common.Misc;
 using SelteRo.Common2.EntryPoint;
 using SelteRo.Common2.IoC;
-using ElveZa.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types;
 using DotNetNuke.Entities.Users;
-using ElveZa.Abstractions.Extensions;
+using PlantAnApp.Abstractions.Extensions;
 using SelteRo.Common2.Services.Dnn;
-using ElveZa.Exceptions;
+using PlantAnApp.Exceptions;
 using DotNetNuke.Common.Utilities;
-using ElveZa.Licensing;
-using ElveZa.Licensing.Model;
+using PlantAnApp.Licensing;
+using PlantAnApp.Licensing.Model;
 
 namespace SelteRo.Common.Actions.User
 {

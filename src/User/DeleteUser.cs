@@ -1,10 +1,10 @@
 using SelteRo.Common2.EntryPoint;
-using ElveZa.Abstractions.Extensions;
-using ElveZa.Ioc;
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Lib.Logging;
-using ElveZa.Lib.Orm.Db.Services;
-using ElveZa.Lib.Orm.Scripts.Models;
+using PlantAnApp.Abstractions.Extensions;
+using PlantAnApp.Ioc;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Lib.Logging;
+using PlantAnApp.Lib.Orm.Db.Services;
+using PlantAnApp.Lib.Orm.Scripts.Models;
 using System;
 using System.Data;
 using System.Web.Security;
@@ -15,10 +15,10 @@ using DotNetNuke.Data.PetaPoco;
 using DotNetNuke.Entities.Users;
 using DotNetNuke.Security.Membership;
 using DotNetNuke.Services.Users;
-using ElveZa.Exceptions;
-using ElveZa.Licensing;
-using ElveZa.Licensing.Model;
-using ElveZa.Lib.Orm;
+using PlantAnApp.Exceptions;
+using PlantAnApp.Licensing;
+using PlantAnApp.Licensing.Model;
+using PlantAnApp.Lib.Orm;
 using Membership = System.Web.Security.Membership;
 
 namespace SelteRo.Common.Actions.User
@@ -26,7 +26,7 @@ namespace SelteRo.Common.Actions.User
     /// <summary>
     /// Deletes each user in the context, either by flagging IsDeleted or by removing rows for good.
     /// </summary>
-    public class DeleteUser : ElveZa.Licensing.FeatureLock, IActionImpl
+    public class DeleteUser : PlantAnApp.Licensing.FeatureLock, IActionImpl
     {
         #region FeatureLock
 

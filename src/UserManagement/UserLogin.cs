@@ -5,12 +5,12 @@ using SelteRo.Common2.Services.Dnn;
 using DotNetNuke.Entities.Portals;
 using DotNetNuke.Entities.Users;
 using DotNetNuke.Security.Membership;
-using ElveZa.Exceptions;
-using ElveZa.Lib.Helpers.Types;
+using PlantAnApp.Exceptions;
+using PlantAnApp.Lib.Helpers.Types;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using ElveZa.Core.Extensions;
+using PlantAnApp.Core.Extensions;
 
 namespace SelteRo.Common.Actions.UserManagement;
 

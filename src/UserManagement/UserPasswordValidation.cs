@@ -4,8 +4,8 @@ using SelteRo.Common2.Services.Dnn;
 using DotNetNuke.Abstractions.Portals;
 using DotNetNuke.Entities.Users;
 using DotNetNuke.Framework;
-using ElveZa.Lib.Helpers.Types;
-using ElveZa.Lib.Helpers.Types.Extensions;
+using PlantAnApp.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types.Extensions;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -13,9 +13,9 @@ namespace SelteRo.Common.Actions.UserManagement
 {
     public class UserPasswordValidation : InjectableFeatureLock, IActionImpl
     {
-        public override ElveZa.Licensing.Model.Feature GetFeature(object actionInfo)
+        public override PlantAnApp.Licensing.Model.Feature GetFeature(object actionInfo)
         {
-            return ElveZa.Licensing.FeatureFlags.Users;
+            return PlantAnApp.Licensing.FeatureFlags.Users;
         }
         [IoCService]
         protected IUserService userService { get; set; }

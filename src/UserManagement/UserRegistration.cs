@@ -4,18 +4,18 @@ using SelteRo.Common2.Services.Dnn;
 using DotNetNuke.Entities.Portals;
 using DotNetNuke.Entities.Users;
 using DotNetNuke.Framework;
-using ElveZa.Lib.Helpers.Types;
+using PlantAnApp.Lib.Helpers.Types;
 using System;
 using System.Collections.Generic;
-using ElveZa.Core.Extensions;
+using PlantAnApp.Core.Extensions;
 
 namespace SelteRo.Common.Actions.UserManagement;
 
 public class UserRegistration : InjectableFeatureLock, IActionImpl
 {
-    public override ElveZa.Licensing.Model.Feature GetFeature(object actionInfo)
+    public override PlantAnApp.Licensing.Model.Feature GetFeature(object actionInfo)
     {
-        return ElveZa.Licensing.FeatureFlags.Users;
+        return PlantAnApp.Licensing.FeatureFlags.Users;
     }
 
     [IoCService]

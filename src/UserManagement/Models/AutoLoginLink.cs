@@ -1,5 +1,5 @@
-using ElveZa.Lib.Orm.ActiveTable;
-using ElveZa.Lib.Orm.ActiveTable.Attributes;
+using PlantAnApp.Lib.Orm.ActiveTable;
+using PlantAnApp.Lib.Orm.ActiveTable.Attributes;
 using System;
 
 

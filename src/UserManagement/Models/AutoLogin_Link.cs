@@ -4,9 +4,9 @@ using SelteRo.Common2.Services.Security.Cryptography;
 using DotNetNuke.Entities.Portals;
 using DotNetNuke.Entities.Tabs;
 using DotNetNuke.Entities.Users;
-using ElveZa.Exceptions;
-using ElveZa.Lib.Helpers.Types.Extensions;
-using ElveZa.Lib.Orm.ActiveTable;
+using PlantAnApp.Exceptions;
+using PlantAnApp.Lib.Helpers.Types.Extensions;
+using PlantAnApp.Lib.Orm.ActiveTable;
 using System.Web;
 
 

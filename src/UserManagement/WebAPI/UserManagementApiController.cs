@@ -6,15 +6,15 @@ using DotNetNuke.Entities.Urls;
 using DotNetNuke.Security.Roles.Internal;
 using DotNetNuke.Services.Url.FriendlyUrl;
 using DotNetNuke.Web.Api;
-using ElveZa.Exceptions;
+using PlantAnApp.Exceptions;
 using System;
 using System.Net;
 using System.Net.Http;
 using System.Web;
 using System.Web.Http;
 using SelteRo.Common.Extensions;
-using ElveZa.Lib.Orm.ActiveTable;
-using ElveZa.Lib.Helpers.Types.Extensions;
+using PlantAnApp.Lib.Orm.ActiveTable;
+using PlantAnApp.Lib.Helpers.Types.Extensions;
 
 namespace SelteRo.Common.Actions.UserManagement.WebAPI;
 
@@ -65,7 +65,7 @@ public class UserManagementApiController : DnnApiController
             }
 
             Models.AutoLoginLink link = Models.AutoLoginLink.GetOneByProperty(null,
-                new ElveZa.Lib.Orm.ActiveTable.Restrictions.Eq("Hash", login_guid)
+                new PlantAnApp.Lib.Orm.ActiveTable.Restrictions.Eq("Hash", login_guid)
             );
 
             if (link == null)

@@ -1,0 +1,65 @@
+// Stand-in for the application framework's IoC container (PlantAnApp): one instance of each
+// service, created on first use from the table of implementations below.
+using System;
+using System.Collections.Generic;
+using PlantAnApp.Lib.Helpers.Json;
+
+namespace PlantAnApp.Ioc
+{
+    public interface IServiceResolver
+    {
+        T Resolve<T>(bool required = true);
+
+        object Resolve(Type serviceType, bool required = true);
+    }
+
+    public static class RootContainer
+    {
+        /// <summary>
+        /// Which class serves each service interface.
+        /// </summary>
+        public static readonly IDictionary<Type, Type> Implementations = new Dictionary<Type, Type>
+        {
+            [typeof(IJsonService)] = typeof(JsonService),
+        };
+
+        private static readonly ServiceResolver DefaultResolver = new ServiceResolver();
+
+        public static Func<IServiceResolver> ServiceResolver { get; set; } = () => DefaultResolver;
+    }
+
+    public class ServiceResolver : IServiceResolver
+    {
+        private readonly Dictionary<Type, object> instances = new Dictionary<Type, object>();
+
+        public T Resolve<T>(bool required = true)
+        {
+            return (T)Resolve(typeof(T), required);
+        }
+
+        public object Resolve(Type serviceType, bool required = true)
+        {
+            lock (instances)
+            {
+                if (instances.TryGetValue(serviceType, out var instance))
+                {
+                    return instance;
+                }
+
+                if (!RootContainer.Implementations.TryGetValue(serviceType, out var implementation))
+                {
+                    if (required)
+                    {
+                        throw new InvalidOperationException("No service is registered for " + serviceType.FullName);
+                    }
+
+                    return null;
+                }
+
+                instance = Activator.CreateInstance(implementation, true);
+                instances[serviceType] = instance;
+                return instance;
+            }
+        }
+    }
+}

@@ -1,0 +1,66 @@
+// Stand-in for the application framework's entity lists (PlantAnApp): named lists of records
+// that workflows build, walk and turn into JSON.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace PlantAnApp.Lib.Helpers.Types
+{
+    public abstract class ContextCollection : IEnumerable<ContextEntity>
+    {
+        public virtual IList<ContextFieldDef> Properties { get; set; } = new List<ContextFieldDef>();
+
+        public abstract IEnumerator<ContextEntity> GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        public virtual int GetCount()
+        {
+            return this.Count();
+        }
+    }
+
+    public class ContextList : ContextCollection
+    {
+        public List<ContextEntity> Entities { get; set; } = new List<ContextEntity>();
+
+        public override IEnumerator<ContextEntity> GetEnumerator()
+        {
+            return Entities.GetEnumerator();
+        }
+
+        public override int GetCount()
+        {
+            return Entities.Count;
+        }
+    }
+
+    public class ContextEntity
+    {
+        public string Name { get; set; }
+
+        public Dictionary<string, ContextField> Fields { get; set; } = new Dictionary<string, ContextField>(StringComparer.OrdinalIgnoreCase);
+
+        public Dictionary<string, ContextField> SpecialFields { get; set; } = new Dictionary<string, ContextField>(StringComparer.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// One property of an entity list; Type is typeof(ContextCollection) or typeof(ContextEntity)
+    /// for values that name a nested list or item.
+    /// </summary>
+    public class ContextFieldDef
+    {
+        public string Name { get; set; }
+
+        public Type Type { get; set; }
+
+        public ContextFieldDef Clone()
+        {
+            return (ContextFieldDef)MemberwiseClone();
+        }
+    }
+}

@@ -1,0 +1,30 @@
+// Stand-in for the application framework's token value (PlantAnApp): one form field or token of
+// the running workflow.
+using System.Collections.Generic;
+
+namespace PlantAnApp.Lib.Helpers.Types
+{
+    public class ContextField
+    {
+        public string Name { get; set; }
+
+        public string Id { get; set; }
+
+        public object ValueObj { get; set; }
+
+        /// <summary>
+        /// What the form engine knows of the field, such as its "InputTypeStr".
+        /// </summary>
+        public IDictionary<string, object> Data { get; set; }
+
+        public ContextField Clone()
+        {
+            return (ContextField)MemberwiseClone();
+        }
+
+        public override string ToString()
+        {
+            return ValueObj?.ToString() ?? "";
+        }
+    }
+}
