@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using PlantAnApp.Lib.Helpers.Json;
+using PlantAnApp.Lib.Orm.Db.Services;
 
 namespace PlantAnApp.Ioc
 {
@@ -21,6 +22,7 @@ namespace PlantAnApp.Ioc
         public static readonly IDictionary<Type, Type> Implementations = new Dictionary<Type, Type>
         {
             [typeof(IJsonService)] = typeof(JsonService),
+            [typeof(IDbConnectionResolver)] = typeof(DbConnectionResolver),
         };
 
         private static readonly ServiceResolver DefaultResolver = new ServiceResolver();
