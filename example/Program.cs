@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Web;
 using Newtonsoft.Json;
 using PlantAnApp.Lib.Helpers.Types;
 
@@ -19,6 +20,12 @@ namespace SelteRo.Common.Actions.Example
             foreach (var token in workflow.GetValue("Tokens", new SettingsDictionary()))
             {
                 context[token.Key] = token.Value;
+            }
+
+            var query = workflow.GetValue<string>("QueryString");
+            if (query != null)
+            {
+                HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", query), new HttpResponse(new StringWriter()));
             }
 
             try

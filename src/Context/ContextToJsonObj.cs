@@ -1,7 +1,5 @@
 using SelteRo.Common2.IoC;
-using PlantAnApp.Configuration.Helpers;
 using PlantAnApp.Exceptions;
-using PlantAnApp.Lib.Helpers.DependencyInjection;
 using PlantAnApp.Lib.Helpers.Json;
 using PlantAnApp.Lib.Helpers.Types;
 using PlantAnApp.Lib.Helpers.Types.Extensions;

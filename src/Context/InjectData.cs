@@ -1,5 +1,3 @@
-using PlantAnApp.Configuration.Helpers;
-using PlantAnApp.Lib.Helpers.DependencyInjection;
 using PlantAnApp.Lib.Helpers.Types;
 using System.Collections.Generic;
 

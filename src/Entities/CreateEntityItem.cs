@@ -1,4 +1,3 @@
-using PlantAnApp.Lib.Helpers.Enums;
 using PlantAnApp.Lib.Helpers.Types;
 using System;
 using System.Collections.Generic;

@@ -136,7 +136,7 @@ namespace SelteRo.Common.Actions.Entities
 							}
 
 							break;
-						case eContextTokensBehavior.None:
+						case eContextTokensBehavior.NoPreserve:
 						default:
 							break;
 					}

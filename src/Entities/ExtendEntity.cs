@@ -1,4 +1,3 @@
-using SelteRo.Common.Tokens;
 using PlantAnApp.Lib.Helpers.Types;
 using System;
 using System.Linq;

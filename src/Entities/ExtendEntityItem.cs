@@ -65,7 +65,7 @@ namespace SelteRo.Common.Actions.Entities
 					case ePropType.ObjectProperty:
 						type = typeof(ContextEntity);
 						break;
-					case ePropType.NormalProperty:
+					case ePropType.Property:
 					default:
 						break;
 				}
@@ -91,7 +91,7 @@ namespace SelteRo.Common.Actions.Entities
 					case ePropType.ObjectProperty:
 						type = typeof(ContextEntity);
 						break;
-					case ePropType.NormalProperty:
+					case ePropType.Property:
 					default:
 						break;
 				}

@@ -1,14 +1,8 @@
-using SelteRo.Common.ConfigurationSettings.UI.Helpers;
-using SelteRo.Common.HelpersAndExtensions.NewtonSoft.Json;
-using SelteRo.Common.Types;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PlantAnApp.Lib.Helpers.Types;
 using PlantAnApp.Lib.Helpers.Types.Extensions;
-using PlantAnApp.Lib.MetaDataAttributes;
 using PlantAnApp.Lib.Orm;
-using PlantAnApp.Lib.Orm.MetaAttributes;
-using PlantAnApp.Lib.Orm.TypeMappings;
 
 namespace SelteRo.Common.Actions.Entities
 {

@@ -1,9 +1,6 @@
-using SelteRo.Common.HelpersAndExtensions.WebApi;
 using Newtonsoft.Json;
 using PlantAnApp.Lib.Helpers.Types.Extensions;
 using PlantAnApp.Lib.Orm;
-using PlantAnApp.Lib.Orm.MetaAttributes;
-using PlantAnApp.Lib.Orm.TypeMappings;
 using System.ComponentModel.DataAnnotations;
 
 namespace SelteRo.Common.Actions.Entities

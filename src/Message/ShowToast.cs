@@ -1,7 +1,4 @@
 using System;
-using SelteRo.Common.Extensions;
-using PlantAnApp.Extensions;
-using PlantAnApp.Framework.IoC;
 using PlantAnApp.Lib.Helpers.Json;
 using PlantAnApp.Lib.Helpers.Types;
 using PlantAnApp.Lib.Helpers.Types.Extensions;

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using PlantAnApp.Lib.Helpers.Json;
 using PlantAnApp.Lib.Orm.Db.Services;
+using PlantAnApp.Tokens.Services;
 
 namespace PlantAnApp.Ioc
 {
@@ -23,6 +24,7 @@ namespace PlantAnApp.Ioc
         {
             [typeof(IJsonService)] = typeof(JsonService),
             [typeof(IDbConnectionResolver)] = typeof(DbConnectionResolver),
+            [typeof(ITokenService)] = typeof(TokenService),
         };
 
         private static readonly ServiceResolver DefaultResolver = new ServiceResolver();

@@ -16,9 +16,16 @@ namespace PlantAnApp.Lib.Helpers.Json
         }
     }
 
+    public class SerializationOptions
+    {
+        public bool Indent { get; set; }
+    }
+
     public interface IJsonService
     {
         string SerializeObject(object value);
+
+        string SerializeObject(object value, SerializationOptions options);
     }
 
     public class JsonService : IJsonService
@@ -26,6 +33,11 @@ namespace PlantAnApp.Lib.Helpers.Json
         public string SerializeObject(object value)
         {
             return JsonConvert.SerializeObject(value);
+        }
+
+        public string SerializeObject(object value, SerializationOptions options)
+        {
+            return JsonConvert.SerializeObject(value, options?.Indent == true ? Formatting.Indented : Formatting.None);
         }
     }
 }

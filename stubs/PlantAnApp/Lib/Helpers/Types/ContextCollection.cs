@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using PlantAnApp.Lib.Orm.Criteria;
 
 namespace PlantAnApp.Lib.Helpers.Types
 {
@@ -21,6 +22,22 @@ namespace PlantAnApp.Lib.Helpers.Types
         public virtual int GetCount()
         {
             return this.Count();
+        }
+
+        /// <summary>
+        /// A list of the entities that meet the predicate, with the same properties.
+        /// </summary>
+        public ContextCollection Where(Func<ContextEntity, bool> predicate)
+        {
+            return new ContextList { Properties = Properties, Entities = Enumerable.Where(this, predicate).ToList() };
+        }
+
+        /// <summary>
+        /// A list of the entities whose fields meet the criteria, with the same properties.
+        /// </summary>
+        public virtual ContextCollection Filter(ICriteria criteria)
+        {
+            return Where(entity => criteria.IsMatch(name => entity.Fields.TryGetValue(name, out var field) ? field?.ValueObj : null));
         }
     }
 
@@ -46,6 +63,19 @@ namespace PlantAnApp.Lib.Helpers.Types
         public Dictionary<string, ContextField> Fields { get; set; } = new Dictionary<string, ContextField>(StringComparer.OrdinalIgnoreCase);
 
         public Dictionary<string, ContextField> SpecialFields { get; set; } = new Dictionary<string, ContextField>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// A copy whose fields can change without touching this entity.
+        /// </summary>
+        public ContextEntity Clone()
+        {
+            return new ContextEntity
+            {
+                Name = Name,
+                Fields = Fields.ToDictionary(kvp => kvp.Key, kvp => kvp.Value?.Clone(), StringComparer.OrdinalIgnoreCase),
+                SpecialFields = SpecialFields.ToDictionary(kvp => kvp.Key, kvp => kvp.Value?.Clone(), StringComparer.OrdinalIgnoreCase)
+            };
+        }
     }
 
     /// <summary>

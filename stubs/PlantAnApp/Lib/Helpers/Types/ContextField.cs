@@ -1,5 +1,6 @@
 // Stand-in for the application framework's token value (PlantAnApp): one form field or token of
 // the running workflow.
+using System;
 using System.Collections.Generic;
 
 namespace PlantAnApp.Lib.Helpers.Types
@@ -11,6 +12,12 @@ namespace PlantAnApp.Lib.Helpers.Types
         public string Id { get; set; }
 
         public object ValueObj { get; set; }
+
+        /// <summary>
+        /// typeof(ContextCollection) or typeof(ContextEntity) when the value names a nested list
+        /// or item.
+        /// </summary>
+        public Type Type { get; set; }
 
         /// <summary>
         /// What the form engine knows of the field, such as its "InputTypeStr".
