@@ -7,8 +7,6 @@ namespace SelteRo.Common.Actions.Data
     using System.Data.SqlClient;
     using System.IO;
     using System.Text.RegularExpressions;
-    using DotNetNuke.Common.Utilities;
-    using PlantAnApp.Actions;
     using PlantAnApp.Actions.Models;
     using PlantAnApp.Connectors.Services;
     using PlantAnApp.Exceptions;

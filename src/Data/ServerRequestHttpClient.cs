@@ -13,20 +13,15 @@ using static SelteRo.Common.TokenUtil;
 using SelteRo.Common2;
 using SelteRo.Common2.Model.Dnn;
 using SelteRo.Common2.Services.Asp;
-using SelteRo.Common2.Services.Cache;
 using SelteRo.Common2.Services.Dnn;
 using SelteRo.Common2.Services.Threading;
-using DotNetNuke.Common.Utilities;
 using DotNetNuke.Entities.Users;
 using DotNetNuke.Services.FileSystem;
-using PlantAnApp.Abstractions.Actions.ActionResults;
-using PlantAnApp.Abstractions.Actions.ActionTypes;
 using PlantAnApp.Lib.Helpers.Json;
 using PlantAnApp.Lib.Helpers.Security;
 using PlantAnApp.Lib.Helpers.Types;
 using PlantAnApp.Lib.Helpers.Types.Extensions;
 using PlantAnApp.Lib.Orm;
-using PlantAnApp.Lib.Orm.Extensions;
 using PlantAnApp.Logging;
 
 namespace SelteRo.Common.Actions.Data

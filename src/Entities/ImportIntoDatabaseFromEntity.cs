@@ -6,18 +6,13 @@ using System.Data.Common;
 using System.Data.SqlClient;
 using System.Linq;
 
-using SelteRo.Common.Actions.Entities.Actions;
-using SelteRo.Common.Actions.Entities.Scripting;
 using PlantAnApp.Exceptions;
 using PlantAnApp.Lib.Helpers.Types;
 using PlantAnApp.Lib.Helpers.Types.Extensions;
-using PlantAnApp.Lib.Orm.ActiveTable;
-using PlantAnApp.Lib.Orm.ActiveTable.DbAdapters;
 using PlantAnApp.Lib.Orm.Db.Services;
 using PlantAnApp.Lib.Orm.SqlMerge;
 using PlantAnApp.Lib.Orm.Utils;
 using PlantAnApp.Ioc;
-using PlantAnApp.Ioc.Services;
 
 namespace SelteRo.Common.Actions.Entities
 {

@@ -4,6 +4,9 @@ using System;
 using System.Collections.Generic;
 using PlantAnApp.Lib.Helpers.Json;
 using PlantAnApp.Lib.Orm.Db.Services;
+using SelteRo.Common2.Services.Asp;
+using SelteRo.Common2.Services.Dnn;
+using SelteRo.Common2.Services.Threading;
 
 namespace PlantAnApp.Ioc
 {
@@ -23,6 +26,10 @@ namespace PlantAnApp.Ioc
         {
             [typeof(IJsonService)] = typeof(JsonService),
             [typeof(IDbConnectionResolver)] = typeof(DbConnectionResolver),
+            [typeof(IFileService)] = typeof(FileService),
+            [typeof(IHostService)] = typeof(HostService),
+            [typeof(IHttpContextService)] = typeof(HttpContextService),
+            [typeof(IHttpServiceFactory)] = typeof(HttpServiceFactory),
         };
 
         private static readonly ServiceResolver DefaultResolver = new ServiceResolver();

@@ -53,6 +53,14 @@ namespace PlantAnApp.Lib.Helpers.Types
 
                 if (!info.Settings.TryGetValue(attribute.Name ?? property.Name, out var value) || value == null)
                 {
+                    // Action lists and key/value grids left out are handed on empty, as the
+                    // designer saves them.
+                    var type = property.PropertyType;
+                    if (type == typeof(ActionEvent) || type == typeof(IList<IActionInfoBase>) || type == typeof(IDictionary<string, string>))
+                    {
+                        property.SetValue(action, ValueConverter.Convert("", type));
+                    }
+
                     continue;
                 }
 

@@ -46,6 +46,22 @@ namespace PlantAnApp.Lib.Helpers.Types
         public Dictionary<string, ContextField> Fields { get; set; } = new Dictionary<string, ContextField>(StringComparer.OrdinalIgnoreCase);
 
         public Dictionary<string, ContextField> SpecialFields { get; set; } = new Dictionary<string, ContextField>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Writes the mapped fields (field name to column name) into the row; a missing value, or
+        /// an empty one for a column that is not text, is written as DBNull.
+        /// </summary>
+        public void FillDataRow(System.Data.DataRow row, IDictionary<string, string> props)
+        {
+            foreach (var prop in props)
+            {
+                var name = prop.Value.Trim('[', ']');
+                var column = row.Table.Columns[name] ?? throw new ArgumentException("Column '" + name + "' does not belong to table " + row.Table.TableName + ".");
+                var value = Fields.TryGetValue(prop.Key, out var field) ? field?.ValueObj : null;
+                var isEmpty = value == null || (value is string text && text.Length == 0 && column.DataType != typeof(string));
+                row[column] = isEmpty ? DBNull.Value : value;
+            }
+        }
     }
 
     /// <summary>

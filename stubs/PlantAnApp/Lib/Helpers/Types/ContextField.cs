@@ -13,6 +13,11 @@ namespace PlantAnApp.Lib.Helpers.Types
         public object ValueObj { get; set; }
 
         /// <summary>
+        /// The value's type where a data source knows it, such as a SQL column's.
+        /// </summary>
+        public System.Type Type { get; set; }
+
+        /// <summary>
         /// What the form engine knows of the field, such as its "InputTypeStr".
         /// </summary>
         public IDictionary<string, object> Data { get; set; }

@@ -7,6 +7,8 @@ using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using PlantAnApp.Actions.Models;
+using PlantAnApp.Connectors.Models;
 
 namespace PlantAnApp.Lib.Helpers.Types
 {
@@ -109,6 +111,12 @@ namespace PlantAnApp.Lib.Helpers.Types
             if (type.IsAssignableFrom(typeof(List<KeyValuePair<string, string>>)))
             {
                 return ToPairs(value).ToList();
+            }
+
+            if (type == typeof(ActionCredentials))
+            {
+                // The entry's values, such as {"ConnectionString": "..."}.
+                return new ActionCredentials { Entry = new ConnectorInfo { Data = (IDictionary<string, string>)Convert(value, typeof(IDictionary<string, string>)) } };
             }
 
             if (type == typeof(ListOfItems))

@@ -1,0 +1,7 @@
+// Stand-in for the host platform's portal settings contract (DotNetNuke).
+namespace DotNetNuke.Abstractions.Portals
+{
+    public interface IPortalSettings
+    {
+    }
+}

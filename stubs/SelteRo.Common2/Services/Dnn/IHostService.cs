@@ -1,0 +1,28 @@
+// Stand-in for the shared services library's host settings service (SelteRo.Common2), on the
+// DotNetNuke stand-in's host settings.
+using DotNetNuke.Entities.Host;
+using SelteRo.Common2.Model.Dnn;
+
+namespace SelteRo.Common2.Services.Dnn
+{
+    public interface IHostService
+    {
+        /// <summary>
+        /// The host's proxy; null when none is set.
+        /// </summary>
+        ProxySettings GetProxySettings();
+    }
+
+    public class HostService : IHostService
+    {
+        public ProxySettings GetProxySettings()
+        {
+            if (string.IsNullOrWhiteSpace(Host.ProxyServer))
+            {
+                return null;
+            }
+
+            return new ProxySettings { Server = Host.ProxyServer, Port = Host.ProxyPort, Username = Host.ProxyUsername, Password = Host.ProxyPassword };
+        }
+    }
+}

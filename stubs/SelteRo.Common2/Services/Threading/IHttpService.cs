@@ -1,0 +1,34 @@
+// Stand-in for the shared services library's HTTP service (SelteRo.Common2): sends requests with
+// an HttpClient and waits for them.
+using System.Net.Http;
+using System.Threading;
+
+namespace SelteRo.Common2.Services.Threading
+{
+    public interface IHttpService
+    {
+        HttpResponseMessage Send(HttpRequestMessage request, CancellationToken cancellationToken);
+
+        string ReadAsString(HttpResponseMessage response);
+    }
+
+    public class HttpService : IHttpService
+    {
+        private readonly HttpClient client;
+
+        public HttpService(HttpMessageHandler handler)
+        {
+            client = new HttpClient(handler);
+        }
+
+        public HttpResponseMessage Send(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            return client.SendAsync(request, cancellationToken).GetAwaiter().GetResult();
+        }
+
+        public string ReadAsString(HttpResponseMessage response)
+        {
+            return response.Content == null ? "" : response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+        }
+    }
+}
