@@ -5,6 +5,9 @@ using System.Collections.Generic;
 using PlantAnApp.Lib.Helpers.Json;
 using PlantAnApp.Lib.Orm.Db.Services;
 using PlantAnApp.Tokens.Services;
+using SelteRo.Common2.Services.Asp;
+using SelteRo.Common2.Services.Dnn;
+using SelteRo.Common2.Services.Threading;
 
 namespace PlantAnApp.Ioc
 {
@@ -25,6 +28,10 @@ namespace PlantAnApp.Ioc
             [typeof(IJsonService)] = typeof(JsonService),
             [typeof(IDbConnectionResolver)] = typeof(DbConnectionResolver),
             [typeof(ITokenService)] = typeof(TokenService),
+            [typeof(IFileService)] = typeof(FileService),
+            [typeof(IHostService)] = typeof(HostService),
+            [typeof(IHttpContextService)] = typeof(HttpContextService),
+            [typeof(IHttpServiceFactory)] = typeof(HttpServiceFactory),
         };
 
         private static readonly ServiceResolver DefaultResolver = new ServiceResolver();

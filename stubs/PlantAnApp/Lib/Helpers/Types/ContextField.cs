@@ -14,8 +14,8 @@ namespace PlantAnApp.Lib.Helpers.Types
         public object ValueObj { get; set; }
 
         /// <summary>
-        /// typeof(ContextCollection) or typeof(ContextEntity) when the value names a nested list
-        /// or item.
+        /// The value's type where its source knows it, such as a SQL column's; typeof(ContextCollection)
+        /// or typeof(ContextEntity) when the value names a nested list or item.
         /// </summary>
         public Type Type { get; set; }
 
