@@ -1,6 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using DotNetNuke.Common.Utilities;
+using DotNetNuke.Entities.Portals;
+using DotNetNuke.Entities.Users;
+using DotNetNuke.Security.Membership;
+using DotNetNuke.Security.Roles;
 using Newtonsoft.Json;
 using PlantAnApp.Lib.Helpers.Types;
 
@@ -16,6 +22,12 @@ namespace SelteRo.Common.Actions.Example
         {
             var workflow = (SettingsDictionary)ValueConverter.FromJson(File.ReadAllText(args.Length > 0 ? args[0] : "workflow.json"));
             var context = new ActionContext();
+            var site = workflow.GetValue<SettingsDictionary>("Site");
+            if (site != null)
+            {
+                CreateSite(site, context);
+            }
+
             foreach (var token in workflow.GetValue("Tokens", new SettingsDictionary()))
             {
                 context[token.Key] = token.Value;
@@ -39,6 +51,50 @@ namespace SelteRo.Common.Actions.Example
             return 0;
         }
 
+        /// <summary>
+        /// Creates the site through the host stand-in's own calls: a portal with its role groups,
+        /// roles and users; the current user and the context users are named by username.
+        /// </summary>
+        private static void CreateSite(SettingsDictionary site, ActionContext context)
+        {
+            var portalId = PortalController.Instance.AddPortal(new PortalInfo { PortalName = site.GetValue("PortalName", "Main") });
+            foreach (var group in site.GetValue("RoleGroups", new List<object>()))
+            {
+                RoleController.AddRoleGroup(new RoleGroupInfo { PortalID = portalId, RoleGroupName = (string)group });
+            }
+
+            foreach (SettingsDictionary role in site.GetValue("Roles", new List<object>()))
+            {
+                var group = RoleController.GetRoleGroups(portalId).FirstOrDefault(g => g.RoleGroupName == role.GetValue("RoleGroup", ""));
+                RoleController.AddRole(new RoleInfo { PortalID = portalId, RoleName = role.GetValue<string>("RoleName"), RoleGroupID = group?.RoleGroupID ?? -1, Status = RoleStatus.Approved }, false);
+            }
+
+            foreach (SettingsDictionary entry in site.GetValue("Users", new List<object>()))
+            {
+                var user = new UserInfo { PortalID = portalId, Username = entry.GetValue<string>("Username"), DisplayName = entry.GetValue<string>("DisplayName"), Email = entry.GetValue<string>("Email") };
+                user.Membership.Password = entry.GetValue<string>("Password");
+                user.Membership.Approved = true;
+                var status = UserController.CreateUser(ref user);
+                if (status != UserCreateStatus.Success)
+                {
+                    throw new InvalidOperationException("User " + user.Username + " was not created: " + status);
+                }
+
+                foreach (var roleName in entry.GetValue("Roles", new List<object>()))
+                {
+                    var role = RoleController.GetRoles(portalId).First(r => r.RoleName == (string)roleName);
+                    RoleController.AddUserRole(portalId, user.UserID, role.RoleID, RoleStatus.Approved, false, Null.NullDate, Null.NullDate);
+                }
+            }
+
+            context.Portal = new PortalSettings(portalId);
+            context.User = UserController.GetUserByName(portalId, site.GetValue("CurrentUser", ""));
+            foreach (var username in site.GetValue("ContextUsers", new List<object>()))
+            {
+                context.Users.Add(UserController.GetUserByName(portalId, (string)username).UserID);
+            }
+        }
+
         private static void Print(ActionContext context)
         {
             Console.WriteLine("Tokens:");
@@ -52,6 +108,17 @@ namespace SelteRo.Common.Actions.Example
             {
                 var rows = list.Value.Select(entity => entity.Fields.ToDictionary(f => f.Key, f => f.Value?.ValueObj));
                 Console.WriteLine("  " + list.Key + " = " + JsonConvert.SerializeObject(rows));
+            }
+
+            if (context.Portal != null)
+            {
+                Console.WriteLine("Roles:");
+                var users = UserController.GetUsers(context.Portal.PortalId).Cast<UserInfo>().ToList();
+                foreach (var role in RoleController.GetRoles(context.Portal.PortalId))
+                {
+                    var members = users.Where(u => u.IsInRole(role.RoleName)).Select(u => u.Username);
+                    Console.WriteLine($"  {role.RoleID} {role.RoleName}: group {role.RoleGroupID}, {role.Status}, public {role.IsPublic}, auto {role.AutoAssignment}, users [{string.Join(", ", members)}]");
+                }
             }
 
             Console.WriteLine("Log:");

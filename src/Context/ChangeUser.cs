@@ -1,7 +1,5 @@
 using SelteRo.Common2.IoC;
 using SelteRo.Common2.Services.Dnn;
-using PlantAnApp.Configuration.Helpers;
-using PlantAnApp.Lib.Helpers.DependencyInjection;
 using PlantAnApp.Lib.Helpers.Types;
 using PlantAnApp.Lib.Helpers.Types.Extensions;
 

@@ -4,8 +4,6 @@ using DotNetNuke.Entities.Portals;
 using DotNetNuke.Entities.Tabs;
 using DotNetNuke.Entities.Users;
 using DotNetNuke.Services.FileSystem;
-using PlantAnApp.Configuration.Helpers;
-using PlantAnApp.Lib.Helpers.DependencyInjection;
 using PlantAnApp.Lib.Helpers.Types;
 using PlantAnApp.Lib.Helpers.Types.Extensions;
 using System.Web;

@@ -5,7 +5,6 @@ using PlantAnApp.Lib.Helpers.Types;
 using SelteRo.Common2;
 using SelteRo.Common2.IoC;
 using SelteRo.Common2.Services.Dnn;
-using SelteRo.Common2.Services.Tokenization;
 using PlantAnApp.Logging;
 using DotNetNuke.Abstractions.Logging;
 using DotNetNuke.Services.Log.EventLog;

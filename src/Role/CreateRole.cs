@@ -45,7 +45,7 @@ namespace SelteRo.Common.Actions.Role
 
         public IActionResult Execute(ActionContext context)
         {
-            if (!Enum.TryParse(RoleStatus, out RoleStatus status) && !Enum.IsDefined(typeof(RoleStatus), status))
+            if (!Enum.TryParse(RoleStatus, out RoleStatus status) || !Enum.IsDefined(typeof(RoleStatus), status))
             {
                 throw new InternalException("Create Role : Incorrect value " + RoleStatus + " provided for the role status!", 
                     "There was an error with updating the role. Please contact the administrator or check logs for more info.");

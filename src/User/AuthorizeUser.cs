@@ -1,7 +1,5 @@
 using PlantAnApp.Lib.Helpers.Types;
-using PlantAnApp.Lib.Logging;
 using System;
-using SelteRo.Common.Misc;
 using DotNetNuke.Entities.Users;
 using PlantAnApp.Licensing;
 using PlantAnApp.Licensing.Model;

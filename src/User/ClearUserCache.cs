@@ -1,9 +1,7 @@
-using SelteRo.Common.Misc;
 using SelteRo.Common2.EntryPoint;
 using SelteRo.Common2.IoC;
 using PlantAnApp.Lib.Helpers.Types;
 using DotNetNuke.Entities.Users;
-using PlantAnApp.Abstractions.Extensions;
 using SelteRo.Common2.Services.Dnn;
 using PlantAnApp.Exceptions;
 using DotNetNuke.Common.Utilities;

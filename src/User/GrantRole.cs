@@ -1,4 +1,3 @@
-using SelteRo.Common.Misc;
 using SelteRo.Common2.EntryPoint;
 using SelteRo.Common2.IoC;
 using SelteRo.Common2.Services.Dnn;
@@ -7,7 +6,6 @@ using PlantAnApp.Exceptions;
 using DotNetNuke.Entities.Portals;
 using DotNetNuke.Entities.Users;
 using DotNetNuke.Security.Roles;
-using PlantAnApp.Abstractions.Extensions;
 using PlantAnApp.Licensing;
 using PlantAnApp.Licensing.Model;
 using PlantAnApp.Lib.Helpers.Types;

@@ -1,13 +1,9 @@
 using System;
 using DotNetNuke.Entities.Users;
-using PlantAnApp.Actions;
-using PlantAnApp.Actions.Interfaces;
-using PlantAnApp.Lib.Helpers.Impl;
 using PlantAnApp.Licensing;
 using PlantAnApp.Licensing.Model;
 using Newtonsoft.Json;
 using PlantAnApp.Lib.Helpers.Types;
-using PlantAnApp.Actions.ActionTypes;
 using DotNetNuke.Entities.Profile;
 
 

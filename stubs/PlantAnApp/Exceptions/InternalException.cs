@@ -6,8 +6,8 @@ namespace PlantAnApp.Exceptions
 {
     public class InternalException : Exception
     {
-        public InternalException(string adminMessage, string userMessage = null, Exception innerException = null)
-            : base(adminMessage, innerException)
+        public InternalException(string message, string userMessage = null, Exception innerException = null)
+            : base(message, innerException)
         {
             UserMessage = userMessage;
         }

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using PlantAnApp.Lib.Helpers.Json;
 using PlantAnApp.Lib.Orm.Db.Services;
+using SelteRo.Common2.Services.Dnn;
 
 namespace PlantAnApp.Ioc
 {
@@ -23,6 +24,12 @@ namespace PlantAnApp.Ioc
         {
             [typeof(IJsonService)] = typeof(JsonService),
             [typeof(IDbConnectionResolver)] = typeof(DbConnectionResolver),
+            [typeof(IUserService)] = typeof(UserService),
+            [typeof(IRoleService)] = typeof(RoleService),
+            [typeof(IPortalService)] = typeof(PortalService),
+            [typeof(IEventLogService)] = typeof(EventLogService),
+            [typeof(IDnnListService)] = typeof(DnnListService),
+            [typeof(IFileService)] = typeof(FileService),
         };
 
         private static readonly ServiceResolver DefaultResolver = new ServiceResolver();

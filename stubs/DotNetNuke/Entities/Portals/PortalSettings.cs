@@ -1,10 +1,35 @@
-// Stand-in for the host platform's portal settings (DotNetNuke): a plain in-memory record.
+// Stand-in for the host platform's portal settings (DotNetNuke): a plain in-memory record, read
+// from the portal store when created for a portal id.
+using DotNetNuke.Abstractions.Portals;
+
 namespace DotNetNuke.Entities.Portals
 {
-    public class PortalSettings
+    public class PortalSettings : IPortalSettings
     {
+        public PortalSettings()
+        {
+        }
+
+        public PortalSettings(int portalId)
+        {
+            PortalId = portalId;
+            var portal = PortalController.Instance.GetPortal(portalId);
+            if (portal != null)
+            {
+                PortalName = portal.PortalName;
+                AdministratorId = portal.AdministratorId;
+                DefaultPortalAlias = portal.DefaultPortalAlias;
+            }
+        }
+
         public int PortalId { get; set; }
 
         public string PortalName { get; set; }
+
+        public int AdministratorId { get; set; } = -1;
+
+        public string DefaultPortalAlias { get; set; }
+
+        public string AdministratorRoleName { get; set; }
     }
 }

@@ -16,11 +16,39 @@ namespace DotNetNuke.Entities.Users
 
         public string Email { get; set; }
 
+        public bool IsSuperUser { get; set; }
+
+        public bool IsDeleted { get; set; }
+
+        public UserMembership Membership { get; set; } = new UserMembership();
+
+        public UserProfile Profile { get; set; } = new UserProfile();
+
         public string[] Roles { get; set; } = new string[0];
 
         public bool IsInRole(string role)
         {
             return Roles.Contains(role, StringComparer.OrdinalIgnoreCase);
+        }
+
+        internal UserInfo Clone()
+        {
+            var clone = (UserInfo)MemberwiseClone();
+            clone.Membership = Membership.Clone();
+            clone.Profile = new UserProfile { ProfileProperties = Profile.ProfileProperties.Select(p => p.Clone()).ToList() };
+            return clone;
+        }
+    }
+
+    public class UserMembership
+    {
+        public bool Approved { get; set; }
+
+        public string Password { get; set; }
+
+        internal UserMembership Clone()
+        {
+            return (UserMembership)MemberwiseClone();
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the application framework's string and object helpers (PlantAnApp).
 using System;
+using System.Linq;
 
 namespace PlantAnApp.Lib.Helpers.Types.Extensions
 {
@@ -8,6 +9,20 @@ namespace PlantAnApp.Lib.Helpers.Types.Extensions
         public static bool IsNullOrEmpty(this string value)
         {
             return string.IsNullOrEmpty(value);
+        }
+
+        public static bool IsNullOrWhitespace(this string value)
+        {
+            return string.IsNullOrWhiteSpace(value);
+        }
+
+        /// <summary>
+        /// Splits and trims each part; with RemoveEmptyEntries, parts empty after trimming are dropped.
+        /// </summary>
+        public static string[] SplitAndTrim(this string value, char[] separators, StringSplitOptions options)
+        {
+            var parts = (value ?? "").Split(separators).Select(part => part.Trim());
+            return (options == StringSplitOptions.RemoveEmptyEntries ? parts.Where(part => part.Length > 0) : parts).ToArray();
         }
 
         public static string ToStringOrDefault(this object value, string defaultValue = "")

@@ -1,0 +1,10 @@
+// Stand-in for the host platform's portal settings contract (DotNetNuke).
+namespace DotNetNuke.Abstractions.Portals
+{
+    public interface IPortalSettings
+    {
+        int PortalId { get; }
+
+        int AdministratorId { get; }
+    }
+}

@@ -1,0 +1,23 @@
+// Stand-in for the shared services library's portal service (SelteRo.Common2), on the host
+// stand-in's portal store.
+using System.Web;
+using DotNetNuke.Entities.Portals;
+
+namespace SelteRo.Common2.Services.Dnn
+{
+    public interface IPortalService
+    {
+        PortalSettings GetCurrentPortal(HttpContext context);
+    }
+
+    public class PortalService : IPortalService
+    {
+        /// <summary>
+        /// The portal whose alias is the request's host name; null when none is.
+        /// </summary>
+        public PortalSettings GetCurrentPortal(HttpContext context)
+        {
+            return PortalController.FromRequest(context);
+        }
+    }
+}
