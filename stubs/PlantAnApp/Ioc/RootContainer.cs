@@ -32,6 +32,11 @@ namespace PlantAnApp.Ioc
             [typeof(IHostService)] = typeof(HostService),
             [typeof(IHttpContextService)] = typeof(HttpContextService),
             [typeof(IHttpServiceFactory)] = typeof(HttpServiceFactory),
+            [typeof(IUserService)] = typeof(UserService),
+            [typeof(IRoleService)] = typeof(RoleService),
+            [typeof(IPortalService)] = typeof(PortalService),
+            [typeof(IEventLogService)] = typeof(EventLogService),
+            [typeof(IDnnListService)] = typeof(DnnListService),
         };
 
         private static readonly ServiceResolver DefaultResolver = new ServiceResolver();

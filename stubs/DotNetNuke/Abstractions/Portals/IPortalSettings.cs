@@ -3,5 +3,8 @@ namespace DotNetNuke.Abstractions.Portals
 {
     public interface IPortalSettings
     {
+        int PortalId { get; }
+
+        int AdministratorId { get; }
     }
 }

@@ -1,8 +1,8 @@
-// Stand-in for the shared services library's file service (SelteRo.Common2): a file is named by
-// its path in the portal's home folder (Portals/<id> of the site folder).
+// Stand-in for the shared services library's file service (SelteRo.Common2), on the host
+// stand-in's file registry: a file is named by a physical path or its path in the portal's home
+// folder (Portals/<id> of the site folder).
 using System.IO;
-using System.Web;
-using DotNetNuke.Common;
+using DotNetNuke.Abstractions.Portals;
 using DotNetNuke.Entities.Portals;
 using DotNetNuke.Services.FileSystem;
 
@@ -14,25 +14,21 @@ namespace SelteRo.Common2.Services.Dnn
         /// The file, or null when it does not exist.
         /// </summary>
         IFileInfo GetFile(string path, PortalSettings portal);
+
+        IFileInfo GetFile2(string path, IPortalSettings portalSettings);
     }
 
     public class FileService : IFileService
     {
         public IFileInfo GetFile(string path, PortalSettings portal)
         {
-            var home = Path.Combine(Globals.ApplicationMapPath, "Portals", (portal?.PortalId ?? 0).ToString());
-            var physicalPath = Path.Combine(home, path.TrimStart('/', '\\'));
-            if (!File.Exists(physicalPath))
-            {
-                return null;
-            }
+            return GetFile2(path, portal);
+        }
 
-            return new DotNetNuke.Services.FileSystem.FileInfo
-            {
-                FileName = Path.GetFileName(physicalPath),
-                ContentType = MimeMapping.GetMimeMapping(physicalPath),
-                PhysicalPath = physicalPath
-            };
+        public IFileInfo GetFile2(string path, IPortalSettings portalSettings)
+        {
+            var physicalPath = Path.IsPathRooted(path) ? path : Path.Combine(FileManager.PortalMapPath(portalSettings?.PortalId ?? 0), path.TrimStart('/', '\\'));
+            return FileManager.Instance.GetFile(physicalPath);
         }
     }
 }

@@ -17,7 +17,7 @@ namespace PlantAnApp.Lib.Helpers.Types.Extensions
         }
 
         /// <summary>
-        /// The parts between the separators, trimmed.
+        /// Splits and trims each part; with RemoveEmptyEntries, parts empty after trimming are dropped.
         /// </summary>
         public static string[] SplitAndTrim(this string value, char[] separators, StringSplitOptions options)
         {
