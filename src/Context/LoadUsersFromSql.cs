@@ -1,12 +1,9 @@
 using SelteRo.Common2.IoC;
 using SelteRo.Common2.Services.Dnn;
 using DotNetNuke.Services.Exceptions;
-using PlantAnApp.Configuration.Helpers;
 using PlantAnApp.Ioc;
-using PlantAnApp.Lib.Helpers.DependencyInjection;
 using PlantAnApp.Lib.Helpers.Types;
 using PlantAnApp.Lib.Orm.Db.Services;
-using PlantAnApp.Lib.Orm.Exceptions.Interfaces;
 using System;
 using System.Data.SqlClient;
 
