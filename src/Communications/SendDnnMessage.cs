@@ -67,7 +67,7 @@ namespace SelteRo.Common.Actions.Communications
 
         public IActionResult Execute(ActionContext context)
         {
-            var messageForUser = new Message
+            var messageForUser = new DotNetNuke.Services.Social.Messaging.Message
             {
                 Subject = Subject,
                 Body = Body

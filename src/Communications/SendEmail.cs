@@ -8,7 +8,6 @@ using System.Web;
 using SelteRo.Common2.IoC;
 using SelteRo.Common2.Services.Dnn;
 using SelteRo.Common2.Services.PlantAnApp;
-using DotNetNuke.ComponentModel;
 using DotNetNuke.Entities.Users;
 using DotNetNuke.Services.FileSystem;
 using DotNetNuke.Services.Localization;
@@ -18,8 +17,6 @@ using PlantAnApp.Actions.Models;
 using PlantAnApp.Exceptions;
 using PlantAnApp.Lib.Helpers.Types;
 using PlantAnApp.Lib.Helpers.Types.Extensions;
-using PlantAnApp.Lib.Generic;
-using PlantAnApp.Lib.Helpers;
 using PlantAnApp.Lists.Models;
 
 namespace SelteRo.Common.Actions.Communications
@@ -141,7 +138,7 @@ namespace SelteRo.Common.Actions.Communications
             {
                 context.CurrentException = ex;
 
-                var actionResult = OnError?.Execute.Invoke(context);
+                var actionResult = OnError?.Execute(context);
 
                 if (actionResult != null)
                     return actionResult;

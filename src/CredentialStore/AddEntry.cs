@@ -3,14 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using SelteRo.Common2;
 using SelteRo.Common2.IoC;
-using PlantAnApp.Abstractions.Actions;
-using PlantAnApp.Abstractions.Actions.ActionResults;
-using PlantAnApp.Abstractions.Actions.ActionTypes;
 using PlantAnApp.Connectors.Models;
 using PlantAnApp.Connectors.Services;
 using PlantAnApp.Lib.Helpers.Types;
 using PlantAnApp.Lib.Helpers.Types.Extensions;
-using PlantAnApp.Parameters.Specs;
 
 namespace SelteRo.Common.Actions.CredentialStore
 {

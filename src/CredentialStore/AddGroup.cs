@@ -1,6 +1,5 @@
 using SelteRo.Common2.EntryPoint;
 using SelteRo.Common2.IoC;
-using PlantAnApp.Configuration.Helpers;
 using PlantAnApp.Connectors.Services;
 using PlantAnApp.Lib.Helpers.Json;
 using PlantAnApp.Lib.Helpers.Types;

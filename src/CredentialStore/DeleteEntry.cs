@@ -1,8 +1,6 @@
 using SelteRo.Common2.EntryPoint;
 using SelteRo.Common2.IoC;
-using PlantAnApp.Configuration.Helpers;
 using PlantAnApp.Connectors.Services;
-using PlantAnApp.Lib.Helpers.DependencyInjection;
 using PlantAnApp.Lib.Helpers.Types;
 using PlantAnApp.Lib.Helpers.Types.Extensions;
 using PlantAnApp.Licensing;

@@ -1,9 +1,7 @@
 using SelteRo.Common2.EntryPoint;
 using SelteRo.Common2.IoC;
 using SelteRo.Common2.Services.Dnn;
-using PlantAnApp.Configuration.Helpers;
 using PlantAnApp.Connectors.Services;
-using PlantAnApp.Lib.Helpers.DependencyInjection;
 using PlantAnApp.Lib.Helpers.Types;
 using PlantAnApp.Lib.Helpers.Types.Extensions;
 using PlantAnApp.Licensing;

@@ -2,11 +2,13 @@
 // service, created on first use from the table of implementations below.
 using System;
 using System.Collections.Generic;
+using PlantAnApp.Connectors.Services;
 using PlantAnApp.Lib.Helpers.Json;
 using PlantAnApp.Lib.Orm.Db.Services;
 using PlantAnApp.Tokens.Services;
 using SelteRo.Common2.Services.Asp;
 using SelteRo.Common2.Services.Dnn;
+using SelteRo.Common2.Services.PlantAnApp;
 using SelteRo.Common2.Services.Threading;
 
 namespace PlantAnApp.Ioc
@@ -37,6 +39,9 @@ namespace PlantAnApp.Ioc
             [typeof(IPortalService)] = typeof(PortalService),
             [typeof(IEventLogService)] = typeof(EventLogService),
             [typeof(IDnnListService)] = typeof(DnnListService),
+            [typeof(IConnectorStoreService)] = typeof(ConnectorStoreService),
+            [typeof(IMailService)] = typeof(MailService),
+            [typeof(IPlantAnAppIntegration)] = typeof(PlantAnAppIntegration),
         };
 
         private static readonly ServiceResolver DefaultResolver = new ServiceResolver();

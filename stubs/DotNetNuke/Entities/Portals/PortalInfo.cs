@@ -9,6 +9,8 @@ namespace DotNetNuke.Entities.Portals
 
         public int AdministratorId { get; set; } = -1;
 
+        public string Email { get; set; }
+
         /// <summary>
         /// The host name (and port) requests for the portal come in on, such as "localhost:8080".
         /// </summary>

@@ -19,6 +19,7 @@ namespace DotNetNuke.Entities.Portals
                 PortalName = portal.PortalName;
                 AdministratorId = portal.AdministratorId;
                 DefaultPortalAlias = portal.DefaultPortalAlias;
+                Email = portal.Email;
             }
         }
 
@@ -29,6 +30,8 @@ namespace DotNetNuke.Entities.Portals
         public int AdministratorId { get; set; } = -1;
 
         public string DefaultPortalAlias { get; set; }
+
+        public string Email { get; set; }
 
         public string AdministratorRoleName { get; set; }
     }

@@ -16,6 +16,8 @@ namespace DotNetNuke.Services.FileSystem
 
         string FileName { get; }
 
+        int PortalId { get; }
+
         string ContentType { get; }
 
         string PhysicalPath { get; }
@@ -33,6 +35,8 @@ namespace DotNetNuke.Services.FileSystem
         public int FileId { get; set; }
 
         public string FileName { get; set; }
+
+        public int PortalId { get; set; }
 
         public string ContentType { get; set; }
 
@@ -71,10 +75,20 @@ namespace DotNetNuke.Services.FileSystem
                 {
                     FileId = FileIds.GetOrAdd(path, _ => Interlocked.Increment(ref lastId)),
                     FileName = Path.GetFileName(path),
+                    PortalId = PortalIdOf(path),
                     ContentType = MimeMapping.GetMimeMapping(path),
                     PhysicalPath = path
                 }
                 : null;
+        }
+
+        /// <summary>
+        /// The portal whose folder holds the file; -1 for a file outside the portal folders.
+        /// </summary>
+        private static int PortalIdOf(string path)
+        {
+            var portals = Path.Combine(Path.GetFullPath(Globals.ApplicationMapPath), "Portals") + Path.DirectorySeparatorChar;
+            return path.StartsWith(portals) && int.TryParse(path.Substring(portals.Length).Split(Path.DirectorySeparatorChar)[0], out var id) ? id : -1;
         }
 
         public Stream GetFileContent(IFileInfo file)

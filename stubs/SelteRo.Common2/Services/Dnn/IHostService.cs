@@ -11,6 +11,11 @@ namespace SelteRo.Common2.Services.Dnn
         /// The host's proxy; null when none is set.
         /// </summary>
         ProxySettings GetProxySettings();
+
+        /// <summary>
+        /// The host setting; null when it is not set.
+        /// </summary>
+        string GetString(string key);
     }
 
     public class HostService : IHostService
@@ -23,6 +28,11 @@ namespace SelteRo.Common2.Services.Dnn
             }
 
             return new ProxySettings { Server = Host.ProxyServer, Port = Host.ProxyPort, Username = Host.ProxyUsername, Password = Host.ProxyPassword };
+        }
+
+        public string GetString(string key)
+        {
+            return Host.Settings.TryGetValue(key, out var value) ? value : null;
         }
     }
 }

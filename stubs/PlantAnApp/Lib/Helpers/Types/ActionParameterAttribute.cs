@@ -38,6 +38,11 @@ namespace PlantAnApp.Lib.Helpers.Types
 
         public bool IsRequired { get; set; }
 
+        /// <summary>
+        /// The designer offers the form's fields for the value.
+        /// </summary>
+        public bool IsField { get; set; }
+
         public TokenUtil.eTokenContext TokenContext { get; set; } = TokenUtil.eTokenContext.Default;
     }
 }

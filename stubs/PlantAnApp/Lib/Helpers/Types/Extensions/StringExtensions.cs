@@ -29,5 +29,20 @@ namespace PlantAnApp.Lib.Helpers.Types.Extensions
         {
             return value?.ToString() ?? defaultValue;
         }
+
+        /// <summary>
+        /// The text converted to T; text that is empty or does not convert gives the default.
+        /// </summary>
+        public static T Cast<T>(this string value, T defaultValue = default(T))
+        {
+            try
+            {
+                return string.IsNullOrWhiteSpace(value) ? defaultValue : (T)ValueConverter.Convert(value.Trim(), typeof(T));
+            }
+            catch (FormatException)
+            {
+                return defaultValue;
+            }
+        }
     }
 }

@@ -1,0 +1,26 @@
+// Stand-in for the host platform's localization (DotNetNuke): texts are read from the resource
+// (.resx) files of the site folder.
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using DotNetNuke.Common;
+
+namespace DotNetNuke.Services.Localization
+{
+    public class Localization
+    {
+        public const string GlobalResourceFile = "~/App_GlobalResources/GlobalResources.resx";
+
+        /// <summary>
+        /// The text of the key in the resource file ("~/" is the site folder); null when the file
+        /// or the key is missing.
+        /// </summary>
+        public static string GetString(string key, string resourceFile)
+        {
+            var path = Path.Combine(Globals.ApplicationMapPath, resourceFile.TrimStart('~', '/'));
+            return File.Exists(path)
+                ? XDocument.Load(path).Root.Elements("data").FirstOrDefault(d => (string)d.Attribute("name") == key)?.Element("value")?.Value
+                : null;
+        }
+    }
+}

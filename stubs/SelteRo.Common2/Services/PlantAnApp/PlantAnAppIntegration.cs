@@ -1,0 +1,20 @@
+// Stand-in for the shared services library's link to the application framework's hosting
+// (SelteRo.Common2): a site runs hosted by the framework when the host setting "PlantAnAppSite"
+// is true.
+using DotNetNuke.Entities.Host;
+
+namespace SelteRo.Common2.Services.PlantAnApp
+{
+    public interface IPlantAnAppIntegration
+    {
+        bool IsPlantAnAppSite();
+    }
+
+    public class PlantAnAppIntegration : IPlantAnAppIntegration
+    {
+        public bool IsPlantAnAppSite()
+        {
+            return Host.Settings.TryGetValue("PlantAnAppSite", out var value) && bool.TryParse(value, out var hosted) && hosted;
+        }
+    }
+}
