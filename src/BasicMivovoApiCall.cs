@@ -1,6 +1,5 @@
 using SelteRo.Common.Actions.ClientActions;
 using SelteRo.Common.Lib;
-using SelteRo.Common.Lib.JavascriptSnippets;
 using PlantAnApp.Abstractions.Extensions;
 using PlantAnApp.Exceptions;
 using PlantAnApp.Lib.Helpers.Types;

@@ -1,7 +1,6 @@
 using SelteRo.Common.Actions.ClientActions;
 using SelteRo.Common.Lib;
 using PlantAnApp.Lib.Helpers.Types;
-using PlantAnApp.Lib.Logging;
 using BasicMivovoApiCallClient = SelteRo.Common.Actions.ClientActions.BasicMivovoApiCall;
 using ShowTabsProMivovoApiCallClient = SelteRo.Common.Actions.ClientActions.ShowTabsProMivovoApiCall;
 

@@ -1,5 +1,4 @@
 using SelteRo.Common.ItemDataSources;
-using SelteRo.Common.Types;
 using Newtonsoft.Json.Linq;
 using PlantAnApp.Lib.Helpers.Types;
 using PlantAnApp.Lib.Helpers.Types.Extensions;

@@ -1,5 +1,6 @@
 using SelteRo.Common.ItemDataSources;
 using Newtonsoft.Json.Linq;
+using PlantAnApp.Lib.Helpers.Types;
 using System;
 
 namespace SelteRo.Common.Actions.ClientActions

@@ -1,5 +1,4 @@
 using System;
-using SelteRo.Common.Services;
 using SelteRo.Common.Extensions;
 using DotNetNuke.Common.Utilities;
 using DotNetNuke.Entities.Portals;
@@ -11,8 +10,6 @@ using System.Text;
 using System.Web;
 using SelteRo.Common2.IoC;
 using SelteRo.Common2.Services.Dnn;
-using PlantAnApp.Extensions;
-using PlantAnApp.Framework.IoC;
 using PlantAnApp.Lib.Helpers.Json;
 using PlantAnApp.Lib.Helpers.Types.Extensions;
 

@@ -119,7 +119,7 @@ namespace SelteRo.Common.Actions.Response
             if (!filePath.StartsWith("~\\Portals\\"))
                 return null;
             
-            string mapPath = Path.Combine(Globals.ApplicationMapPath, "Portals", filePath.TrimStart('\\'));
+            string mapPath = Path.Combine(Globals.ApplicationMapPath, "Portals", filePath.Substring("~\\Portals\\".Length).Replace('\\', Path.DirectorySeparatorChar));
             
             if (this.OverridePortalSecurity && File.Exists(mapPath))
                 return new FileInfo(mapPath);
@@ -129,12 +129,12 @@ namespace SelteRo.Common.Actions.Response
 
         private FileInfo GetFromServer(string filePath)
         {
-            string mapPath = filePath;
+            string mapPath = filePath.Replace('\\', Path.DirectorySeparatorChar);
             if (!this.IsFullPath(mapPath) && mapPath.StartsWith("~/"))
                 mapPath = Path.Combine(Globals.ApplicationMapPath, mapPath);
                     
             if (File.Exists(mapPath))
-                return new FileInfo(filePath);
+                return new FileInfo(mapPath);
 
             return null;
         }

@@ -1,6 +1,7 @@
 // Stand-in for the application framework's exception (PlantAnApp): the message is for the
 // administrator, UserMessage is what a visitor sees.
 using System;
+using System.Web;
 
 namespace PlantAnApp.Exceptions
 {
@@ -13,5 +14,13 @@ namespace PlantAnApp.Exceptions
         }
 
         public string UserMessage { get; }
+
+        /// <summary>
+        /// For a message that quotes input: visitors see it HTML-encoded, as a part of the page.
+        /// </summary>
+        public static InternalException WithHtmlEncode(string message)
+        {
+            return new InternalException(message, HttpUtility.HtmlEncode(message));
+        }
     }
 }

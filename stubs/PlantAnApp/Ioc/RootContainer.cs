@@ -2,6 +2,7 @@
 // service, created on first use from the table of implementations below.
 using System;
 using System.Collections.Generic;
+using PlantAnApp.Lib.Helpers.Caching.Services;
 using PlantAnApp.Lib.Helpers.Json;
 using PlantAnApp.Lib.Orm.Db.Services;
 using PlantAnApp.Tokens.Services;
@@ -37,6 +38,10 @@ namespace PlantAnApp.Ioc
             [typeof(IPortalService)] = typeof(PortalService),
             [typeof(IEventLogService)] = typeof(EventLogService),
             [typeof(IDnnListService)] = typeof(DnnListService),
+            [typeof(ICacheService)] = typeof(CacheService),
+            [typeof(IFolderService)] = typeof(FolderService),
+            [typeof(IHttpService)] = typeof(HttpService),
+            [typeof(SelteRo.Common2.Services.Tokenization.ITokenService)] = typeof(SelteRo.Common2.Services.Tokenization.TokenService),
         };
 
         private static readonly ServiceResolver DefaultResolver = new ServiceResolver();

@@ -1,5 +1,5 @@
 // Stand-in for the host platform's data cache (DotNetNuke), on an in-memory cache. Keys start with
-// the portal id, so a portal's entries can be cleared together.
+// the portal id, so a portal's entries can be cleared together; its pages are under "<id>:Tabs".
 using System.Linq;
 using System.Runtime.Caching;
 
@@ -29,9 +29,29 @@ namespace DotNetNuke.Common.Utilities
             Cache.Remove(UserCacheKey(portalId, username));
         }
 
+        public static void RemoveCache(string cacheKey)
+        {
+            Cache.Remove(cacheKey);
+        }
+
         public static void ClearPortalCache(int portalId, bool cascade)
         {
-            foreach (var key in Cache.Select(entry => entry.Key).Where(key => key.StartsWith(portalId + ":")).ToList())
+            RemoveStartingWith(portalId + ":");
+        }
+
+        public static void ClearTabsCache(int portalId)
+        {
+            RemoveStartingWith(portalId + ":Tabs");
+        }
+
+        public static void ClearCache()
+        {
+            RemoveStartingWith("");
+        }
+
+        private static void RemoveStartingWith(string prefix)
+        {
+            foreach (var key in Cache.Select(entry => entry.Key).Where(key => key.StartsWith(prefix)).ToList())
             {
                 Cache.Remove(key);
             }

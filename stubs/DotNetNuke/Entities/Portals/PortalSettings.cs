@@ -1,5 +1,6 @@
 // Stand-in for the host platform's portal settings (DotNetNuke): a plain in-memory record, read
-// from the portal store when created for a portal id.
+// from the portal store when created for a portal id. A portal has one alias, numbered as the
+// portal.
 using DotNetNuke.Abstractions.Portals;
 
 namespace DotNetNuke.Entities.Portals
@@ -22,6 +23,12 @@ namespace DotNetNuke.Entities.Portals
             }
         }
 
+        public PortalSettings(int tabId, PortalAliasInfo portalAlias)
+            : this(portalAlias.PortalID)
+        {
+            DefaultPortalAlias = portalAlias.HttpAlias;
+        }
+
         public int PortalId { get; set; }
 
         public string PortalName { get; set; }
@@ -31,5 +38,20 @@ namespace DotNetNuke.Entities.Portals
         public string DefaultPortalAlias { get; set; }
 
         public string AdministratorRoleName { get; set; }
+
+        public string CultureCode { get; set; }
+
+        /// <summary>
+        /// The URL path of the portal's home folder, such as "/Portals/0/".
+        /// </summary>
+        public string HomeDirectory
+        {
+            get { return "/Portals/" + PortalId + "/"; }
+        }
+
+        public PortalAliasInfo GetPortalAlias()
+        {
+            return new PortalAliasInfo { PortalAliasId = PortalId, PortalID = PortalId, HttpAlias = DefaultPortalAlias };
+        }
     }
 }

@@ -8,6 +8,8 @@ namespace SelteRo.Common2.Services.Dnn
     public interface IPortalService
     {
         PortalSettings GetCurrentPortal(HttpContext context);
+
+        PortalAliasInfo GetCurrentPortalAliasInfo(int portalId);
     }
 
     public class PortalService : IPortalService
@@ -18,6 +20,11 @@ namespace SelteRo.Common2.Services.Dnn
         public PortalSettings GetCurrentPortal(HttpContext context)
         {
             return PortalController.FromRequest(context);
+        }
+
+        public PortalAliasInfo GetCurrentPortalAliasInfo(int portalId)
+        {
+            return new PortalSettings(portalId).GetPortalAlias();
         }
     }
 }

@@ -56,7 +56,7 @@ namespace PlantAnApp.Lib.Helpers.Types
                     // Action lists and key/value grids left out are handed on empty, as the
                     // designer saves them.
                     var type = property.PropertyType;
-                    if (type == typeof(ActionEvent) || type == typeof(IList<IActionInfoBase>) || type == typeof(IDictionary<string, string>))
+                    if (type == typeof(ActionEvent) || type == typeof(IList<IActionInfoBase>) || type == typeof(IDictionary<string, string>) || type == typeof(ListOfItems))
                     {
                         property.SetValue(action, ValueConverter.Convert("", type));
                     }

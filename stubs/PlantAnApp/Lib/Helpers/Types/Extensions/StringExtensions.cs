@@ -25,6 +25,11 @@ namespace PlantAnApp.Lib.Helpers.Types.Extensions
             return (options == StringSplitOptions.RemoveEmptyEntries ? parts.Where(part => part.Length > 0) : parts).ToArray();
         }
 
+        public static string[] SplitAndTrim(this string value, char separator, StringSplitOptions options)
+        {
+            return SplitAndTrim(value, new[] { separator }, options);
+        }
+
         public static string ToStringOrDefault(this object value, string defaultValue = "")
         {
             return value?.ToString() ?? defaultValue;
