@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using PlantAnApp.Connectors.Services;
+using PlantAnApp.Lib.Helpers.Caching.Services;
 using PlantAnApp.Lib.Helpers.Json;
 using PlantAnApp.Lib.Orm.Db.Services;
 using PlantAnApp.Tokens.Services;
@@ -42,6 +43,10 @@ namespace PlantAnApp.Ioc
             [typeof(IConnectorStoreService)] = typeof(ConnectorStoreService),
             [typeof(IMailService)] = typeof(MailService),
             [typeof(IPlantAnAppIntegration)] = typeof(PlantAnAppIntegration),
+            [typeof(ICacheService)] = typeof(CacheService),
+            [typeof(IFolderService)] = typeof(FolderService),
+            [typeof(IHttpService)] = typeof(HttpService),
+            [typeof(SelteRo.Common2.Services.Tokenization.ITokenService)] = typeof(SelteRo.Common2.Services.Tokenization.TokenService),
         };
 
         private static readonly ServiceResolver DefaultResolver = new ServiceResolver();

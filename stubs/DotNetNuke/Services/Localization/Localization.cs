@@ -7,7 +7,7 @@ using DotNetNuke.Common;
 
 namespace DotNetNuke.Services.Localization
 {
-    public class Localization
+    public static class Localization
     {
         public const string GlobalResourceFile = "~/App_GlobalResources/GlobalResources.resx";
 
@@ -21,6 +21,11 @@ namespace DotNetNuke.Services.Localization
             return File.Exists(path)
                 ? XDocument.Load(path).Root.Elements("data").FirstOrDefault(d => (string)d.Attribute("name") == key)?.Element("value")?.Value
                 : null;
+        }
+
+        public static string GetExceptionMessage(string key, string defaultValue)
+        {
+            return GetString(key, GlobalResourceFile) ?? defaultValue;
         }
     }
 }
