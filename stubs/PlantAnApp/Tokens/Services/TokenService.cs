@@ -1,5 +1,6 @@
 // Stand-in for the application framework's token service (PlantAnApp): tokenizes text outside of
-// a workflow run, so only tokens known without a context are replaced.
+// a workflow run, so only the tokens of the current request's portal are replaced.
+using DotNetNuke.Entities.Portals;
 using SelteRo.Common;
 
 namespace PlantAnApp.Tokens.Services
@@ -13,7 +14,7 @@ namespace PlantAnApp.Tokens.Services
     {
         public string Tokenize(string text)
         {
-            return TokenUtil.Tokenize(text, new TokenParameters());
+            return TokenUtil.Tokenize(text, new TokenParameters { Portal = PortalController.Instance.GetCurrentSettings() as PortalSettings });
         }
     }
 }
