@@ -58,6 +58,18 @@ namespace SelteRo.Common.Actions.Tests
         });
 
         [Fact]
+        public void ExecuteSqlConnectsWithAStoredCredentialEntry()
+        {
+            var store = PlantAnApp.Ioc.RootContainer.ServiceResolver().Resolve<PlantAnApp.Connectors.Services.IConnectorStoreService>();
+            var group = store.AddGroup(1, "Sql " + Guid.NewGuid());
+            var entry = store.SaveEntry(new PlantAnApp.Connectors.Models.ConnectorInfo { Group = group, Title = "site" }, new SettingsDictionary { ["ConnectionString"] = db });
+            var context = new ActionContext();
+            Run(context, new[] { Action("Data.ExecuteSql", new { DbConnector = entry.Id.ToString(), SqlQuery = "SELECT [Name] FROM [Items] ORDER BY [Id]", OutputTokenName = "Row" }) });
+
+            Assert.Equal("pen", context["Row"].ToString());
+        }
+
+        [Fact]
         public void ExecuteSqlReadsTheFirstRowIntoTokens()
         {
             var context = new ActionContext();

@@ -9,6 +9,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PlantAnApp.Actions.Models;
 using PlantAnApp.Connectors.Models;
+using PlantAnApp.Connectors.Services;
+using PlantAnApp.Ioc;
 
 namespace PlantAnApp.Lib.Helpers.Types
 {
@@ -115,7 +117,14 @@ namespace PlantAnApp.Lib.Helpers.Types
 
             if (type == typeof(ActionCredentials))
             {
-                // The entry's values, such as {"ConnectionString": "..."}.
+                // The id of an entry of the credential store, or the entry's values, such as
+                // {"ConnectionString": "..."}.
+                if (Guid.TryParse(value.ToString(), out var entryId))
+                {
+                    RootContainer.ServiceResolver().Resolve<IConnectorStoreService>().TryGetConnector(entryId, true, out var entry);
+                    return new ActionCredentials { Entry = entry };
+                }
+
                 return new ActionCredentials { Entry = new ConnectorInfo { Data = (IDictionary<string, string>)Convert(value, typeof(IDictionary<string, string>)) } };
             }
 
