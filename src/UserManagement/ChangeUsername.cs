@@ -17,7 +17,6 @@ using SelteRo.Common2.Services.Dnn;
 using DotNetNuke.Entities.Portals;
 using SelteRo.Common2.IoC;
 using SelteRo.Common2.EntryPoint;
-using DotNetNuke.Entities.Content;
 using DotNetNuke.Common.Utilities;
 
 namespace SelteRo.Common.Actions.UserManagement

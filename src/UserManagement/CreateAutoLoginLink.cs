@@ -1,4 +1,3 @@
-using SelteRo.Common2.Constants;
 using PlantAnApp.Licensing;
 using PlantAnApp.Licensing.Model;
 using System;
@@ -8,7 +7,6 @@ using DotNetNuke.Entities.Users;
 using PlantAnApp.Lib.Orm.ActiveTable;
 using PlantAnApp.Lib.Orm.ActiveTable.Restrictions;
 using SelteRo.Common.Actions.UserManagement.Models;
-using DotNetNuke.Entities.Urls;
 using System.Collections.Specialized;
 using PlantAnApp.Lib.Helpers.Json;
 using PlantAnApp.Lib.Helpers.Types;
@@ -19,7 +17,6 @@ using SelteRo.Common2.Services.Dnn;
 using SelteRo.Common2.Services.Security.Cryptography;
 using DotNetNuke.Entities.Portals;
 using DotNetNuke.Entities.Tabs;
-using DotNetNuke.Entities.Content;
 using IPortalSettings = DotNetNuke.Abstractions.Portals.IPortalSettings;
 
 namespace SelteRo.Common.Actions.UserManagement

@@ -1,5 +1,4 @@
 using SelteRo.Common.Extensions;
-using SelteRo.Common2.Actions;
 using SelteRo.Common2.IoC;
 using SelteRo.Common2.Services.Dnn;
 using SelteRo.Common2.Services.PlantAnApp;

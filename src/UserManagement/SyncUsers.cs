@@ -1,4 +1,3 @@
-using SelteRo.Common2.Actions;
 using SelteRo.Common2.IoC;
 using DotNetNuke.Entities.Portals;
 using DotNetNuke.Entities.Users;

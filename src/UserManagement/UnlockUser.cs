@@ -1,4 +1,3 @@
-using SelteRo.Common2.Actions;
 using SelteRo.Common2.IoC;
 using SelteRo.Common2.Services.Dnn;
 using DotNetNuke.Entities.Users;

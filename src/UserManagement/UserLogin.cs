@@ -1,5 +1,3 @@
-using SelteRo.Common2.Exceptions;
-using SelteRo.Common2.Exceptions.Base;
 using SelteRo.Common2.IoC;
 using SelteRo.Common2.Services.Dnn;
 using DotNetNuke.Entities.Portals;
@@ -10,7 +8,6 @@ using PlantAnApp.Lib.Helpers.Types;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using PlantAnApp.Core.Extensions;
 
 namespace SelteRo.Common.Actions.UserManagement;
 

@@ -7,7 +7,6 @@ using DotNetNuke.Framework;
 using PlantAnApp.Lib.Helpers.Types;
 using System;
 using System.Collections.Generic;
-using PlantAnApp.Core.Extensions;
 
 namespace SelteRo.Common.Actions.UserManagement;
 

@@ -1,9 +1,6 @@
-using SelteRo.Common.ConfigurationSettings.UI.Helpers;
-using SelteRo.Common.HelpersAndExtensions.NewtonSoft.Json;
 using Newtonsoft.Json;
 using PlantAnApp.Lib.Helpers.Types;
 using PlantAnApp.Lib.Helpers.Types.Extensions;
-using PlantAnApp.Lib.MetaDataAttributes;
 using System.ComponentModel.DataAnnotations;
 
 namespace SelteRo.Common.Actions.UserManagement

@@ -1,6 +1,5 @@
 using SelteRo.Common.ItemDataSources;
 using PlantAnApp.Lib.Helpers.Types;
-using PlantAnApp.Lib.MetaDataAttributes;
 using System.Web;
 
 namespace SelteRo.Common.Actions.UserManagement

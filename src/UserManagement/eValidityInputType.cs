@@ -1,11 +1,6 @@
-using SelteRo.Common.ConfigurationSettings.UI.Helpers;
-using SelteRo.Common.HelpersAndExtensions.NewtonSoft.Json;
-using DotNetNuke.Security.Profile;
 using Newtonsoft.Json;
 using PlantAnApp.Lib.Helpers.Types;
 using PlantAnApp.Lib.Helpers.Types.Extensions;
-using PlantAnApp.Lib.MetaDataAttributes;
-using PlantAnApp.Lib.Orm.Extensions.Linq;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization.Json;
 using System.Web;

@@ -1,10 +1,6 @@
-using SelteRo.Common2.Api;
 using SelteRo.Common2.Services.Dnn;
 using SelteRo.Common2.Services.Security.Cryptography;
 using DotNetNuke.Entities.Tabs;
-using DotNetNuke.Entities.Urls;
-using DotNetNuke.Security.Roles.Internal;
-using DotNetNuke.Services.Url.FriendlyUrl;
 using DotNetNuke.Web.Api;
 using PlantAnApp.Exceptions;
 using System;

@@ -11,6 +11,14 @@ namespace DotNetNuke.Common
 {
     public static class Globals
     {
+        public enum PortalRegistrationType
+        {
+            NoRegistration = 0,
+            PrivateRegistration = 1,
+            PublicRegistration = 2,
+            VerifiedRegistration = 3
+        }
+
         /// <summary>
         /// The folder the site runs from: a new temp folder for each process.
         /// </summary>

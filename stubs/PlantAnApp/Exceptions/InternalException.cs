@@ -13,6 +13,14 @@ namespace PlantAnApp.Exceptions
             UserMessage = userMessage;
         }
 
+        /// <summary>
+        /// The same, named as some callers write it: the administrator's text, then the visitor's.
+        /// </summary>
+        public InternalException(string adminMessage, string message)
+            : this(adminMessage, message, null)
+        {
+        }
+
         public string UserMessage { get; }
 
         /// <summary>

@@ -10,6 +10,7 @@ using PlantAnApp.Tokens.Services;
 using SelteRo.Common2.Services.Asp;
 using SelteRo.Common2.Services.Dnn;
 using SelteRo.Common2.Services.PlantAnApp;
+using SelteRo.Common2.Services.Security.Cryptography;
 using SelteRo.Common2.Services.Threading;
 
 namespace PlantAnApp.Ioc
@@ -47,6 +48,12 @@ namespace PlantAnApp.Ioc
             [typeof(IFolderService)] = typeof(FolderService),
             [typeof(IHttpService)] = typeof(HttpService),
             [typeof(SelteRo.Common2.Services.Tokenization.ITokenService)] = typeof(SelteRo.Common2.Services.Tokenization.TokenService),
+            [typeof(ILocalizationService)] = typeof(LocalizationService),
+            [typeof(IGlobalsService)] = typeof(GlobalsService),
+            [typeof(ITabService)] = typeof(TabService),
+            [typeof(INavigationService)] = typeof(NavigationService),
+            [typeof(IModuleServicesFrameworkFactory)] = typeof(ModuleServicesFrameworkFactory),
+            [typeof(ICryptoService)] = typeof(CryptoService),
         };
 
         private static readonly ServiceResolver DefaultResolver = new ServiceResolver();

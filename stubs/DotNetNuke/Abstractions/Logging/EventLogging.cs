@@ -10,6 +10,12 @@ namespace DotNetNuke.Abstractions.Logging
         void AddProperty(string propertyName, string propertyValue);
     }
 
+    public enum EventLogType
+    {
+        PASSWORD_SENT_SUCCESS,
+        PASSWORD_SENT_FAILURE
+    }
+
     public interface IEventLogger
     {
         void AddLog(ILogInfo logInfo);

@@ -6,5 +6,13 @@ namespace DotNetNuke.Abstractions.Portals
         int PortalId { get; }
 
         int AdministratorId { get; }
+
+        string PortalName { get; }
+
+        string CultureCode { get; }
+
+        int HomeTabId { get; }
+
+        int DefaultTabId { get; }
     }
 }

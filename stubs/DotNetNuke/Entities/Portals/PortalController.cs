@@ -20,6 +20,8 @@ namespace DotNetNuke.Entities.Portals
         ArrayList GetPortals();
 
         IPortalSettings GetCurrentSettings();
+
+        PortalSettings GetCurrentPortalSettings();
     }
 
     public class PortalController : ServiceLocator<IPortalController, PortalController>, IPortalController
@@ -49,6 +51,11 @@ namespace DotNetNuke.Entities.Portals
             return FromRequest(HttpContext.Current);
         }
 
+        public PortalSettings GetCurrentPortalSettings()
+        {
+            return FromRequest(HttpContext.Current);
+        }
+
         public static ArrayList GetPortalsByName(string nameToMatch, int pageIndex, int pageSize, ref int totalRecords)
         {
             var found = Portals.Values.Where(p => string.Equals(p.PortalName, nameToMatch, StringComparison.OrdinalIgnoreCase)).OrderBy(p => p.PortalId).ToList();
@@ -58,7 +65,11 @@ namespace DotNetNuke.Entities.Portals
 
         internal static PortalSettings FromRequest(HttpContext context)
         {
-            var alias = context?.Request.Url.Authority;
+            return FromAlias(context?.Request.Url.Authority);
+        }
+
+        internal static PortalSettings FromAlias(string alias)
+        {
             var portal = Portals.Values.FirstOrDefault(p => alias != null && string.Equals(p.DefaultPortalAlias, alias, StringComparison.OrdinalIgnoreCase));
             return portal == null ? null : new PortalSettings(portal.PortalId);
         }

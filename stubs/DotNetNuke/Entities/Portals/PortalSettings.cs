@@ -1,6 +1,7 @@
 // Stand-in for the host platform's portal settings (DotNetNuke): a plain in-memory record, read
 // from the portal store when created for a portal id. A portal has one alias, numbered as the
 // portal.
+using System.Web;
 using DotNetNuke.Abstractions.Portals;
 
 namespace DotNetNuke.Entities.Portals
@@ -21,6 +22,7 @@ namespace DotNetNuke.Entities.Portals
                 AdministratorId = portal.AdministratorId;
                 DefaultPortalAlias = portal.DefaultPortalAlias;
                 Email = portal.Email;
+                HomeTabId = portal.HomeTabId;
             }
         }
 
@@ -29,6 +31,11 @@ namespace DotNetNuke.Entities.Portals
         {
             DefaultPortalAlias = portalAlias.HttpAlias;
         }
+
+        /// <summary>
+        /// The portal of the current request; null when there is none.
+        /// </summary>
+        public static PortalSettings Current => PortalController.FromRequest(HttpContext.Current);
 
         public int PortalId { get; set; }
 
@@ -43,6 +50,15 @@ namespace DotNetNuke.Entities.Portals
         public string AdministratorRoleName { get; set; }
 
         public string CultureCode { get; set; }
+
+        /// <summary>
+        /// How visitors register: a Globals.PortalRegistrationType value.
+        /// </summary>
+        public int UserRegistration { get; set; }
+
+        public int HomeTabId { get; set; } = -1;
+
+        public int DefaultTabId { get; set; } = -1;
 
         /// <summary>
         /// The URL path of the portal's home folder, such as "/Portals/0/".

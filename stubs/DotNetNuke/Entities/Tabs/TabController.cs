@@ -1,5 +1,6 @@
 // Stand-in for the host platform's page store (DotNetNuke): pages kept in memory and handed out
 // from the data cache, one entry per portal.
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +15,10 @@ namespace DotNetNuke.Entities.Tabs
         int AddTab(TabInfo tab);
 
         TabInfo GetTab(int tabId, int portalId);
+
+        TabInfo GetTab(int tabId, int portalId, bool ignoreCache);
+
+        Dictionary<int, TabInfo> GetTabsByPortal(int portalId);
     }
 
     public class TabController : ServiceLocator<ITabController, TabController>, ITabController
@@ -43,6 +48,17 @@ namespace DotNetNuke.Entities.Tabs
         /// </summary>
         public TabInfo GetTab(int tabId, int portalId)
         {
+            return GetTabsByPortal(portalId).TryGetValue(tabId, out var tab) ? tab : null;
+        }
+
+        public TabInfo GetTab(int tabId, int portalId, bool ignoreCache)
+        {
+            var tab = ignoreCache ? Find(tabId) : GetTab(tabId, portalId);
+            return tab?.PortalID == portalId ? tab : null;
+        }
+
+        public Dictionary<int, TabInfo> GetTabsByPortal(int portalId)
+        {
             var key = portalId + ":Tabs";
             var tabs = DataCache.GetCache<Dictionary<int, TabInfo>>(key);
             if (tabs == null)
@@ -51,7 +67,18 @@ namespace DotNetNuke.Entities.Tabs
                 DataCache.SetCache(key, tabs);
             }
 
-            return tabs.TryGetValue(tabId, out var tab) ? tab : null;
+            return tabs;
+        }
+
+        /// <summary>
+        /// The id of the portal's page with the path, in the culture when it has a page of its
+        /// own there; -1 when there is none.
+        /// </summary>
+        public static int GetTabByTabPath(int portalId, string tabPath, string cultureCode)
+        {
+            return Tabs.Values.Where(t => t.PortalID == portalId && string.Equals(t.TabPath, tabPath, StringComparison.OrdinalIgnoreCase))
+                .OrderByDescending(t => string.Equals(t.CultureCode, cultureCode, StringComparison.OrdinalIgnoreCase))
+                .FirstOrDefault()?.TabID ?? -1;
         }
 
         internal static TabInfo Find(int tabId)

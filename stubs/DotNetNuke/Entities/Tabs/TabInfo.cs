@@ -13,6 +13,13 @@ namespace DotNetNuke.Entities.Tabs
         public string TabName { get; set; }
 
         /// <summary>
+        /// The page's path of names without spaces, such as "//Reset" (pages have no parents here).
+        /// </summary>
+        public string TabPath => "//" + TabName?.Replace(" ", "");
+
+        public string FullUrl => Common.Globals.NavigateURL(TabID);
+
+        /// <summary>
         /// The page's language, such as "fr-FR"; empty for a page of every language.
         /// </summary>
         public string CultureCode { get; set; }
@@ -26,5 +33,14 @@ namespace DotNetNuke.Entities.Tabs
         /// The translations of the default-language page by culture code, shared by all of them.
         /// </summary>
         public Dictionary<string, TabInfo> LocalizedTabs { get; set; } = new Dictionary<string, TabInfo>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// The page's URL path in the culture, such as "/Reset": its translation's when it has one.
+        /// </summary>
+        public string GetCurrentUrl(string cultureCode)
+        {
+            var tab = cultureCode != null && LocalizedTabs.TryGetValue(cultureCode, out var localized) ? localized : this;
+            return tab.TabPath.Replace("//", "/");
+        }
     }
 }

@@ -103,10 +103,88 @@ namespace DotNetNuke.Entities.Users
         /// </summary>
         public static string ResetPassword(UserInfo user, string passwordAnswer)
         {
-            var password = Guid.NewGuid().ToString("N").Substring(0, 12);
+            var password = GeneratePassword();
             Saved[user.UserID].Membership.Password = password;
             ClearCache(user.PortalID, user.UserID);
             return password;
+        }
+
+        public static string GeneratePassword()
+        {
+            return Guid.NewGuid().ToString("N").Substring(0, 12);
+        }
+
+        /// <summary>
+        /// The user when the password is right and the user is approved and not locked out; null
+        /// otherwise. loginStatus tells which.
+        /// </summary>
+        public static UserInfo ValidateUser(int portalId, string username, string password, string verificationCode, string portalName, string ip, ref UserLoginStatus loginStatus)
+        {
+            var user = GetUserByName(portalId, username);
+            var membership = user == null ? null : Saved[user.UserID].Membership;
+            loginStatus = membership?.Password != password || password == null ? UserLoginStatus.LOGIN_FAILURE
+                : membership.LockedOut ? UserLoginStatus.LOGIN_USERLOCKEDOUT
+                : !membership.Approved ? UserLoginStatus.LOGIN_USERNOTAPPROVED
+                : user.IsSuperUser ? UserLoginStatus.LOGIN_SUPERUSER : UserLoginStatus.LOGIN_SUCCESS;
+            return loginStatus == UserLoginStatus.LOGIN_SUCCESS || loginStatus == UserLoginStatus.LOGIN_SUPERUSER ? user : null;
+        }
+
+        public static UserInfo UserLogin(int portalId, string username, string password, string verificationCode, string portalName, string ip, ref UserLoginStatus loginStatus, bool createPersistentCookie)
+        {
+            var user = ValidateUser(portalId, username, password, verificationCode, portalName, ip, ref loginStatus);
+            if (user != null)
+            {
+                UserLogin(portalId, user, portalName, ip, createPersistentCookie);
+            }
+
+            return user;
+        }
+
+        /// <summary>
+        /// Signs the user in: the time and the address of the login are saved with the user.
+        /// </summary>
+        public static void UserLogin(int portalId, UserInfo user, string portalName, string ip, bool createPersistentCookie)
+        {
+            var saved = Saved[user.UserID];
+            saved.Membership.LastLoginDate = DateTime.Now;
+            saved.LastIPAddress = ip;
+            ClearCache(portalId, user.UserID);
+        }
+
+        /// <summary>
+        /// True when the user was locked out.
+        /// </summary>
+        public static bool UnLockUser(UserInfo user)
+        {
+            var membership = Saved[user.UserID].Membership;
+            var wasLockedOut = membership.LockedOut;
+            membership.LockedOut = false;
+            ClearCache(user.PortalID, user.UserID);
+            return wasLockedOut;
+        }
+
+        /// <summary>
+        /// Gives the user a new token for a password reset link.
+        /// </summary>
+        public static void ResetPasswordToken(UserInfo user)
+        {
+            user.PasswordResetToken = Guid.NewGuid();
+            Saved[user.UserID].PasswordResetToken = user.PasswordResetToken;
+            ClearCache(user.PortalID, user.UserID);
+        }
+
+        /// <summary>
+        /// The site database's ChangeUsername procedure, run on this store.
+        /// </summary>
+        internal static void ChangeUsername(int userId, string newUsername)
+        {
+            if (Saved.Values.Any(u => u.UserID != userId && string.Equals(u.Username, newUsername, StringComparison.OrdinalIgnoreCase)))
+            {
+                throw new InvalidOperationException("The username " + newUsername + " is taken.");
+            }
+
+            ClearCache(Saved[userId].PortalID, userId);
+            Saved[userId].Username = newUsername;
         }
 
         public static bool ChangePassword(UserInfo user, string oldPassword, string newPassword)

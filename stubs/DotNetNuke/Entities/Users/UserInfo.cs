@@ -14,11 +14,19 @@ namespace DotNetNuke.Entities.Users
 
         public string DisplayName { get; set; }
 
+        public string FirstName { get; set; }
+
+        public string LastName { get; set; }
+
         public string Email { get; set; }
 
         public bool IsSuperUser { get; set; }
 
         public bool IsDeleted { get; set; }
+
+        public string LastIPAddress { get; set; }
+
+        public Guid PasswordResetToken { get; set; }
 
         public UserMembership Membership { get; set; } = new UserMembership();
 
@@ -45,6 +53,10 @@ namespace DotNetNuke.Entities.Users
         public bool Approved { get; set; }
 
         public string Password { get; set; }
+
+        public bool LockedOut { get; set; }
+
+        public DateTime LastLoginDate { get; set; }
 
         internal UserMembership Clone()
         {

@@ -1,6 +1,7 @@
 // Stand-in for the shared services library's portal service (SelteRo.Common2), on the host
 // stand-in's portal store.
 using System.Web;
+using DotNetNuke.Abstractions.Portals;
 using DotNetNuke.Entities.Portals;
 
 namespace SelteRo.Common2.Services.Dnn
@@ -10,6 +11,8 @@ namespace SelteRo.Common2.Services.Dnn
         PortalSettings GetCurrentPortal(HttpContext context);
 
         PortalAliasInfo GetCurrentPortalAliasInfo(int portalId);
+
+        IPortalSettings GetCurrentSettings();
     }
 
     public class PortalService : IPortalService
@@ -25,6 +28,11 @@ namespace SelteRo.Common2.Services.Dnn
         public PortalAliasInfo GetCurrentPortalAliasInfo(int portalId)
         {
             return new PortalSettings(portalId).GetPortalAlias();
+        }
+
+        public IPortalSettings GetCurrentSettings()
+        {
+            return PortalController.Instance.GetCurrentSettings();
         }
     }
 }

@@ -13,6 +13,12 @@ namespace DotNetNuke.Services.Log.EventLog
 
         public int LogPortalId { get; set; } = -1;
 
+        public string LogPortalName { get; set; }
+
+        public int LogUserId { get; set; } = -1;
+
+        public string LogUserName { get; set; }
+
         public IList<KeyValuePair<string, string>> LogProperties { get; } = new List<KeyValuePair<string, string>>();
 
         public void AddProperty(string propertyName, string propertyValue)

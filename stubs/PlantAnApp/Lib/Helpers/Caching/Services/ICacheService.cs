@@ -7,6 +7,8 @@ namespace PlantAnApp.Lib.Helpers.Caching.Services
     public interface ICacheService
     {
         void Clear(string key);
+
+        void ClearCache();
     }
 
     public class CacheService : ICacheService
@@ -14,6 +16,11 @@ namespace PlantAnApp.Lib.Helpers.Caching.Services
         public void Clear(string key)
         {
             DataCache.RemoveCache(key);
+        }
+
+        public void ClearCache()
+        {
+            DataCache.ClearCache();
         }
     }
 }
