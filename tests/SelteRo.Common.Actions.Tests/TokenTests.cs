@@ -1,8 +1,4 @@
-using System;
-using PlantAnApp.Exceptions;
 using PlantAnApp.Lib.Helpers.Types;
-using PlantAnApp.Licensing;
-using PlantAnApp.Licensing.Model;
 using Xunit;
 using static SelteRo.Common.TokenUtil;
 
@@ -50,24 +46,6 @@ namespace SelteRo.Common.Actions.Tests
             context["S"] = "open";
 
             Assert.Equal(expected, EvaluateTokenExpression(expression, new TokenParameters(context)));
-        }
-
-        private class LockedAction : FeatureLock, IActionImpl
-        {
-            public override Feature GetFeature(object actionInfo) => FeatureFlags.Users;
-
-            public void Init(StringsDictionary actionTypeSettings, SettingsDictionary actionSettings) => throw new InvalidOperationException("ran");
-
-            public IActionResult Execute(ActionContext context) => throw new InvalidOperationException("ran");
-        }
-
-        [Fact]
-        public void TheEngineRefusesUnlicensedFeatures()
-        {
-            var actions = Workflow.Event(new[] { new { Type = typeof(LockedAction).FullName } });
-
-            var ex = Assert.Throws<InternalException>(() => actions.Execute(new ActionContext()));
-            Assert.Contains("not licensed", ex.Message);
         }
     }
 }

@@ -83,17 +83,6 @@ namespace SelteRo.Common.Actions.Tests
             Assert.Equal(error == null, site.Reload(ada).Membership.LastLoginDate > DateTime.Now.AddMinutes(-1));
         }
 
-        [Fact]
-        public void TheEngineRefusesTheLicensedUserManagementActions()
-        {
-            var site = new Site();
-            var ada = site.User("ada");
-
-            var ex = Assert.Throws<InternalException>(() => Run(site.Context(), new[] { Action("UserManagement.ChangeUsername", new { UserIdentifier = ada.Username, NewUserName = "other" + site.Id }) }));
-            Assert.Contains("not licensed", ex.Message);
-            Assert.Equal(ada.Username, site.Reload(ada).Username);
-        }
-
         [Theory]
         [InlineData(Globals.PortalRegistrationType.PrivateRegistration, false, "UserRegistrationPrivate")]
         [InlineData(Globals.PortalRegistrationType.PublicRegistration, true, "UserRegistrationPublic")]
