@@ -223,14 +223,11 @@ namespace SelteRo.Common
                 case eTokenContext.Query:
                 case eTokenContext.Sql:
                     return value.Replace("'", "''");
-                case eTokenContext.Js:
-                    return HttpUtility.JavaScriptStringEncode(value);
                 case eTokenContext.EscapeJSON:
                     var quoted = JsonConvert.ToString(value);
                     return quoted.Substring(1, quoted.Length - 2);
                 case eTokenContext.Escape:
                     return Uri.EscapeDataString(value);
-                case eTokenContext.Url:
                 case eTokenContext.UrlEncode:
                     return HttpUtility.UrlEncode(value);
                 case eTokenContext.HTML:

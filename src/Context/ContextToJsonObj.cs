@@ -72,9 +72,8 @@ namespace SelteRo.Common.Actions.Context
             {
                 foreach (var key in storeData.Keys)
                 {
-                    // Only the first two segments are used, so "A:B:C" is looked up as "A:B" in
-                    // storeData.
-                    var keys = key.Split(':');
+                    // Only the first segment groups, so "A:B:C" becomes {"A":{"B:C":...}}.
+                    var keys = key.Split(new[] { ':' }, 2);
                     string mainObjKey = keys[0];
                     string secondaryObjKey = keys.Length > 1 ? keys[1] : null;
 

@@ -574,9 +574,9 @@ namespace SelteRo.Common.Actions.Data
 
         private HttpContent ProcessJsonContents(TokenParameters tokenParameters, eTokenContext tokenContext)
         {
-            // JSON data is tokenized in UrlEncode context, and the caller's context is restored
+            // JSON data is tokenized in EscapeJSON context, and the caller's context is restored
             // afterwards because tokenParameters is shared.
-            tokenParameters.Context = eTokenContext.UrlEncode;
+            tokenParameters.Context = eTokenContext.EscapeJSON;
             var d = TokenUtil.Tokenize(Data, tokenParameters);
             tokenParameters.Context = tokenContext;
 

@@ -190,6 +190,7 @@ namespace SelteRo.Common.Actions.Flow
                         }
                         else
                         {
+                            context.DataStore.Remove(strCurrentNumberKey);
                             throw;
                         }
                     }

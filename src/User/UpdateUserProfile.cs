@@ -438,10 +438,11 @@ namespace SelteRo.Common.Actions.User
             if (itemDict.IsExpression("UserProfileProperty"))
                 ProfilePropertyName = context.ApplyAllTokens(ProfilePropertyName, null as ModuleInfo);
 
-            // With a Text column the value is always token text, IsExpression stays false and
+            // With a Text column the value is always token text, so it counts as an expression and
             // ValueFieldName stays unset.
             if (propertyValueType.Equals("Text", StringComparison.OrdinalIgnoreCase))
             {
+                IsExpression = true;
                 PropertyValue = context.ApplyAllTokens(itemDict.GetValue("PropertyValue", string.Empty), null as ModuleInfo);
                 return;
             }

@@ -40,12 +40,13 @@ namespace SelteRo.Common.Actions.Tests
         }
 
         [Theory]
-        [InlineData(false, "{\"User:Name\":\"Ada\",\"User:Mail\":\"ada@example.org\",\"Order\":\"42\",\"User\":\"plain\"}")]
-        [InlineData(true, "{\"User\":{\"Name\":\"Ada\",\"Mail\":\"ada@example.org\"},\"Order\":\"42\"}")]
+        [InlineData(false, "{\"User:Name\":\"Ada\",\"User:Mail\":\"ada@example.org\",\"Order\":\"42\",\"User\":\"plain\",\"Cust:Addr:City\":\"Paris\"}")]
+        [InlineData(true, "{\"User\":{\"Name\":\"Ada\",\"Mail\":\"ada@example.org\"},\"Order\":\"42\",\"Cust\":{\"Addr:City\":\"Paris\"}}")]
         public void ContextToJsonObjExportsFlatOrNested(bool nested, string json)
         {
             var context = UserTokens();
             context["User"] = "plain";
+            context["Cust:Addr:City"] = "Paris";
             Run(context, new[] { Action("Context.ContextToJsonObj", new { ExcludePrefixes = "tmp", NestedObject = nested, StoreResultName = "Obj" }) });
 
             Assert.Equal(json, context["Obj"].ToString());

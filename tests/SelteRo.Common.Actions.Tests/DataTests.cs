@@ -83,6 +83,10 @@ namespace SelteRo.Common.Actions.Tests
             Assert.Equal("2024-03-05T14:30:00.0000000", context["Row:Added:ISO"].ToString());
             Assert.Equal("2024-03-05", context["Row:Added:ISODate"].ToString());
             Assert.Equal("2024-03-05T14:30:00.0000000Z", context["Row:Added:ISOAsUtc"].ToString());
+
+            context["Who"] = "O'Brien";
+            Run(context, new[] { Action("Data.ExecuteSql", new { ConnectionString = db, SqlQuery = "SELECT [Qty] FROM [Items] WHERE [Name] = @Who", OutputTokenName = "Bound", BindTokens = new { Who = "[Who]" } }) });
+            Assert.Equal("1", context["Bound"].ToString());
         }
 
         [Theory]

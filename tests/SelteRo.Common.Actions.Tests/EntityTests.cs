@@ -156,10 +156,11 @@ namespace SelteRo.Common.Actions.Tests
         public void LoadFromJsonFlattensObjectsArraysAndDates()
         {
             var context = new ActionContext();
+            context["Data"] = "[{\"c\":{\"name\":\"Ada\",\"tags\":[\"vip\",\"new\"]}},{\"c\":{\"name\":\"Alan\"},\"x\":1}]";
             Run(context, new[]
             {
                 Load("One", " {\"at\":\"2019-01-31T11:20:48Z\",\"ok\":true,\"n\":null} "),
-                Load("Orders", "[{\"c\":{\"name\":\"Ada\",\"tags\":[\"vip\",\"new\"]}},{\"c\":{\"name\":\"Alan\"},\"x\":1}]")
+                Load("Orders", "[Data]")
             });
 
             var one = context.Entities["One"].Single();

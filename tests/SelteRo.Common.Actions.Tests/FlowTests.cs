@@ -107,6 +107,10 @@ namespace SelteRo.Common.Actions.Tests
             Assert.IsType<NoOp>(result);
             Assert.Equal(4, context.LogEntries.Count);
             Assert.False(context.DataStore.ContainsKey("E:CurrentLoopNumber"));
+
+            var caught = Action("Flow.ExecuteActions", new { ActionList = new[] { Action("Flow.LoopActions", new { BaseNameToken = "R", Repetitions = "1", ActionList = body }) }, OnError = new[] { SetToken("Caught", "yes") } });
+            Run(context, new[] { caught, caught });
+            Assert.Equal("fail", context.CurrentException.Message);
         }
 
         [Fact]

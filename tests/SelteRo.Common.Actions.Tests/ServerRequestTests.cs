@@ -176,8 +176,8 @@ namespace SelteRo.Common.Actions.Tests
             Assert.Equal(1, (int)get.café);
             Assert.Equal("r1", context["Reply"].ToString());
 
-            Client(site + "ok", "POST", "{\"name\": \"[Key]\"}", Map("Content-Type", "application/json")).Execute(context);
-            Assert.Equal("{\"name\": \"k1\"}", (string)Reply(context).body);
+            Client(site + "ok", "POST", "{\"name\": \"[Who]\"}", Map("Content-Type", "application/json")).Execute(context);
+            Assert.Equal("{\"name\": \"Ada \\\"L\\\"\"}", (string)Reply(context).body);
             Assert.StartsWith("application/json", (string)Reply(context).type);
 
             Client(site + "ok", "PUT", "a=[Who]\nb=2").Execute(context);

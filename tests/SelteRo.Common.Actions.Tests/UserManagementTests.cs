@@ -199,6 +199,11 @@ namespace SelteRo.Common.Actions.Tests
             Assert.Equal("Failed to send the reset password email.", ex.UserMessage);
             var logs = new LogController().GetLogs(site.Id).Cast<LogInfo>().Select(l => l.LogTypeKey + " " + l.LogUserName);
             Assert.Equal(new[] { EventLogType.PASSWORD_SENT_SUCCESS + " " + ada.Username, EventLogType.PASSWORD_SENT_FAILURE + " nobody" }, logs);
+
+            var bob = site.User("bob");
+            InRequest(site, () => Exec(new SendResetPassword { IdentifierField = bob.Email, ResetPasswordPage = reset.TabID.ToString() }, context));
+            var bobMail = Assert.Single(Mails($"resetToken/{site.Reload(bob).PasswordResetToken}"));
+            Assert.Contains("Subject: Reset your password", bobMail);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DotNetNuke.Common.Lists;
 using DotNetNuke.Security.Roles;
 using Mono.Data.Sqlite;
 using PlantAnApp.Exceptions;
@@ -160,10 +161,11 @@ namespace SelteRo.Common.Actions.Tests
             context["Mail"] = "new@example.com";
             context["Town"] = "Berlin";
             var info = new ActionInfo();
+            var column = new SettingsDictionary { ["Id"] = "PropertyValue", ["Type"] = "FieldOrExpression" };
             info.Definition.Parameters.Add(new ActionParameterDefinition
             {
                 Id = "AdditionalProperties",
-                Settings = new SettingsDictionary { ["Columns"] = new List<object> { new SettingsDictionary { ["Id"] = "PropertyValue", ["Type"] = "FieldOrExpression" } } }
+                Settings = new SettingsDictionary { ["Columns"] = new List<object> { column } }
             });
 
             Exec(new UpdateUserProfile
@@ -180,6 +182,12 @@ namespace SelteRo.Common.Actions.Tests
             Assert.Equal(new[] { "Berlin", country.EntryID.ToString() }, saved.Profile.ProfileProperties.Select(p => p.PropertyValue));
             var ex = Assert.Throws<Exception>(() => Exec(new UpdateUserProfile { UpdateDisplayNameField = "", UpdateEmailField = "", UpdatePasswordField = "short" }, context));
             Assert.Equal("Invalid Password", ex.Message);
+
+            var france = new ListEntryInfo { ListName = "Country", Value = "F" + site.Id, Text = "France " + site.Id };
+            new ListController().AddListEntry(france);
+            column["Type"] = "Text";
+            Exec(new UpdateUserProfile { UpdateDisplayNameField = "", UpdateEmailField = "", UpdatePasswordField = "", AdditionalProperties = new ListOfItems { Row("Country", france.Text) }, ActionInfo = info }, context);
+            Assert.Equal(france.EntryID.ToString(), site.Reload(ada).Profile.GetProperty("Country").PropertyValue);
         }
 
         [Fact]
@@ -188,11 +196,15 @@ namespace SelteRo.Common.Actions.Tests
             var site = new Site();
             site.Property("City", "Text");
             site.Property("Country", "Country");
+            site.Property("USState", "USState");
             var country = site.Country();
+            var state = new ListEntryInfo { ListName = "USState", Value = "S" + site.Id, Text = "State " + site.Id };
+            new ListController().AddListEntry(state);
             var ada = site.User("ada");
             var context = site.Context(ada);
             context["City"] = "Paris";
             context["Country"] = country.Text;
+            context["USState"] = state.Text;
             context["Name"] = "Ada B.";
             context["Secret"] = new ContextField { ValueObj = "other-secret", Data = new Dictionary<string, object> { ["InputTypeStr"] = "open-password" } };
 
@@ -200,7 +212,7 @@ namespace SelteRo.Common.Actions.Tests
 
             var saved = site.Reload(ada);
             Assert.Equal(new[] { "Ada B.", "ada@example.org", "other-secret" }, new[] { saved.DisplayName, saved.Email, saved.Membership.Password });
-            Assert.Equal(new[] { "Paris", country.EntryID.ToString() }, saved.Profile.ProfileProperties.Select(p => p.PropertyValue));
+            Assert.Equal(new[] { "Paris", country.EntryID.ToString(), state.EntryID.ToString() }, saved.Profile.ProfileProperties.Select(p => p.PropertyValue));
             context.DataStore["Secret"].ValueObj = "short";
             var ex = Assert.Throws<Exception>(() => Exec(new User.Obsolete.UpdateUserProfile { UpdatePassword = true }, context));
             Assert.Equal("Invalid Password", ex.Message);

@@ -129,10 +129,7 @@ namespace SelteRo.Common.Actions.User.Obsolete
                 //USState
                 else if (datatype.Value == "USState" && context.DataStore[key + ":StateName"] != null)
                 {
-                    // ExpandTokens names USState entries with "State", so the check reads
-                    // "USState:StateName"; this lookup builds "USState:USStateEntryId", a key
-                    // ExpandTokens does not set.
-                    user.Profile.SetProfileProperty(prop.PropertyName, context.DataStore[key + ":" + key + "EntryId"].ToString());
+                    user.Profile.SetProfileProperty(prop.PropertyName, context.DataStore[key + ":StateEntryId"].ToString());
                 }
                 //Image
                 else if (datatype.Value == "Image")
