@@ -1,5 +1,6 @@
 using SelteRo.Common2.IoC;
 using SelteRo.Common2.Services.Dnn;
+using DotNetNuke.Entities.Users;
 using DotNetNuke.Services.Exceptions;
 using PlantAnApp.Ioc;
 using PlantAnApp.Lib.Helpers.Types;
@@ -54,14 +55,20 @@ namespace SelteRo.Common.Actions.Context
                     while (reader.Read())
                     {
                         // The first column may hold a numeric id or a string; ints are passed as
-                        // their text form.
+                        // their text form, and values without a user are skipped.
                         if (reader[0] is int)
                         {
-                            context.Users.Add(UserService.FindOnAllPortals(((int)reader[0]).ToString()).UserID);
+                            if (UserService.FindOnAllPortals(((int)reader[0]).ToString()) is UserInfo user)
+                            {
+                                context.Users.Add(user.UserID);
+                            }
                         }
                         else if (reader[0] is string)
                         {
-                            context.Users.Add(UserService.FindOnAllPortals((string)reader[0]).UserID);
+                            if (UserService.FindOnAllPortals((string)reader[0]) is UserInfo user)
+                            {
+                                context.Users.Add(user.UserID);
+                            }
                         }
                         else
                         {

@@ -7,6 +7,7 @@ namespace SelteRo.Common.Actions.Data
     using System.Data.SqlClient;
     using System.IO;
     using System.Text.RegularExpressions;
+    using DotNetNuke.Services.FileSystem;
     using PlantAnApp.Actions.Models;
     using PlantAnApp.Connectors.Services;
     using PlantAnApp.Exceptions;
@@ -68,8 +69,8 @@ namespace SelteRo.Common.Actions.Data
                     comm.CommandText = sqlQuery;
                     comm.CommandTimeout = SqlUtilTimeout.ParseQueryTimeout(this.QueryTimeout, context);
 
-                    streams = this.BindFiles(comm);
-                    streams.AddRange(this.BindParameters(comm, context));
+                    this.BindFiles(comm, streams);
+                    this.BindParameters(comm, context, streams);
 
                     this.InitializeTokens(context);
 
@@ -167,7 +168,7 @@ namespace SelteRo.Common.Actions.Data
         private void ExpandColumnTokens(DbDataReader dr, ActionContext context, string baseTokenName, int ordinal)
         {
             this.SetTokenValue(context, baseTokenName, this.ReadValueFromReader(dr, ordinal));
-            this.ExpandDateTimeIsoToken(dr, context, baseTokenName, ordinal);
+            this.ExpandDateTimeIsoToken(dr, context, baseTokenName.Trim('[', ']'), ordinal);
         }
 
         private void ExpandDateTimeIsoToken(DbDataReader dr, ActionContext context, string baseTokenName, int ordinal)
@@ -177,7 +178,7 @@ namespace SelteRo.Common.Actions.Data
             {
                 DateTime? dt = null;
                 var hasRows = dr.HasRows;
-                var isDbNull = dr.IsDBNull(ordinal);
+                var isDbNull = hasRows && dr.IsDBNull(ordinal);
                 if (hasRows && !isDbNull)
                 {
                     dt = dr.GetDateTime(ordinal);
@@ -195,7 +196,7 @@ namespace SelteRo.Common.Actions.Data
                 {
                     DateTimeOffset? dt = null;
                     var hasRows = dr.HasRows;
-                    var isDbNull = dr.IsDBNull(ordinal);
+                    var isDbNull = hasRows && dr.IsDBNull(ordinal);
                     if (hasRows && !isDbNull)
                     {
                         dt = sqlReader.GetDateTimeOffset(ordinal);
@@ -222,14 +223,13 @@ namespace SelteRo.Common.Actions.Data
             return dr[index].ToStringOrDefault("");
         }
 
-        private List<FileStream> BindFiles(DbCommand dbCommand)
+        private void BindFiles(DbCommand dbCommand, List<FileStream> ret)
         {
             if (!(dbCommand is SqlCommand sqlDbCommand))
             {
-                return new List<FileStream>();
+                return;
             }
 
-            var ret = new List<FileStream>();
             var rnd = new Random();
 
             foreach (Match match in Regex.Matches(dbCommand.CommandText, @"@File<([^>]+)>"))
@@ -241,8 +241,6 @@ namespace SelteRo.Common.Actions.Data
                 param.Value = fileStr;
                 sqlDbCommand.CommandText = sqlDbCommand.CommandText.Replace(match.Value, paramName);
             }
-
-            return ret;
         }
 
         private void InitializeTokens(ActionContext context)
@@ -260,37 +258,42 @@ namespace SelteRo.Common.Actions.Data
             }
         }
 
-        private List<FileStream> BindParameters(DbCommand command, ActionContext context)
+        private void BindParameters(DbCommand command, ActionContext context, List<FileStream> streams)
         {
             if (this.BindTokens == null)
             {
-                return new List<FileStream>();
+                return;
             }
 
-            var streams = new List<FileStream>();
             foreach (var param in this.BindTokens)
             {
                 var paramKey = param.Key;
                 var paramValue = this.TokenizeString(param.Value, context, TokenUtil.eTokenContext.Js);
                 FileStream? str;
-                this.ReplaceBindParameter(command, paramKey, paramValue, out str);
+                this.ReplaceBindParameter(command, paramKey, paramValue, context, out str);
                 if (str != null)
                 {
                     streams.Add(str);
                 }
             }
-
-            return streams;
         }
 
-        private void ReplaceBindParameter(DbCommand command, string paramKey, string paramValue, out FileStream? fileStream)
+        private void ReplaceBindParameter(DbCommand command, string paramKey, string paramValue, ActionContext context, out FileStream? fileStream)
         {
             var param = command.CreateParameter();
             param.ParameterName = "@" + paramKey;
             var m = Regex.Match(paramValue, @"@File<([^>]+)>");
             if (m.Success && param is SqlParameter sqlParam)
             {
-                var fs = File.Open(m.Groups[1].Value, FileMode.Open, FileAccess.Read);
+                // The value may come from user data, so the file must lie in the portal's folder.
+                var folder = FolderManager.Instance.GetFolder(context.PortalSettings.PortalId, "").PhysicalPath;
+                var path = Path.GetFullPath(Path.Combine(folder, m.Groups[1].Value));
+                if (!path.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new InternalException("The bound file " + path + " is outside the portal folder " + folder + ".", "The file could not be read.");
+                }
+
+                var fs = File.Open(path, FileMode.Open, FileAccess.Read);
                 sqlParam.SqlDbType = SqlDbType.VarBinary;
                 sqlParam.Size = (int)fs.Length;
                 sqlParam.Value = fs;

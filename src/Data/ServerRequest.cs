@@ -338,7 +338,7 @@ namespace SelteRo.Common.Actions.Data
                 // The application virtual path is removed from the front of the path before the
                 // path is rebuilt below.
                 destinationUrlBuilder.Path = Regex.Replace(destinationUrlBuilder.Path, "^" + HttpRuntime.AppDomainAppVirtualPath, "").TrimStart('/');
-                destinationUrlBuilder.Path = Path.Combine(HttpRuntime.AppDomainAppVirtualPath, "/" + destinationUrlBuilder.Path);
+                destinationUrlBuilder.Path = Path.Combine(HttpRuntime.AppDomainAppVirtualPath, destinationUrlBuilder.Path);
                 // In .NET Framework, the UriBuilder Query and Fragment setters prepend '?' and '#'
                 // to the value. Trimming the existing marker keeps the result from gaining "??" or
                 // "##".

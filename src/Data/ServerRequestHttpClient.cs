@@ -148,7 +148,7 @@ namespace SelteRo.Common.Actions.Data
             }
 
             // Only GET moves Data into the query string; other methods send it as the body, and
-            // DELETE sends no Data at all.
+            // DELETE and HEAD send no Data at all.
             List<KeyValuePair<string, string>> data = new List<KeyValuePair<string, string>>();
             if (HttpMethod.Equals("GET", StringComparison.InvariantCultureIgnoreCase))
             {
@@ -230,7 +230,7 @@ namespace SelteRo.Common.Actions.Data
             AppendHeaders(request, tokenParameters);
             AppendCookies(request, context);
 
-            // GET and DELETE carry no body; HEAD, PATCH, POST and PUT do.
+            // GET, HEAD and DELETE carry no body; PATCH, POST and PUT do.
             if (HasBodyContents(request))
             {
                 request.Content = GetRequestHttpContent(context, tokenParameters);
@@ -256,9 +256,10 @@ namespace SelteRo.Common.Actions.Data
 
             string responseBody = "";
             var statusCode = 0;
+            HttpResponseMessage response = null;
             try
             {
-                var response = service.Send(request, tokenSource.Token);
+                response = service.Send(request, tokenSource.Token);
                 responseBody = service.ReadAsString(response);
                 statusCode = (int)response.StatusCode;
 
@@ -284,7 +285,7 @@ namespace SelteRo.Common.Actions.Data
                 context[OutputTokenName + ":ErrorCode"] = statusCode;
 
                 // A non-null result from the OnError event ends the action with that result and
-                // skips both the cleanup and the rethrow.
+                // skips both the token cleanup and the rethrow.
                 var errActionRes = OnError.Execute(context);
                 if (errActionRes is object)
                     return errActionRes;
@@ -306,6 +307,13 @@ namespace SelteRo.Common.Actions.Data
                         throw new Exception("Server request to the following URL failed: " + uri.AbsoluteUri, ex);
                     }
                 }
+            }
+            finally
+            {
+                // The request disposes its content and with it the streams of uploaded files.
+                response?.Dispose();
+                request.Dispose();
+                tokenSource.Dispose();
             }
 
             return null;
@@ -376,7 +384,7 @@ namespace SelteRo.Common.Actions.Data
                 uriBuilder = new UriBuilder(new Uri(siteUrl, Url));
                 uriBuilder.Port = siteUrl.Port;
                 uriBuilder.Path = Regex.Replace(uriBuilder.Path, "^" + HttpRuntime.AppDomainAppVirtualPath, "").TrimStart('/');
-                uriBuilder.Path = Path.Combine(HttpRuntime.AppDomainAppVirtualPath, "/" + uriBuilder.Path);
+                uriBuilder.Path = Path.Combine(HttpRuntime.AppDomainAppVirtualPath, uriBuilder.Path);
                 uriBuilder.Query = uriBuilder.Query.TrimStart('?', '&');
                 uriBuilder.Fragment = uriBuilder.Fragment.TrimStart('?', '#');
             }
@@ -648,7 +656,7 @@ namespace SelteRo.Common.Actions.Data
 
         private bool HasFileContents() => !string.IsNullOrWhiteSpace(FileIds) || FormFiles.Any();
 
-        private bool HasBodyContents(HttpRequestMessage request) => request.Method != System.Net.Http.HttpMethod.Get && request.Method != System.Net.Http.HttpMethod.Delete;
+        private bool HasBodyContents(HttpRequestMessage request) => request.Method != System.Net.Http.HttpMethod.Get && request.Method != System.Net.Http.HttpMethod.Head && request.Method != System.Net.Http.HttpMethod.Delete;
 
         private KeyValuePair<string, string> TokenizeAndExtractPairs(TokenParameters tokenParameters, string line)
         {

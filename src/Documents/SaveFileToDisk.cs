@@ -164,7 +164,7 @@ namespace SelteRo.Common.Actions.Documents
                     // The error message echoes only the text before the first comma, so the
                     // encoded payload is never written into the exception.
                     if(!content.IsValid)
-                        throw InternalException.WithHtmlEncode("[SaveFile] Invalid Base64 content. Expected format: 'data:<type>/<subType>;base64'. Received data: '" + (Content.IndexOf(',') >= 0 ? Content.Substring(0, Content.IndexOf(',')) : Content) + "'.");
+                        throw InternalException.WithHtmlEncode("[SaveFile] Invalid Base64 content. Expected format: 'data:<type>/<subType>;base64'. Received data: '" + (Content?.IndexOf(',') >= 0 ? Content.Substring(0, Content.IndexOf(',')) : Content) + "'.");
                     
                     var allowedExtensions = GetAllowedExtensions();
                     // The allow-list is checked against the MIME type's extension before decoding,

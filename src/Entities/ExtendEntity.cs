@@ -80,11 +80,11 @@ namespace SelteRo.Common.Actions.Entities
 		private void UpdateEntityProperties(ActionContext context)
 		{
 			// Falls back to the list being iterated when EntityName is not found; returns early
-			// only when that list is also missing.
+			// when there is no such list or it is also missing.
 			if (!context.Entities.TryGetValue(this.EntityName, out var entityList))
 			{
 				// Maybe we are updating the current entity
-				if (context.CurrentEntityListName != null &&
+				if (context.CurrentEntityListName == null ||
 					!context.Entities.TryGetValue(context.CurrentEntityListName, out entityList))
 				{
 					return;

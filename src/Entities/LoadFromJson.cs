@@ -43,7 +43,7 @@ namespace SelteRo.Common.Actions.Entities
             // The "o" format keeps the offset and seven fraction digits; the plain ToString
             // follows the current culture.
             parsePrimitives.Add(JTokenType.Date, (JToken model) => EnforceISODateTime ? model.Value<DateTime>().ToString("o") : model.Value<DateTime>().ToString());
-            parsePrimitives.Add(JTokenType.Float, (JToken model) => model.Value<float>().ToString());
+            parsePrimitives.Add(JTokenType.Float, (JToken model) => model.Value<double>().ToString());
             parsePrimitives.Add(JTokenType.Guid, (JToken model) => model.Value<Guid>().ToString());
             parsePrimitives.Add(JTokenType.Integer, (JToken model) => model.Value<long>().ToString());
             parsePrimitives.Add(JTokenType.String, (JToken model) => model.Value<string>());

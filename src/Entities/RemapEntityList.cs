@@ -194,18 +194,17 @@ namespace SelteRo.Common.Actions.Entities.Models
                             ValueObj = entity.Fields[sourcePropertyName].ValueObj,
                         };
                     }
+                }
 
-                    // Additional properties are recomputed for every mapping row, so with no
-                    // mapping rows they are never set.
-                    foreach(var additionalProperty in AdditionalProperties)
+                // Additional properties are computed once per row, also without mapping rows.
+                foreach(var additionalProperty in AdditionalProperties)
+                {
+                    result.Fields[additionalProperty.Key] = new ContextField()
                     {
-                        result.Fields[additionalProperty.Key] = new ContextField()
-                        {
-                            Id = additionalProperty.Key,
-                            Name = additionalProperty.Key,
-                            ValueObj = Context.ApplyAllTokens(additionalProperty.Value),
-                        };
-                    }
+                        Id = additionalProperty.Key,
+                        Name = additionalProperty.Key,
+                        ValueObj = Context.ApplyAllTokens(additionalProperty.Value),
+                    };
                 }
                 yield return result;
             }

@@ -158,7 +158,7 @@ namespace SelteRo.Common.Actions.Parsing
                             " would begin an infinite loop.");
                     }
 
-                    jsonToken[property.Name] = this.FormatEntityList(context, property.Name, row.Fields[property.Name].ValueObj.ToString(), stack);
+                    jsonToken[property.Name] = row.Fields[property.Name].ValueObj == null ? null : this.FormatEntityList(context, property.Name, row.Fields[property.Name].ValueObj.ToString(), stack);
                     // Removing the key after the nested call lets the same entity appear again in
                     // sibling branches without counting as a cycle.
                     stack.Remove(value);
@@ -170,7 +170,7 @@ namespace SelteRo.Common.Actions.Parsing
                         throw new Exception("Expanding the entity item property " + key + " with value " + value + " would begin an infinite loop.");
                     }
             
-                    jsonToken[property.Name] = this.FormatEntityObject(context, property.Name, row.Fields[property.Name].ValueObj.ToString(), stack);
+                    jsonToken[property.Name] = row.Fields[property.Name].ValueObj == null ? null : this.FormatEntityObject(context, property.Name, row.Fields[property.Name].ValueObj.ToString(), stack);
                     stack.Remove("7ef9891a-c5b2-4d09-9e31-0075f42d49cb_" + value);
                 }
                 else
@@ -210,14 +210,14 @@ namespace SelteRo.Common.Actions.Parsing
                             throw new Exception("Expanding the entity list property " + key + " with value " + value + 
                                 " would begin an infinite loop.");
                         }
-                        entityItem[property.Name] = this.FormatEntityList(context, property.Name, field.ValueObj.ToString(), stack);
+                        entityItem[property.Name] = field.ValueObj == null ? null : this.FormatEntityList(context, property.Name, field.ValueObj.ToString(), stack);
                         stack.Remove(value); 
                     }
                     else if(property.Type == typeof(ContextEntity))
                     {
                         // Nested entity items share the same stack, so cycles through items and
                         // lists are both detected.
-                        entityItem[property.Name] = this.FormatEntityObject(context, property.Name, field.ValueObj.ToString(), stack);
+                        entityItem[property.Name] = field.ValueObj == null ? null : this.FormatEntityObject(context, property.Name, field.ValueObj.ToString(), stack);
                     }
                     else
                     {

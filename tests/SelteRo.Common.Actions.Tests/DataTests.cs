@@ -75,7 +75,7 @@ namespace SelteRo.Common.Actions.Tests
             var context = new ActionContext();
             context["Min"] = 2;
             context["Skip"] = "ink";
-            Run(context, new[] { Sql("SELECT [Name], [Qty], [Added] FROM [Items] WHERE [Qty] >= @Min AND [Name] <> '[Skip]' ORDER BY [Id]", new { Qty = "[FirstQty]" }) });
+            Run(context, new[] { Sql("SELECT [Name], [Qty], [Added] FROM [Items] WHERE [Qty] >= @Min AND [Name] <> '[Skip]' ORDER BY [Id]", new { Qty = "[FirstQty]", Added = "[When]" }) });
 
             Assert.Equal("pen", context["Row"].ToString());
             Assert.Equal("2", context["Row:Qty"].ToString());
@@ -83,6 +83,7 @@ namespace SelteRo.Common.Actions.Tests
             Assert.Equal("2024-03-05T14:30:00.0000000", context["Row:Added:ISO"].ToString());
             Assert.Equal("2024-03-05", context["Row:Added:ISODate"].ToString());
             Assert.Equal("2024-03-05T14:30:00.0000000Z", context["Row:Added:ISOAsUtc"].ToString());
+            Assert.Equal("2024-03-05", context["When:ISODate"].ToString());
 
             context["Who"] = "O'Brien";
             Run(context, new[] { Action("Data.ExecuteSql", new { ConnectionString = db, SqlQuery = "SELECT [Qty] FROM [Items] WHERE [Name] = @Who", OutputTokenName = "Bound", BindTokens = new { Who = "[Who]" } }) });

@@ -92,6 +92,10 @@ namespace SelteRo.Common.Actions.Tests
             Assert.Equal("me,me,me", Column(context.Entities["Tasks"], "owner"));
             Assert.Equal("yes-1,-,yes-3", Column(context.Entities["Tasks"], "seen"));
             Assert.Equal(1, context.Entities["Tasks"].Properties.Count(p => p.Name == "seen"));
+
+            var current = new ContextEntity();
+            Run(new ActionContext { CurrentEntity = current }, new[] { Extend("Nothing", "seen", "yes") });
+            Assert.Equal("yes", current.Fields["seen"].ValueObj);
         }
 
         [Fact]
@@ -159,12 +163,12 @@ namespace SelteRo.Common.Actions.Tests
             context["Data"] = "[{\"c\":{\"name\":\"Ada\",\"tags\":[\"vip\",\"new\"]}},{\"c\":{\"name\":\"Alan\"},\"x\":1}]";
             Run(context, new[]
             {
-                Load("One", " {\"at\":\"2019-01-31T11:20:48Z\",\"ok\":true,\"n\":null} "),
+                Load("One", " {\"at\":\"2019-01-31T11:20:48Z\",\"ok\":true,\"n\":null,\"lat\":48.8583701} "),
                 Load("Orders", "[Data]")
             });
 
             var one = context.Entities["One"].Single();
-            Assert.Equal("2019-01-31T11:20:48.0000000Z|True|", string.Join("|", one.Fields.Values.Select(f => f.ValueObj)));
+            Assert.Equal("2019-01-31T11:20:48.0000000Z|True||48.8583701", string.Join("|", one.Fields.Values.Select(f => f.ValueObj)));
             var orders = (ContextList)context.Entities["Orders"];
             Assert.Equal(new[] { "c.name", "c.tags.0", "c.tags.1" }, orders.Properties.Select(p => p.Name));
             Assert.Equal("vip", orders.Entities[0].Fields["C.TAGS.0"].ValueObj);

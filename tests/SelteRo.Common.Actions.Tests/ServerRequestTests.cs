@@ -16,6 +16,12 @@ using static SelteRo.Common.Actions.Tests.Workflow;
 
 namespace SelteRo.Common.Actions.Tests
 {
+    [CollectionDefinition("Virtual path", DisableParallelization = true)]
+    public class VirtualPathCollection
+    {
+    }
+
+    [Collection("Virtual path")]
     public class ServerRequestTests : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
@@ -183,8 +189,44 @@ namespace SelteRo.Common.Actions.Tests
             Client(site + "ok", "PUT", "a=[Who]\nb=2").Execute(context);
             Assert.Equal("a=Ada+%22L%22&b=2", (string)Reply(context).body);
 
+            var portal = new Site();
+            portal.Portal.DefaultPortalAlias = "site.test";
+            context.Portal = portal.Portal;
+            var file = portal.File("up/a.txt", "abc");
+            var upload = Client(site + "ok", "POST");
+            upload.FileIds = file.FileId.ToString();
+            upload.Execute(context);
+            Assert.Contains("abc", (string)Reply(context).body);
+            using (File.Open(file.PhysicalPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+            }
+
             var refused = Assert.Throws<InternalException>(() => Run(context, new[] { Action("Data.ServerRequestHttpClient", new { Url = site + "ok" }) }));
             Assert.Contains("not licensed", refused.Message);
+        }
+
+        [Fact]
+        public void RelativeUrlsStayUnderTheVirtualDirectory()
+        {
+            AppDomain.CurrentDomain.SetData(".appVPath", "/app");
+            try
+            {
+                var context = NewContext();
+                context.Portal.DefaultPortalAlias = site.Substring("http://".Length) + "app";
+                var onError = new[] { Action("Code.ApplyTokens", new { Tokens = Map("Seen", "[Resp:ErrorResponse]") }) };
+                Run(context, new[] { Action("Data.ServerRequest", new { Url = "missing", Data = "", DisableReferer = true, OutputTokenName = "Resp", IgnoreErrors = true, OnError = onError }) });
+                Assert.Equal("no /app/missing", context["Seen"].ToString());
+
+                var client = Client("app/missing");
+                client.OnError = Event(onError);
+                client.IgnoreErrors = true;
+                client.Execute(context);
+                Assert.Equal("no /app/missing", context["Seen"].ToString());
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.SetData(".appVPath", null);
+            }
         }
 
         [Theory]
