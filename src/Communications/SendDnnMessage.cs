@@ -73,17 +73,27 @@ namespace SelteRo.Common.Actions.Communications
                 Body = Body
             };            
         
-            var rolesTo = string.IsNullOrWhiteSpace(ToRoles) ? new List<RoleInfo>() : RoleService.RolesFromList(ToRoles, context.Portal.PortalId).ToList();
-            var usersTo = GetUserRecipients(context.Portal.PortalId);
-            var fileIds = GetFileIds(context);
-            UserInfo senderUser = UserService.FindOnPortal(From, context.Portal.PortalId) ?? context.User;
+            try
+            {
+                var rolesTo = string.IsNullOrWhiteSpace(ToRoles) ? new List<RoleInfo>() : RoleService.RolesFromList(ToRoles, context.Portal.PortalId).ToList();
+                var usersTo = GetUserRecipients(context.Portal.PortalId);
+                var fileIds = GetFileIds(context);
+                UserInfo senderUser = UserService.FindOnPortal(From, context.Portal.PortalId) ?? context.User;
 
-            ServiceLocator<IMessagingController, MessagingController>.Instance.SendMessage(
-                messageForUser,
-                rolesTo,
-                usersTo,
-                fileIds,
-                senderUser);
+                ServiceLocator<IMessagingController, MessagingController>.Instance.SendMessage(
+                    messageForUser,
+                    rolesTo,
+                    usersTo,
+                    fileIds,
+                    senderUser);
+            }
+            catch (Exception)
+            {
+                if (!IgnoreErrors)
+                    throw;
+
+                return null;
+            }
 
             int messageId = messageForUser.MessageID;
             
@@ -145,7 +155,7 @@ namespace SelteRo.Common.Actions.Communications
             }
 
             //Process portal files
-            PortalFiles.Where(fileListItem => fileListItem?.Value != null).ToList().ForEach(fileListItem =>
+            PortalFiles?.Where(fileListItem => fileListItem?.Value != null).ToList().ForEach(fileListItem =>
             {
                 var fileObj = FileService.GetFile(fileListItem.Value.ToString(), context.PortalSettings);
 

@@ -159,30 +159,35 @@ namespace SelteRo.Common.Actions.Communications
             var exceptions = new List<Exception>();
             var errors = new StringBuilder();
 
-            foreach (int userKey in context.Users)
+            try
             {
-                var exec_user = UserService.FindOnAllPortals(userKey.ToString());
-
-                if (exec_user == null || exec_user.Email.IsNullOrEmpty())
-                    continue;
-
-                context.User = exec_user;
-
-                var message = CreateEmail(context);
-
-                try
+                foreach (int userKey in context.Users)
                 {
-                    SendMailInternal(message, context);
-                }
-                catch (Exception ex)
-                {
-                    exceptions.Add(ex);
-                    errors.AppendFormat("Could not send email from '{0}' to '{1}'. UserID: {2}.\n", message.From,
-                        message.To, exec_user.UserID);
+                    var exec_user = UserService.FindOnAllPortals(userKey.ToString());
+
+                    if (exec_user == null || exec_user.Email.IsNullOrEmpty())
+                        continue;
+
+                    context.User = exec_user;
+
+                    var message = CreateEmail(context);
+
+                    try
+                    {
+                        SendMailInternal(message, context);
+                    }
+                    catch (Exception ex)
+                    {
+                        exceptions.Add(ex);
+                        errors.AppendFormat("Could not send email from '{0}' to '{1}'. UserID: {2}.\n", message.From,
+                            message.To, exec_user.UserID);
+                    }
                 }
             }
-
-            context.User = currentUser;
+            finally
+            {
+                context.User = currentUser;
+            }
 
             if (errors.Length > 0)
                 throw new InternalException(errors.ToString().TrimEnd('\n'), "Failed to send emails.",
@@ -516,11 +521,9 @@ namespace SelteRo.Common.Actions.Communications
             // send the email
             SmtpClient client = new SmtpClient();
 
-
-            MailService.Authenticate(client, portalId, Credentials);
-
             try
             {
+                MailService.Authenticate(client, portalId, Credentials);
                 client.Timeout = 60000;
                 client.Send(mailMessage);
             }
@@ -564,9 +567,7 @@ namespace SelteRo.Common.Actions.Communications
 
         private static string EncodeToUTF8(string message)
         {
-            Encoding iso = Encoding.GetEncoding("ISO-8859-1");
-            byte[] isoBytes = iso.GetBytes(message);
-            byte[] utfBytes = Encoding.Convert(iso, Encoding.UTF8, isoBytes);
+            byte[] utfBytes = Encoding.UTF8.GetBytes(message);
             return Encoding.UTF8.GetString(utfBytes, 0, utfBytes.Length);
         }
 

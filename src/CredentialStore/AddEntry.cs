@@ -73,7 +73,7 @@ namespace SelteRo.Common.Actions.CredentialStore
 
 
             // Get the parameters supplied by the user
-            List<string> skipList = new List<string>() { eNameParam, groupParam, userIdParam };
+            List<string> skipList = new List<string>() { eNameParam, eIdParam, groupParam, userIdParam };
             // remove the mandatory specific parameters
             data = new SettingsDictionary(actionSettings.Where(kvp => false == skipList.Contains(kvp.Key)).ToDictionary(kvp => kvp.Key, kvp => kvp.Value));
         }
@@ -91,8 +91,6 @@ namespace SelteRo.Common.Actions.CredentialStore
             {
                 throw new Exception("Invalid GroupId");
             }
-
-            entryName = context.ApplyAllTokens(entryName);
 
             // Tokenize the data the user wants to enter in the credentials store 
             foreach (var key in data.Keys.ToList())

@@ -93,7 +93,6 @@ namespace SelteRo.Common.Actions.CredentialStore
             if (!string.IsNullOrEmpty(entryId))
             {
                 // Save data
-                entryName = context.ApplyAllTokens(entryName, null);
                 // An empty or non-numeric user id is cast to int?, letting the entry have no
                 // owner.
                 var userIdInt = context.ApplyAllTokens(userId, null).Cast<int?>();

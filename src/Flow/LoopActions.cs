@@ -134,6 +134,7 @@ namespace SelteRo.Common.Actions.Flow
                     {
                         if (errorMessage.ReturnCurrentError)
                         {
+                            context.DataStore.Remove(strCurrentNumberKey);
                             return errorMessage;
                         }
 

@@ -45,6 +45,7 @@ namespace SelteRo.Common.Actions.Tests
         [Theory]
         [InlineData("html", "<p>Hello <b>[User:DisplayName]</b></p>", "Hello {0}", "<p>Hello <b>{0}</b></p>")]
         [InlineData("text", "Hello [User:DisplayName]\nBye", "Hello {0}\r\nBye", "Hello {0}<br />Bye")]
+        [InlineData("text", "Привет [User:DisplayName], 你好", "=D0=9F=D1=80=D0=B8=D0=B2=D0=B5=D1=82 {0}, =E4=BD=A0=E5=A5=BD", "=D0=9F=D1=80=D0=B8=D0=B2=D0=B5=D1=82 {0}, =E4=BD=A0=E5=A5=BD")]
         public void SendEmailMailsEachListedUserAndTheRecipientsWithAttachments(string format, string body, string plain, string html)
         {
             var site = new Site();
@@ -154,6 +155,11 @@ namespace SelteRo.Common.Actions.Tests
 
             var ex = Assert.Throws<InternalException>(() => Run(site.Context(ada), new[] { Action("Communications.SendDnnMessage", new { To = ada.Username, Subject = "Hi", FileField = "Upload", PortalFiles = new object[0] }) }));
             Assert.Equal("The was no single or multi file upload FileID tokens available.", ex.Message);
+            Assert.Null(Run(context, new[] { Action("Communications.SendDnnMessage", new { To = ada.Username, Subject = "Hi", FileField = "Gone", PortalFiles = new object[0], IgnoreErrors = true }) }));
+
+            Run(context, new[] { Action("Communications.SendDnnMessage", new { To = ada.Username, Subject = "No files", MessageIDTokenName = "MsgId" }) });
+            message = MessagingController.Messages[(int)context["MsgId"].ValueObj()];
+            Assert.Equal(("No files", 0), (message.Subject, message.FileIDs.Count));
         }
     }
 }

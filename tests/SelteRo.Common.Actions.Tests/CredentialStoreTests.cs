@@ -60,6 +60,7 @@ namespace SelteRo.Common.Actions.Tests
 
             Exec(new GetEntry { EntryId = id }, context);
             Assert.Equal(("Key of ada", group, "pw-1", "db.local"), (context["CredentialEntryInfo:EntryName"].ToString(), context["CredentialEntryInfo:GroupName"].ToString(), context["CredentialEntryData:Password"].ToString(), context["CredentialEntryData:Server"].ToString()));
+            Assert.Null(context["CredentialEntryData:IdToken"]);
             Exec(new GetUserEntry { UserId = ada.Username, TypeName = "Database", GroupName = group, OutputEntryId = "Mine" }, context);
             Assert.Equal(id, context["Mine"].ToString());
 
