@@ -154,9 +154,9 @@ namespace SelteRo.Common.Actions
 
                 foreach (string key in nvc.Keys)
                 {
-                    // Prefix match: for module 12 this also catches keys from module 123, such as
+                    // Prefix match up to the dash, so module 12 leaves keys of module 123, such as
                     // "filter123-x".
-                    if (key.StartsWith($"filter{module.ModuleID}")) filterKeysToRemove.Add(key);
+                    if (key.StartsWith($"filter{module.ModuleID}-")) filterKeysToRemove.Add(key);
                 }
 
                 foreach (var key in filterKeysToRemove)

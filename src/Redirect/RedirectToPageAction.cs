@@ -116,13 +116,13 @@ namespace SelteRo.Common.Actions.Redirect
 
             // Splitting happens after token replacement, so a "#" produced by a token value also
             // starts the fragment. Empty pieces are dropped, so a query starting with "#" makes
-            // the fragment become split[0].
+            // the fragment become split[0], and one that comes out empty or as "#" appends nothing.
             var split = context.ApplyAllTokens(queryString, new TokenParameters(context)
             {
                 Context = TokenUtil.eTokenContext.Escape
             }).Split(new[] { '#' }, StringSplitOptions.RemoveEmptyEntries);
 
-            redirectUrl = UriUtil.AppendQuery(redirectUrl, split[0]);
+            redirectUrl = UriUtil.AppendQuery(redirectUrl, split.Length > 0 ? split[0] : "");
 
             if (split.Length > 1)
             {

@@ -54,8 +54,8 @@ namespace SelteRo.Common.Actions.Response
         public IActionResult Execute(ActionContext context)
         {
             if (String.IsNullOrWhiteSpace(FileIdentifier))
-                throw new ArgumentNullException("There was no FileIdentifier supplied, or it was evaluated to empty.",
-                    "FileIdentifier");
+                throw new ArgumentNullException("FileIdentifier",
+                    "There was no FileIdentifier supplied, or it was evaluated to empty.");
             
             if (!OverrideUserSecurity && !OverridePortalSecurity && !OverrideServerSecurity) // If all security is applied
                 return this.GetDownloadResultForDnn(context);
@@ -130,8 +130,8 @@ namespace SelteRo.Common.Actions.Response
         private FileInfo GetFromServer(string filePath)
         {
             string mapPath = filePath.Replace('\\', Path.DirectorySeparatorChar);
-            if (!this.IsFullPath(mapPath) && mapPath.StartsWith("~/"))
-                mapPath = Path.Combine(Globals.ApplicationMapPath, mapPath);
+            if (!this.IsFullPath(mapPath) && filePath.StartsWith("~\\"))
+                mapPath = Path.Combine(Globals.ApplicationMapPath, mapPath.Substring(2));
                     
             if (File.Exists(mapPath))
                 return new FileInfo(mapPath);

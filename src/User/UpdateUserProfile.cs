@@ -77,6 +77,8 @@ namespace SelteRo.Common.Actions.User
             // GetUser may return null when no identifier matches and there is no logged-in context
             // user.
             var user = GetUser(context, portalSettings.PortalId);
+            if (user == null)
+                throw new InternalException("Could not find an user with the provided identifier: '" + UserIdentifier + "', and no user is logged in.", "Something went wrong. Please contact the site administrator if the problem persists.");
 
             UpdateProperties(context, user);
             UpdateAdditionalProperties(context, user);
@@ -368,11 +370,11 @@ namespace SelteRo.Common.Actions.User
                 case "file-manager":
                 case "upload.multi":
                     // Only the first id of a ';' separated list is used; an empty or non-numeric
-                    // list gives no photo.
+                    // list, or an id with no file, gives no photo.
                     var fileIds = context[computeKey("FileIds")]?.ToString().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries) ?? new string[0];
                     if (!fileIds.Any() || !int.TryParse(fileIds.First(), out var fileId))
                         return null;
-                    return FileManager.Instance.GetFile(fileId).PhysicalPath;
+                    return FileManager.Instance.GetFile(fileId)?.PhysicalPath;
                 case "upload.single":
                     return context.DataStore[computeKey("FilePath")].ToString();
                 default:

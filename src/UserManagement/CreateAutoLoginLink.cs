@@ -149,7 +149,7 @@ namespace SelteRo.Common.Actions.UserManagement
                 UserId = ui.UserID,
                 Hash = hashedGuid,
                 TabId = redirectTab != null ? redirectTab.TabID : -1,
-                QueryString = string.Join("&", QueryString.Select(kvp => string.Format("{0}={1}", kvp.Key, context.ApplyAllTokens(kvp.Value)))),
+                QueryString = string.Join("&", QueryString.Select(kvp => string.Format("{0}={1}", kvp.Key, context.ApplyAllTokens(kvp.Value, new TokenParameters(context) { Context = TokenUtil.eTokenContext.Escape })))),
                 NumberOfLogins = NumberOfLogins,
                 NumberOfLoginsUsed = 0,
                 StartDate = StartDate,

@@ -174,6 +174,9 @@ namespace SelteRo.Common.Actions.UserManagement
 			// compared as "/reset". The first page whose full URL ends with it, or whose
 			// current-culture URL equals it, is used.
 			var normalizedResetPasswordPageUrl = ResetPasswordPage.Replace('\\', '/').TrimEnd('/');
+			if (normalizedResetPasswordPageUrl == "") {
+				return null;
+			}
 			return TabController.Instance.GetTabsByPortal(portal.PortalId).Values.FirstOrDefault(tabInfo =>
 			{
 				if (tabInfo.FullUrl.TrimEnd('/').EndsWith(normalizedResetPasswordPageUrl, StringComparison.OrdinalIgnoreCase)) {

@@ -75,7 +75,7 @@ namespace SelteRo.Common.Actions.UserManagement
 		{
 			// "*" selects every user found on the selected portals. Otherwise Users is a
 			// comma-separated list of user ids.
-			if (string.IsNullOrEmpty(Users.Trim()))
+			if (string.IsNullOrWhiteSpace(Users))
 				throw new Exception("Users field cannot be empty!");
 
 			// '*' for all users

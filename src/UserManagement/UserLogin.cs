@@ -161,7 +161,7 @@ public class UserLogin : IoCInjectable, IActionImpl
 
 	private bool IsEmailFormat(string username)
 	{
-		var regex = new Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)$");
+		var regex = new Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,})+)$");
 		var match = regex.Match(username);
 		return match.Success;
 	}

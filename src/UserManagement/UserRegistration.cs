@@ -69,8 +69,7 @@ public class UserRegistration : InjectableFeatureLock, IActionImpl
 		if(LoginIfExists && CheckUserExists(newUser.Username))
         {
 			// Attempt login instead
-			new UserLogin().Execute(context);
-			return null;
+			return new UserLogin().Execute(context);
         }
 
 		var messageDnnType = GetDnnMessageType(newUser, portalSettings);
@@ -212,7 +211,7 @@ public class UserRegistration : InjectableFeatureLock, IActionImpl
 			if(string.IsNullOrEmpty(password))
 				password = context.GetValueByFieldType(CommonFormFieldType.PasswordFormField);
 			if (string.IsNullOrEmpty(password))
-				password = context["password"]?.ToString() ?? "";
+				password = context["password"]?.ToString();
 
 			if (password == null)
 				throw new ArgumentException("Could not determine password field needed to create new user account!");

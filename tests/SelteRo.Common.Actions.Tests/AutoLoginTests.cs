@@ -136,8 +136,8 @@ namespace SelteRo.Common.Actions.Tests
 
             Assert.Equal(Globals.NavigateURL(welcome.TabID) + "?from=mail", AutoLogin(url, code));
             Assert.True(site.Reload(ada).Membership.LastLoginDate > DateTime.Now.AddMinutes(-1));
-            Assert.Equal(Globals.NavigateURL(oops.TabID) + "?autoLoginError=Number of logins reached.", AutoLogin(url, code));
-            Assert.Equal(Globals.NavigateURL(site.Portal.HomeTabId) + "?autoLoginError=Invalid or non-existing login link.", AutoLogin(url, Guid.NewGuid().ToString()));
+            Assert.Equal(Globals.NavigateURL(oops.TabID) + "?autoLoginError=Number+of+logins+reached.", AutoLogin(url, code));
+            Assert.Equal(Globals.NavigateURL(site.Portal.HomeTabId) + "?autoLoginError=Invalid+or+non-existing+login+link.", AutoLogin(url, Guid.NewGuid().ToString()));
         }
 
         [Theory]
@@ -158,7 +158,7 @@ namespace SelteRo.Common.Actions.Tests
 
             var location = AutoLogin(url, url.Substring(url.LastIndexOf('/') + 1));
 
-            Assert.StartsWith(error == null ? Globals.NavigateURL(site.Portal.HomeTabId) : Globals.NavigateURL(oops.TabID) + "?autoLoginError=" + error, location);
+            Assert.StartsWith(error == null ? Globals.NavigateURL(site.Portal.HomeTabId) : Globals.NavigateURL(oops.TabID) + "?autoLoginError=" + System.Web.HttpUtility.UrlEncode(error), location);
             Assert.Equal(used + (error == null ? 1 : 0), Stored().NumberOfLoginsUsed);
         }
 

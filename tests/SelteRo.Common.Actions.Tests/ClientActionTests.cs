@@ -98,7 +98,7 @@ namespace SelteRo.Common.Actions.Tests
         }
 
         [Theory]
-        [InlineData(true, "page{0}=3&other=y&filter{0}-New=n")]
+        [InlineData(true, "filter{0}0-X=2&page{0}=3&other=y&filter{0}-New=n")]
         [InlineData(false, "filter{0}-Old=1&filter{0}0-X=2&page{0}=3&other=y&filter{0}-New=n")]
         public void FilterGridKeepsTheCurrentQueryAndReplacesFiltersByPrefix(bool replace, string expected)
         {

@@ -305,6 +305,7 @@ namespace SelteRo.Common.Actions.Tests
         [InlineData("other", true, true, false, "other")]
         [InlineData("server", true, true, false, null)]
         [InlineData("server", true, true, true, "server")]
+        [InlineData("app", true, true, true, "server")]
         public void DownloadFileOverridesEachSecurity(string where, bool user, bool portal, bool server, string expected)
         {
             var site = new Site();
@@ -313,7 +314,7 @@ namespace SelteRo.Common.Actions.Tests
             System.IO.File.WriteAllText(serverFile, "server");
             var identifier = where == "own" ? site.File("docs/a.txt", "own").RelativePath
                 : where == "other" ? $"~/Portals/{other.Id}/" + other.File("docs/a.txt", "other").RelativePath
-                : serverFile;
+                : where == "app" ? "~/server.txt" : serverFile;
             var download = new[] { Action("Response.DownloadFile", new { FileIdentifier = identifier, OverrideUserSecurity = user, OverridePortalSecurity = portal, OverrideServerSecurity = server }) };
 
             if (expected == null)
@@ -366,6 +367,21 @@ namespace SelteRo.Common.Actions.Tests
 
             Assert.Equal("http://localhost" + string.Format(expected, home.TabID, accueil.TabID), result.Url);
             Assert.Equal(true, result.Options["popup"]);
+        }
+
+        [Theory]
+        [InlineData("[Q]")]
+        [InlineData("#[Q]")]
+        public void RedirectToPageActionTakesAQueryStringThatComesOutEmpty(string query)
+        {
+            var site = new Site();
+            var context = site.Context();
+            context.Page = site.Page("Home");
+            context["Q"] = "";
+
+            var result = (RedirectToUrl)Run(context, new[] { Action("Redirect.RedirectToPageAction", new { QueryString = query }) });
+
+            Assert.Equal($"http://localhost/Home/tabid/{context.Page.TabID}", result.Url);
         }
 
         [Fact]

@@ -70,10 +70,13 @@ namespace SelteRo.Common.Actions.Tests
         [InlineData("{0}", "secret-1", false, null)]
         [InlineData("{0}@example.com", "secret-1", true, null)]
         [InlineData("{0}", "secret-2", false, "Login failed: LOGIN_FAILURE.")]
+        [InlineData("{0}@example.info", "secret-1", true, null)]
         public void UserLoginSignsInByUsernameOrEmailOrGivesTheLocalizedError(string login, string password, bool tryEmail, string error)
         {
             var site = new Site();
             var ada = site.User("ada");
+            ada.Email = string.Format(login.Contains("@") ? login : "{0}@example.com", ada.Username);
+            UserController.UpdateUser(site.Id, ada);
             var context = site.Context();
 
             var result = Run(context, new[] { Action("UserManagement.UserLogin", new { UsernameField = string.Format(login, ada.Username), PasswordField = password, TryEmailAsUsername = tryEmail }) });
@@ -89,7 +92,7 @@ namespace SelteRo.Common.Actions.Tests
         [InlineData(Globals.PortalRegistrationType.VerifiedRegistration, false, "UserRegistrationVerified")]
         public void UserRegistrationCreatesTheUserAsThePortalRegistersAndMailsThem(Globals.PortalRegistrationType type, bool approved, string message)
         {
-            var site = new Site();
+            var site = AliasedSite();
             site.Portal.UserRegistration = (int)type;
             site.Portal.Email = "desk@example.com";
             var context = site.Context();
@@ -106,6 +109,12 @@ namespace SelteRo.Common.Actions.Tests
             Assert.Contains("Subject: " + site.Portal.PortalName + ": " + message, Assert.Single(Mails("\nTo: " + nora.Email)));
             var ex = Assert.Throws<ArgumentException>(() => Exec(new UserRegistration { RegisterWithEmail = true }, site.Context()));
             Assert.Contains("email field", ex.Message);
+            var again = site.Context();
+            again["username"] = name;
+            again["password"] = "wrong-secret";
+            IActionResult login = null;
+            InRequest(site, () => login = Exec(new UserRegistration { EmailField = nora.Email, LoginIfExists = true }, again));
+            Assert.StartsWith("Login failed: ", (login as ErrorMessage)?.Error);
         }
 
         [Fact]
@@ -204,6 +213,11 @@ namespace SelteRo.Common.Actions.Tests
             InRequest(site, () => Exec(new SendResetPassword { IdentifierField = bob.Email, ResetPasswordPage = reset.TabID.ToString() }, context));
             var bobMail = Assert.Single(Mails($"resetToken/{site.Reload(bob).PasswordResetToken}"));
             Assert.Contains("Subject: Reset your password", bobMail);
+            foreach (var page in new[] { "", "/" })
+            {
+                ex = Assert.Throws<InternalException>(() => InRequest(site, () => Exec(new SendResetPassword { IdentifierField = bob.Email, ResetPasswordPage = page }, context)));
+                Assert.Equal("The reset password page was not selected in the Send Reset Password action.", ex.Message);
+            }
         }
     }
 }

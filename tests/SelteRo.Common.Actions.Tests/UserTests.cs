@@ -188,6 +188,7 @@ namespace SelteRo.Common.Actions.Tests
             column["Type"] = "Text";
             Exec(new UpdateUserProfile { UpdateDisplayNameField = "", UpdateEmailField = "", UpdatePasswordField = "", AdditionalProperties = new ListOfItems { Row("Country", france.Text) }, ActionInfo = info }, context);
             Assert.Equal(france.EntryID.ToString(), site.Reload(ada).Profile.GetProperty("Country").PropertyValue);
+            Assert.Throws<InternalException>(() => Exec(new UpdateUserProfile { UserIdentifier = "nobody", UpdateDisplayNameField = "", UpdateEmailField = "", UpdatePasswordField = "", AdditionalProperties = new ListOfItems(), ActionInfo = info }, site.Context()));
         }
 
         [Fact]
@@ -216,6 +217,7 @@ namespace SelteRo.Common.Actions.Tests
             context.DataStore["Secret"].ValueObj = "short";
             var ex = Assert.Throws<Exception>(() => Exec(new User.Obsolete.UpdateUserProfile { UpdatePassword = true }, context));
             Assert.Equal("Invalid Password", ex.Message);
+            Assert.Throws<InternalException>(() => Exec(new User.Obsolete.UpdateUserProfile { UserIdentifier = "nobody" }, site.Context()));
         }
 
         private static Dictionary<string, object> Row(string property, string value)

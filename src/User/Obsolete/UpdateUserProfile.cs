@@ -81,7 +81,9 @@ namespace SelteRo.Common.Actions.User.Obsolete
             // neither is available.
             var portal = context.PortalSettings ?? ((DotNetNuke.Entities.Portals.IPortalController)DotNetNuke.Entities.Portals.PortalController.Instance).GetCurrentSettings() ?? throw new Exception("Invalid portal");
 
-            var user = GetUser(context);
+            var user = GetUser(context, portal.PortalId);
+            if (user == null)
+                throw new PlantAnApp.Exceptions.InternalException("Could not find an user with the provided identifier: '" + UserIdentifier + "', and no user is logged in.", "Something went wrong. Please contact the site administrator if the problem persists.");
             // Must run before the field loop: it adds the ":…Name" and ":…EntryId" keys that the
             // Country, Region and USState branches look up.
             ExpandTokens(context);
@@ -232,12 +234,12 @@ namespace SelteRo.Common.Actions.User.Obsolete
         /// Resolves the target member: the identifier when it matches a member on the portal,
         /// otherwise the signed-in member. Returns null for an anonymous visitor.
         /// </summary>
-        private UserInfo GetUser(ActionContext context)
+        private UserInfo GetUser(ActionContext context, int portalId)
         {
             UserInfo si = null;
 
             if (!UserIdentifier.IsNullOrWhitespace())
-                si = UserService.FindOnPortal(UserIdentifier, context.PortalSettings.PortalId);
+                si = UserService.FindOnPortal(UserIdentifier, portalId);
 
 
             if (si == null)
@@ -269,10 +271,10 @@ namespace SelteRo.Common.Actions.User.Obsolete
                 case "upload.multi":
                     {
                         // Only the first id in the semicolon-separated list is used; a non-numeric
-                        // first id means there is no image.
+                        // first id, or one with no file, means there is no image.
                         string[] fielIds = context[keyGen("FileIds")]?.ToString().Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries) ?? new string[0];
                         if (fielIds.Any() && int.TryParse(fielIds.First(), out int fieldId))
-                            return FileManager.Instance.GetFile(fieldId).PhysicalPath;
+                            return FileManager.Instance.GetFile(fieldId)?.PhysicalPath;
                         return null;
                     }
 

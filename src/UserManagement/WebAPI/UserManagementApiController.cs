@@ -92,7 +92,7 @@ public class UserManagementApiController : DnnApiController
             string error = ex is System.Security.Cryptography.CryptographicException
                 ? "Something went wrong while trying to process the used AutoLogin link."
                 : ex.Message;
-            string loginErrorParamsStr = $"autoLoginError={error}";
+            string loginErrorParamsStr = $"autoLoginError={HttpUtility.UrlEncode(error)}";
 
             if (!int.TryParse(onErrorTabId, out int tabId))
                 tabId = -1;
