@@ -163,12 +163,12 @@ namespace SelteRo.Common.Actions.Communications
             {
                 foreach (int userKey in context.Users)
                 {
-                    var exec_user = UserService.FindOnAllPortals(userKey.ToString());
+                    var user = UserService.FindOnAllPortals(userKey.ToString());
 
-                    if (exec_user == null || exec_user.Email.IsNullOrEmpty())
+                    if (user == null || user.Email.IsNullOrEmpty())
                         continue;
 
-                    context.User = exec_user;
+                    context.User = user;
 
                     var message = CreateEmail(context);
 
@@ -180,7 +180,7 @@ namespace SelteRo.Common.Actions.Communications
                     {
                         exceptions.Add(ex);
                         errors.AppendFormat("Could not send email from '{0}' to '{1}'. UserID: {2}.\n", message.From,
-                            message.To, exec_user.UserID);
+                            message.To, user.UserID);
                     }
                 }
             }
@@ -245,7 +245,7 @@ namespace SelteRo.Common.Actions.Communications
             if (!emailsTo.Any() && string.IsNullOrWhiteSpace(Cc) && string.IsNullOrWhiteSpace(Bcc))
                 throw new Exception("Mail cannot be sent. You must provide at least one destination email (To, CC or BCC)");
 
-            var rplyTo = context.ApplyAllTokens(ReplyTo, new TokenParameters
+            var replyTo = context.ApplyAllTokens(ReplyTo, new TokenParameters
             {
                 Context = TokenUtil.eTokenContext.Text,
                 User = context.User,
@@ -254,8 +254,8 @@ namespace SelteRo.Common.Actions.Communications
                 Module = context.Module
             });
 
-            if (!string.IsNullOrEmpty(rplyTo))
-                mail.ReplyToList.Add(rplyTo);
+            if (!string.IsNullOrEmpty(replyTo))
+                mail.ReplyToList.Add(replyTo);
 
             //Append the file attachmentes
             LoadAttachments(mail, context);

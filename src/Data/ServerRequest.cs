@@ -524,10 +524,10 @@ namespace SelteRo.Common.Actions.Data
                     // log level is used.
                     context.Log(PlantAnApp.Logging.eLogLevel.DEBUG_DS_LEVEL, () =>
                     {
-                        var htttpResponse = webExc.Response as HttpWebResponse;
-                        return (htttpResponse != null
-                            ? string.Format("{0} {1}: {2}. ", (int) htttpResponse.StatusCode,
-                                htttpResponse.StatusCode, htttpResponse.StatusDescription)
+                        var httpResponse = webExc.Response as HttpWebResponse;
+                        return (httpResponse != null
+                            ? string.Format("{0} {1}: {2}. ", (int) httpResponse.StatusCode,
+                                httpResponse.StatusCode, httpResponse.StatusDescription)
                             : "") + response;
                     });
 

@@ -178,9 +178,9 @@ namespace SelteRo.Common.Actions.Entities
 			// depends on for matching.
 			sqlCommand = $"ALTER TABLE {tempTableName} ADD PRIMARY KEY({string.Join(",", primaryKeys)})";
 
-			var dbCommand2 = conn.CreateCommand();
-			dbCommand2.CommandText = sqlCommand;
-			dbCommand2.ExecuteNonQuery();
+			var primaryKeyCommand = conn.CreateCommand();
+			primaryKeyCommand.CommandText = sqlCommand;
+			primaryKeyCommand.ExecuteNonQuery();
 
 			return SqlUtil.GetDataTable(conn, tempTableName);
 		}

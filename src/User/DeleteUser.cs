@@ -41,7 +41,7 @@ namespace SelteRo.Common.Actions.User
 
         public IActionResult Execute(ActionContext context)
         {
-            void HarDeleteUser(UserInfo user, int portalId)
+            void HardDeleteUser(UserInfo user, int portalId)
             {
                 // The {databaseOwner} and {objectQualifier} placeholders are resolved before
                 // running; UserID comes from an int, so it cannot inject text.
@@ -76,7 +76,7 @@ namespace SelteRo.Common.Actions.User
                 {
                     if (this.HardDelete)
                     {
-                        HarDeleteUser(user, context.Portal.PortalId);
+                        HardDeleteUser(user, context.Portal.PortalId);
                     }
                     else
                     {

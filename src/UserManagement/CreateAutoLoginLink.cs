@@ -177,10 +177,10 @@ namespace SelteRo.Common.Actions.UserManagement
             // there is no home tab.
             nvc["onErrorTabId"] = (errorTab == null) ? GetHomeOrDefaultTab(portal).TabID.ToString() : errorTab.TabID.ToString();
             // The guid and error tab travel encrypted in the link itself.
-            string encrptedLink = CryptoService.EncryptAes(nvc.ToString(), true, 1000);
-            context[OutputTokenName] = moduleServicesFramework.GetServiceRoot() + encrptedLink;
+            string encryptedLink = CryptoService.EncryptAes(nvc.ToString(), true, 1000);
+            context[OutputTokenName] = moduleServicesFramework.GetServiceRoot() + encryptedLink;
             // Provides both a root-relative link and an absolute link.
-            context[OutputTokenName + ":Absolute"] = moduleServicesFramework.GetAbsoluteServiceRoot() + encrptedLink;
+            context[OutputTokenName + ":Absolute"] = moduleServicesFramework.GetAbsoluteServiceRoot() + encryptedLink;
 
             return null;
         }

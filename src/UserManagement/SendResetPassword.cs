@@ -166,8 +166,8 @@ namespace SelteRo.Common.Actions.UserManagement
 				var resetPasswordPageId = PlantAnAppIntegration.GetResetPasswordTabId();
 				return TabController.Instance.GetTab(resetPasswordPageId, portal.PortalId, false);
 			}
-			if (int.TryParse(ResetPasswordPage, out var resetPasswordPageId2)) {
-				return TabController.Instance.GetTab(resetPasswordPageId2, portal.PortalId, false);
+			if (int.TryParse(ResetPasswordPage, out var resetPasswordTabId)) {
+				return TabController.Instance.GetTab(resetPasswordTabId, portal.PortalId, false);
 			}
 
 			// Backslashes become forward slashes and trailing slashes are dropped, so "\reset\" is

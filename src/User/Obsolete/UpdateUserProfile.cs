@@ -272,9 +272,9 @@ namespace SelteRo.Common.Actions.User.Obsolete
                     {
                         // Only the first id in the semicolon-separated list is used; a non-numeric
                         // first id, or one with no file, means there is no image.
-                        string[] fielIds = context[keyGen("FileIds")]?.ToString().Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries) ?? new string[0];
-                        if (fielIds.Any() && int.TryParse(fielIds.First(), out int fieldId))
-                            return FileManager.Instance.GetFile(fieldId)?.PhysicalPath;
+                        string[] fileIds = context[keyGen("FileIds")]?.ToString().Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries) ?? new string[0];
+                        if (fileIds.Any() && int.TryParse(fileIds.First(), out int fileId))
+                            return FileManager.Instance.GetFile(fileId)?.PhysicalPath;
                         return null;
                     }
 
