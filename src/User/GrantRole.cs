@@ -98,8 +98,8 @@ namespace SelteRo.Common.Actions.User
                 var resolvedUserIdOrName = context.ApplyAllTokens(GrantToUserIdOrName);
                 // A value that parses as an int is always taken as a user ID, so a username made
                 // only of digits cannot be used here.
-                var foundUserId = int.TryParse(resolvedUserIdOrName, out var userIdOrName);
-                var user = foundUserId ? UserService.GetUserById(context.PortalSettings.PortalId, userIdOrName) : UserService.GetUserByName(context.PortalSettings.PortalId, resolvedUserIdOrName);
+                var isUserId = int.TryParse(resolvedUserIdOrName, out var userId);
+                var user = isUserId ? UserService.GetUserById(context.PortalSettings.PortalId, userId) : UserService.GetUserByName(context.PortalSettings.PortalId, resolvedUserIdOrName);
 
                 if (user == null)
                 {
@@ -251,14 +251,14 @@ namespace SelteRo.Common.Actions.User
                         if (role == null || user == null)
                             return period;
 
-                        if (!int.TryParse(this.ExtensionDays.Trim(), out var extensionDates))
+                        if (!int.TryParse(this.ExtensionDays.Trim(), out var extensionDays))
                         {
                             throw new InternalException(
                                 $"[Grant Role] Failed to convert the ExtensionDays parameter to integer type. (value '{this.ExtensionDays.Trim()}')");
                         }
 
                         // Negative values pass and shorten the current expiry.
-                        if (extensionDates == 0)
+                        if (extensionDays == 0)
                         {
                             throw new InternalException(
                                 $"[Grant Role] Failed, you can't extend a role by 0 days.  (value '{this.ExtensionDays.Trim()}')");
@@ -269,8 +269,8 @@ namespace SelteRo.Common.Actions.User
                         // Extends from the current expiry when there is one, else from now; e.g.
                         // expiry on the 5th plus 7 gives the 12th.
                         period.ExpireDate = userRole == null || DateTime.Equals(userRole.ExpiryDate, DateTime.MinValue)
-                            ? DateTime.Now.AddDays(extensionDates)
-                            : userRole.ExpiryDate.AddDays(extensionDates);
+                            ? DateTime.Now.AddDays(extensionDays)
+                            : userRole.ExpiryDate.AddDays(extensionDays);
 
                         // The existing effective date is kept so an extension does not restart the
                         // membership.

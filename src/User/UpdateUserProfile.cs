@@ -325,20 +325,20 @@ namespace SelteRo.Common.Actions.User
                         var regions = ListService.GetListEntryInfoItems("Region");
 
                         // The comparison also ignores accents, e.g. "Quebec" matches "Québec".
-                        var country = regions.FirstOrDefault(cty => string.Compare(cty.Text, item.PropertyValue, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) == 0);
-                        if (country == null)
-                            country = regions.Cast<ListEntryInfo>().FirstOrDefault(cty => string.Compare(cty.Value, item.PropertyValue, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) == 0);
+                        var region = regions.FirstOrDefault(entry => string.Compare(entry.Text, item.PropertyValue, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) == 0);
+                        if (region == null)
+                            region = regions.Cast<ListEntryInfo>().FirstOrDefault(entry => string.Compare(entry.Value, item.PropertyValue, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) == 0);
 
-                        userProp.PropertyValue = country?.EntryID.ToString() ?? item.PropertyValue;
+                        userProp.PropertyValue = region?.EntryID.ToString() ?? item.PropertyValue;
                         break;
                     }
                 case "USState":
                     {
                         // US states are the Region entries whose parent is the United States.
-                        var countries = ListService.GetListEntryInfoCollection("Region", "Country.US");
-                        var state = countries.Cast<ListEntryInfo>().FirstOrDefault(cty => string.Compare(cty.Text, item.PropertyValue, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) == 0);
+                        var states = ListService.GetListEntryInfoCollection("Region", "Country.US");
+                        var state = states.Cast<ListEntryInfo>().FirstOrDefault(entry => string.Compare(entry.Text, item.PropertyValue, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) == 0);
                         if (state == null)
-                            state = countries.Cast<ListEntryInfo>().FirstOrDefault(cty => string.Compare(cty.Value, item.PropertyValue, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) == 0);
+                            state = states.Cast<ListEntryInfo>().FirstOrDefault(entry => string.Compare(entry.Value, item.PropertyValue, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) == 0);
 
                         userProp.PropertyValue = state?.EntryID.ToString() ?? item.PropertyValue;
                         break;

@@ -135,9 +135,9 @@ namespace SelteRo.Common.Actions.UserManagement
 		{
 			// Checks to see if user exists on the portal group
 			foreach (var portal in portals) {
-				var tmpUser = UserController.GetUserById(portal.PortalID, int.Parse(userId));
-				if (tmpUser != null && tmpUser.UserID > -1) {
-					Log(eLogLevel.Trace, () => $"User {tmpUser.Username}(#{tmpUser.UserID}) found on portal {portal.PortalID}.");
+				var user = UserController.GetUserById(portal.PortalID, int.Parse(userId));
+				if (user != null && user.UserID > -1) {
+					Log(eLogLevel.Trace, () => $"User {user.Username}(#{user.UserID}) found on portal {portal.PortalID}.");
 
 					return true;
 				}

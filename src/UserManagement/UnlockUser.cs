@@ -48,10 +48,10 @@ namespace SelteRo.Common.Actions.UserManagement
 
 			// The token receives the boolean returned by UnLockUser, written as lowercase "true"
 			// or "false".
-			var showOnboarding = DotNetNuke.Entities.Users.UserController.UnLockUser(user);
+			var unlocked = DotNetNuke.Entities.Users.UserController.UnLockUser(user);
 
 			if (!ResultTokenName.IsNullOrWhitespace()) {
-				context[ResultTokenName] = showOnboarding.ToString().ToLower();
+				context[ResultTokenName] = unlocked.ToString().ToLower();
 			}
 
 			return null;

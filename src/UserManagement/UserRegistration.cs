@@ -237,17 +237,16 @@ public class UserRegistration : InjectableFeatureLock, IActionImpl
 
 	string GetEmailInFields(ActionContext context)
 	{
-		string username;
-		username = EmailField;
-		if (string.IsNullOrEmpty(username))
-			username = context.GetValueByFieldType(CommonFormFieldType.Email);
-		if (string.IsNullOrEmpty(username))
+		string email = EmailField;
+		if (string.IsNullOrEmpty(email))
+			email = context.GetValueByFieldType(CommonFormFieldType.Email);
+		if (string.IsNullOrEmpty(email))
 		{
-			username = context["email"]?.ToString() ?? "";
+			email = context["email"]?.ToString() ?? "";
 		}
-		if (string.IsNullOrEmpty(username))
+		if (string.IsNullOrEmpty(email))
 			throw new ArgumentException("Could not determine email field needed to create new user account!");
 
-		return username;
+		return email;
 	}
 }

@@ -236,27 +236,27 @@ namespace SelteRo.Common.Actions.User.Obsolete
         /// </summary>
         private UserInfo GetUser(ActionContext context, int portalId)
         {
-            UserInfo si = null;
+            UserInfo user = null;
 
             if (!UserIdentifier.IsNullOrWhitespace())
-                si = UserService.FindOnPortal(UserIdentifier, portalId);
+                user = UserService.FindOnPortal(UserIdentifier, portalId);
 
 
-            if (si == null)
+            if (user == null)
             {
                 if (context.User == null || context.User.UserID <= 0)
                     return null;
-                si = context.User;
+                user = context.User;
             }
             // A superuser's record found through a portal carries that portal's id; it is reloaded
             // with portal -1 so the host-level record is the one updated.
-            if (si.IsSuperUser && si.PortalID != Null.NullInteger)
+            if (user.IsSuperUser && user.PortalID != Null.NullInteger)
             {
-                si = DotNetNuke.Entities.Users.UserController.Instance.GetUserById(-1, si.UserID);
-                if (si == null)
+                user = DotNetNuke.Entities.Users.UserController.Instance.GetUserById(-1, user.UserID);
+                if (user == null)
                     throw new Exception("Invalid super user");
             }
-            return si;
+            return user;
         }
 
 

@@ -47,21 +47,21 @@ public class UserManagementApiController : DnnApiController
                 throw new ArgumentNullException(nameof(code));
             }
 
-            string login_guid = string.Empty;
+            string linkHash = string.Empty;
 
             if (Guid.TryParse(code, out _))
             {//old links are just a guid
-                login_guid = Utils.SHA256_Hash(code);
+                linkHash = Utils.SHA256_Hash(code);
             }
             else
             {
-                var autoLoginLinkGuid = HttpUtility.ParseQueryString(cryptoService.DecryptAes(code, true, 1000));
-                login_guid = Utils.SHA256_Hash(autoLoginLinkGuid["loginGuid"]);
-                onErrorTabId = autoLoginLinkGuid["onErrorTabId"];
+                var linkParams = HttpUtility.ParseQueryString(cryptoService.DecryptAes(code, true, 1000));
+                linkHash = Utils.SHA256_Hash(linkParams["loginGuid"]);
+                onErrorTabId = linkParams["onErrorTabId"];
             }
 
             Models.AutoLoginLink link = Models.AutoLoginLink.GetOneByProperty(null,
-                new PlantAnApp.Lib.Orm.ActiveTable.Restrictions.Eq("Hash", login_guid)
+                new PlantAnApp.Lib.Orm.ActiveTable.Restrictions.Eq("Hash", linkHash)
             );
 
             if (link == null)
