@@ -386,14 +386,14 @@ namespace SelteRo.Common.Actions.Communications
             throw new Exception("From email could not be found!");
         }
 
-        private string[] GetRecipients(ActionContext data)
+        private string[] GetRecipients(ActionContext context)
         {
             string emails;
 
             //If we send to all users, only those no need to parse this stuff...
             if (ToAllUsers)
             {
-                emails = data.User?.Email;
+                emails = context.User?.Email;
 
                 if (!string.IsNullOrEmpty(emails))
                     return new []{ emails };
@@ -403,14 +403,14 @@ namespace SelteRo.Common.Actions.Communications
 
 
             //Requires custom To (explicite)
-            emails = data.ApplyAllTokens(To);
+            emails = context.ApplyAllTokens(To);
 
             if (!string.IsNullOrEmpty(emails))
                 return emails.SplitAndTrim(new[] {';', ','}, StringSplitOptions.RemoveEmptyEntries);
 
             if (DetermineEmail)
             {
-                emails = data.User?.Email;
+                emails = context.User?.Email;
 
                 //Requires custom To (explicite)
                 if (!string.IsNullOrEmpty(emails))
@@ -558,11 +558,11 @@ namespace SelteRo.Common.Actions.Communications
 
             mailMessage.Body = messageUtf8;
 
-            messageUtf8 = EnviromentCharsToHtmlTags(messageUtf8);
+            messageUtf8 = EnvironmentCharsToHtmlTags(messageUtf8);
 
-            AlternateView AV = AlternateView.CreateAlternateViewFromString(messageUtf8, Encoding.UTF8,
+            AlternateView htmlView = AlternateView.CreateAlternateViewFromString(messageUtf8, Encoding.UTF8,
                                                                            System.Net.Mime.MediaTypeNames.Text.Html);
-            mailMessage.AlternateViews.Add(AV);
+            mailMessage.AlternateViews.Add(htmlView);
         }
 
         private static string EncodeToUTF8(string message)
@@ -576,7 +576,7 @@ namespace SelteRo.Common.Actions.Communications
         /// </summary>
         /// <param name="toChange">The html code</param>
         /// <returns>The html show able in browser</returns>
-        private string EnviromentCharsToHtmlTags(string toChange)
+        private string EnvironmentCharsToHtmlTags(string toChange)
         {
             return toChange.Replace(System.Environment.NewLine, "<br />").Replace("\t", new string(' ', 4)).Replace("  ", " &nbsp;");
         }

@@ -72,25 +72,25 @@ namespace SelteRo.Common.Actions.Context
         /// Resolves the portal by name first, then as a numeric id, otherwise the current request's
         /// portal, or -1 outside a web request.
         /// </summary>
-        private PortalSettings DeterminePortal(string strId)
+        private PortalSettings DeterminePortal(string portalNameOrId)
         {
-            if (string.IsNullOrEmpty(strId))
+            if (string.IsNullOrEmpty(portalNameOrId))
             {
                 return HttpContext.Current == null ? new PortalSettings(-1) : PortalService.GetCurrentPortal(HttpContext.Current);
             }
             else
             {
-                int result = 0;
+                int totalRecords = 0;
                 // Only the first match among up to 100 portals with the name is used.
-                var dnnPortals = PortalController.GetPortalsByName(strId, 0, 100, ref result);
+                var dnnPortals = PortalController.GetPortalsByName(portalNameOrId, 0, 100, ref totalRecords);
                 if (dnnPortals.Count > 0)
                 {
                     var dnnPortal = (PortalInfo)dnnPortals[0];
                     return new PortalSettings(dnnPortal.PortalId);
                 }
-                else if (int.TryParse(strId, out int portal))
+                else if (int.TryParse(portalNameOrId, out int portalId))
                 {
-                    return new PortalSettings(portal);
+                    return new PortalSettings(portalId);
                 }
                 else
                 {

@@ -48,13 +48,13 @@ namespace SelteRo.Common.Actions.CredentialStore
                 throw new Exception("Could not get TypeName for Feature of '" + actionBase.Definition.Id + "'");
             }
 
-            IConnectorTypeHandler h = ConnectorStoreService.GetTypeHandler(gTypeName.ToString());
-            if (h == null)
+            IConnectorTypeHandler typeHandler = ConnectorStoreService.GetTypeHandler(gTypeName.ToString());
+            if (typeHandler == null)
             {
                 throw new Exception("Could not get Type handler for Feature of '" + actionBase.Definition.Id + "'");
             }
 
-            return h.GetFeature();
+            return typeHandler.GetFeature();
         }
 
         public void Init(StringsDictionary actionTypeSettings, SettingsDictionary actionSettings)

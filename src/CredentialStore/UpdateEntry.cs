@@ -81,9 +81,9 @@ namespace SelteRo.Common.Actions.CredentialStore
             entryName = context.ApplyAllTokens(entryName, null);
             // Keys are snapshotted with ToList because the loop reassigns dictionary values while
             // iterating.
-            foreach (var item in data.Keys.ToList())
+            foreach (var key in data.Keys.ToList())
             {
-                data[item] = context.ApplyAllTokens(data[item].ToStringOrDefault(""), null);
+                data[key] = context.ApplyAllTokens(data[key].ToStringOrDefault(""), null);
             }
 
             // Update / Add entry

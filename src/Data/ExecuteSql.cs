@@ -223,7 +223,7 @@ namespace SelteRo.Common.Actions.Data
             return dr[index].ToStringOrDefault("");
         }
 
-        private void BindFiles(DbCommand dbCommand, List<FileStream> ret)
+        private void BindFiles(DbCommand dbCommand, List<FileStream> streams)
         {
             if (!(dbCommand is SqlCommand sqlDbCommand))
             {
@@ -235,10 +235,10 @@ namespace SelteRo.Common.Actions.Data
             foreach (Match match in Regex.Matches(dbCommand.CommandText, @"@File<([^>]+)>"))
             {
                 var paramName = "@File" + rnd.Next(0, int.MaxValue);
-                var fileStr = File.Open(match.Groups[1].Value, FileMode.Open, FileAccess.Read);
-                ret.Add(fileStr);
-                var param = sqlDbCommand.Parameters.Add(paramName, SqlDbType.VarBinary, (int)fileStr.Length);
-                param.Value = fileStr;
+                var fileStream = File.Open(match.Groups[1].Value, FileMode.Open, FileAccess.Read);
+                streams.Add(fileStream);
+                var param = sqlDbCommand.Parameters.Add(paramName, SqlDbType.VarBinary, (int)fileStream.Length);
+                param.Value = fileStream;
                 sqlDbCommand.CommandText = sqlDbCommand.CommandText.Replace(match.Value, paramName);
             }
         }
@@ -269,11 +269,11 @@ namespace SelteRo.Common.Actions.Data
             {
                 var paramKey = param.Key;
                 var paramValue = this.TokenizeString(param.Value, context, TokenUtil.eTokenContext.Js);
-                FileStream? str;
-                this.ReplaceBindParameter(command, paramKey, paramValue, context, out str);
-                if (str != null)
+                FileStream? fileStream;
+                this.ReplaceBindParameter(command, paramKey, paramValue, context, out fileStream);
+                if (fileStream != null)
                 {
-                    streams.Add(str);
+                    streams.Add(fileStream);
                 }
             }
         }

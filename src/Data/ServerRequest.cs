@@ -171,8 +171,8 @@ namespace SelteRo.Common.Actions.Data
                             // UTF-8. An unknown charset throws InvalidDataException, which is not
                             // a WebException, so the catch below stores an empty ErrorResponse and
                             // no ErrorCode.
-                            byte[] r = client.DownloadData(destination);
-                            response = GetEncodingFrom(client.ResponseHeaders, Encoding.UTF8).GetString(r);
+                            byte[] responseBytes = client.DownloadData(destination);
+                            response = GetEncodingFrom(client.ResponseHeaders, Encoding.UTF8).GetString(responseBytes);
                             break;
                         }
                     case "head":
@@ -186,8 +186,8 @@ namespace SelteRo.Common.Actions.Data
                     case "delete":
                         {
                             // DELETE is sent as an empty form post. Data is never included.
-                            byte[] m = client.UploadValues(destination, HttpMethod, new NameValueCollection());
-                            response = Encoding.UTF8.GetString(m);
+                            byte[] responseBytes = client.UploadValues(destination, HttpMethod, new NameValueCollection());
+                            response = Encoding.UTF8.GetString(responseBytes);
                             break;
                         }
                     case "patch":
@@ -198,8 +198,8 @@ namespace SelteRo.Common.Actions.Data
                             // applies its own escaping context according to the Content-Type.
                             string formattedPostData = ParseData(Data, context, parameters);
                             byte[] rawData = Encoding.UTF8.GetBytes(formattedPostData);
-                            byte[] r = client.UploadData( destination, HttpMethod, rawData);
-                            response = Encoding.UTF8.GetString(r);
+                            byte[] responseBytes = client.UploadData( destination, HttpMethod, rawData);
+                            response = Encoding.UTF8.GetString(responseBytes);
                             break;
                         }
                     default:
@@ -653,19 +653,19 @@ namespace SelteRo.Common.Actions.Data
 
             protected override WebRequest GetWebRequest(Uri uri)
             {
-                WebRequest w = base.GetWebRequest(uri);
+                WebRequest webRequest = base.GetWebRequest(uri);
                 // The same limit applies to getting a response and to reading or writing the
                 // stream.
-                w.Timeout = this.Timeout;
+                webRequest.Timeout = this.Timeout;
                 if (this.Method != null)
-                  w.Method = this.Method.ToString();
+                  webRequest.Method = this.Method.ToString();
 
-                if (!(w is HttpWebRequest))
+                if (!(webRequest is HttpWebRequest))
                 {
-                    return w;
+                    return webRequest;
                 }
 
-                var request = w as HttpWebRequest;
+                var request = webRequest as HttpWebRequest;
                 
                 // Compressed responses are decompressed before the byte array reaches the callers.
                 request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
@@ -675,7 +675,7 @@ namespace SelteRo.Common.Actions.Data
                     request.CookieContainer = this.CookieContainer;
                 }
 
-                return w;
+                return webRequest;
             }
 
             protected override WebResponse GetWebResponse(WebRequest request)

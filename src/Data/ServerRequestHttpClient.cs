@@ -424,11 +424,10 @@ namespace SelteRo.Common.Actions.Data
             return uriBuilder.Uri;
         }
 
-        private CancellationTokenSource GetTimeoutTokenSource(int Timeout)
+        private CancellationTokenSource GetTimeoutTokenSource(int timeoutSeconds)
         {
-            // The parameter shadows the Timeout property; the property itself stays unchanged.
-            if (Timeout <= 0) Timeout = 100;
-            return new CancellationTokenSource(TimeSpan.FromSeconds(Timeout));
+            if (timeoutSeconds <= 0) timeoutSeconds = 100;
+            return new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds));
         }
 
         private HttpMethod GetRequestMethod()
@@ -553,7 +552,7 @@ namespace SelteRo.Common.Actions.Data
 
         private HttpContent GetRequestHttpContent(ActionContext context, TokenParameters tokenParameters)
         {
-            var tkCtx = tokenParameters.Context;
+            var tokenContext = tokenParameters.Context;
 
             // Order matters: files win over the content type, then XML, then JSON, otherwise a
             // form-urlencoded body.
@@ -564,12 +563,12 @@ namespace SelteRo.Common.Actions.Data
 
             if (IsXmlContentType())
             {
-                return ProcessXmlContents(tokenParameters, tkCtx);
+                return ProcessXmlContents(tokenParameters, tokenContext);
             }
 
             if (IsJsonContentType())
             {
-                return ProcessJsonContents(tokenParameters, tkCtx);
+                return ProcessJsonContents(tokenParameters, tokenContext);
             }
 
             return ProcessFormDataContents(tokenParameters);
@@ -585,10 +584,10 @@ namespace SelteRo.Common.Actions.Data
             // JSON data is tokenized in EscapeJSON context, and the caller's context is restored
             // afterwards because tokenParameters is shared.
             tokenParameters.Context = eTokenContext.EscapeJSON;
-            var d = TokenUtil.Tokenize(Data, tokenParameters);
+            var body = TokenUtil.Tokenize(Data, tokenParameters);
             tokenParameters.Context = tokenContext;
 
-            return new StringContent(d, System.Text.Encoding.UTF8, tokenizedHeaders["Content-Type"]);
+            return new StringContent(body, System.Text.Encoding.UTF8, tokenizedHeaders["Content-Type"]);
         }
 
         private HttpContent ProcessXmlContents(TokenParameters tokenParameters, eTokenContext tokenContext)
@@ -600,11 +599,11 @@ namespace SelteRo.Common.Actions.Data
             if (DoNotEscapeTokens)
                 tokenParameters.Context = eTokenContext.Default;
 
-            var d = TokenUtil.Tokenize(Data, tokenParameters);
+            var body = TokenUtil.Tokenize(Data, tokenParameters);
 
             tokenParameters.Context = tokenContext;
 
-            return new StringContent(d, System.Text.Encoding.UTF8, tokenizedHeaders["Content-Type"]);
+            return new StringContent(body, System.Text.Encoding.UTF8, tokenizedHeaders["Content-Type"]);
         }
 
         private HttpContent ProcessFileContents(ActionContext context, TokenParameters tokenParameters)

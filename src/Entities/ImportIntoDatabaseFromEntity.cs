@@ -191,10 +191,10 @@ namespace SelteRo.Common.Actions.Entities
 			// ignoring case.
 			var identityKey = SqlUtil.GetOdbcIdentityColumn(this.TableName, this.ConnectionString);
 
-			var MatchingColumns = this.EntityProps
+			var identityMapping = this.EntityProps
 									 .FirstOrDefault(x => string.Compare(x.Value, identityKey, ignoreCase: true) == 0);
 
-			return MatchingColumns.Key != null;
+			return identityMapping.Key != null;
 		}
 
 		private void BulkInsert(string connectionString, DataTable table, int bulkCopyTimeout, bool keepIdentity)

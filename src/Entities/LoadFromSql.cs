@@ -197,7 +197,7 @@ namespace SelteRo.Common.Actions.Entities
 			}
 		}
 
-		private string TokenizeString(string sqlQuery, ActionContext context, SelteRo.Common.TokenUtil.eTokenContext tokenContext = Common.TokenUtil.eTokenContext.Query)
+		private string TokenizeString(string text, ActionContext context, SelteRo.Common.TokenUtil.eTokenContext tokenContext = Common.TokenUtil.eTokenContext.Query)
 		{
 			TokenParameters tokenParameters = new TokenParameters
 			{
@@ -220,7 +220,7 @@ namespace SelteRo.Common.Actions.Entities
 				}
 			};
 
-			return Common.TokenUtil.Tokenize(sqlQuery, tokenParameters);
+			return Common.TokenUtil.Tokenize(text, tokenParameters);
 		}
 	}
 }

@@ -56,7 +56,7 @@ namespace SelteRo.Common.Actions.Flow
         public IActionResult Execute(ActionContext context)
         {
             int intRepetitions;
-            int StartIndex = 1;
+            int loopNumber = 1;
 
             if (string.IsNullOrEmpty(BaseNameToken))
             {
@@ -111,7 +111,7 @@ namespace SelteRo.Common.Actions.Flow
 
             // Counter starts at 1 and is readable by the condition and the body as
             // [Base:CurrentLoopNumber].
-            context[strCurrentNumberKey] = StartIndex;
+            context[strCurrentNumberKey] = loopNumber;
             //While loop number is smaller than repetitions and the evaluation of the EndCondition is true
             TokenParameters parameters = new TokenParameters(context);
 
@@ -177,7 +177,7 @@ namespace SelteRo.Common.Actions.Flow
                     {
                         // With ContinueOnError the failure is only logged, any OnError result is
                         // dropped, and the next pass runs.
-                        Exceptions.LogException(new Exception($"Failed to execute actions in the loop number {StartIndex}", ex));
+                        Exceptions.LogException(new Exception($"Failed to execute actions in the loop number {loopNumber}", ex));
                         result = null;
                     }
                     else
@@ -204,8 +204,8 @@ namespace SelteRo.Common.Actions.Flow
                 }
 
 
-                StartIndex++;
-                context[strCurrentNumberKey] = StartIndex;
+                loopNumber++;
+                context[strCurrentNumberKey] = loopNumber;
 
                 // In a counted loop each pass uses one repetition; at 0 the loop ends.
                 if (intRepetitions != -1)
