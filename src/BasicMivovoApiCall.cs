@@ -28,7 +28,7 @@ namespace SelteRo.Common.Actions
             // The client action must be created and initialised here, because Execute dereferences
             // it and throws if Init was never called.
             clientBasicMivovoApiCall = CreateClientAction();
-            ((JavascriptActionImplBase)clientBasicMivovoApiCall).Init(actionTypeSettings, actionSettings);
+            clientBasicMivovoApiCall.Init(actionTypeSettings, actionSettings);
         }
 
         /// <summary>
@@ -48,7 +48,7 @@ namespace SelteRo.Common.Actions
 
             // The cast assumes the client returns a ClientActionResult; any other result makes
             // jsActionRes null and the next line throws.
-            var jsActionRes = ((JavascriptActionImplBase)this.clientBasicMivovoApiCall).Execute(context) as ClientActionResult;
+            var jsActionRes = this.clientBasicMivovoApiCall.Execute(context) as ClientActionResult;
 
             return new ExecuteJavascript()
             {

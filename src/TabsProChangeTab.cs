@@ -32,7 +32,7 @@ namespace SelteRo.Common.Actions
             // Execute depends on this client being created here; calling Execute before Init
             // throws.
             this.clientTabsProChangeTab = new TabsProChangeTabClient();
-            ((JavascriptActionImplBase)this.clientTabsProChangeTab).Init(actionTypeSettings, actionSettings);
+            this.clientTabsProChangeTab.Init(actionTypeSettings, actionSettings);
         }
 
         public virtual IActionResult Execute(ActionContext context)
@@ -46,7 +46,7 @@ namespace SelteRo.Common.Actions
 
             // If the client returns anything other than a ClientActionResult, jsActionRes is null
             // and building the result throws.
-            var jsActionRes = ((JavascriptActionImplBase)this.clientTabsProChangeTab).Execute(context) as ClientActionResult;
+            var jsActionRes = this.clientTabsProChangeTab.Execute(context) as ClientActionResult;
 
             return new ExecuteJavascript()
             {

@@ -47,7 +47,7 @@ namespace SelteRo.Common.Actions.CredentialStore
                 throw new Exception("Could not get GroupTypeName for Feature of '" + info.Definition.Id + "'");
 
             // Get the feature flag for the type
-            var typeHandler = ConnectorStoreService.GetTypeHandler(typeName.ToString());
+            var typeHandler = ConnectorStoreService.GetTypeHandler(typeName);
             if (typeHandler == null)
                 throw new Exception("Could not get Type handler for Feature of '" + info.Definition.Id + "'");
 

@@ -199,7 +199,7 @@ namespace SelteRo.Common.Actions.Entities
 
 		private void BulkInsert(string connectionString, DataTable table, int bulkCopyTimeout, bool keepIdentity)
 		{
-			SqlBulkCopyOptions options = keepIdentity ? SqlBulkCopyOptions.KeepIdentity : 0;
+			SqlBulkCopyOptions options = keepIdentity ? SqlBulkCopyOptions.KeepIdentity : SqlBulkCopyOptions.Default;
 
 			using (var bulkCopy = new SqlBulkCopy(connectionString, options))
 			{

@@ -80,9 +80,9 @@ namespace SelteRo.Common.Actions.Entities
 				// MapProperties only needs to build without duplicates; otherwise only mapped
 				// fields appear, renamed to the map value.
 				var entryDict =
-					IncludeAllFields ? entry.Fields.ToDictionary(field => field.Key, field => (object)field.Value.ValueObj) :
+					IncludeAllFields ? entry.Fields.ToDictionary(field => field.Key, field => field.Value.ValueObj) :
 					entry.Fields.Where(field => mapPropertiesDict.ContainsKey(field.Key))
-						.ToDictionary(field => mapPropertiesDict[field.Key], field => (object)field.Value.ValueObj);
+						.ToDictionary(field => mapPropertiesDict[field.Key], field => field.Value.ValueObj);
 
 				foreach (var additionalProperty in AdditionalProperties)
 				{

@@ -173,7 +173,7 @@ namespace SelteRo.Common.Actions.Entities
             if (!string.IsNullOrWhiteSpace(ConnectionString))
                 return ConnectionString;
 
-            if ((object)DbConnector != null)
+            if (DbConnector != null)
             {
                 return ConnectorDataValueAccess.GetValue<string>(DbConnector.Entry, "ConnectionString", "", false);
             }

@@ -101,7 +101,7 @@ namespace SelteRo.Common.Actions.Parsing
                     // The token name doubles as the XML element name, so it must be a valid XML
                     // name or XElement throws; "Tags" gives
                     // <TagsRoot><Tags>a</Tags>...</TagsRoot>.
-                    string elementName = XMLTokenName.ToString();
+                    string elementName = XMLTokenName;
                     context[elementName] = new System.Xml.Linq.XElement(elementName + "Root", result.Select(i => new System.Xml.Linq.XElement(elementName, i))).ToString();
                 }
             }

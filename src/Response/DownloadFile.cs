@@ -142,7 +142,7 @@ namespace SelteRo.Common.Actions.Response
         private bool IsFullPath(string path)
         {
             return !String.IsNullOrWhiteSpace(path)
-                   && path.IndexOfAny(Path.GetInvalidPathChars().ToArray()) == -1
+                   && path.IndexOfAny(Path.GetInvalidPathChars()) == -1
                    && Path.IsPathRooted(path)
                    && !Path.GetPathRoot(path).Equals(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal);
         }

@@ -327,7 +327,7 @@ namespace SelteRo.Common.Actions.User
                         // The comparison also ignores accents, e.g. "Quebec" matches "Québec".
                         var region = regions.FirstOrDefault(entry => string.Compare(entry.Text, item.PropertyValue, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) == 0);
                         if (region == null)
-                            region = regions.Cast<ListEntryInfo>().FirstOrDefault(entry => string.Compare(entry.Value, item.PropertyValue, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) == 0);
+                            region = regions.FirstOrDefault(entry => string.Compare(entry.Value, item.PropertyValue, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) == 0);
 
                         userProp.PropertyValue = region?.EntryID.ToString() ?? item.PropertyValue;
                         break;

@@ -79,7 +79,7 @@ namespace SelteRo.Common.Actions.User.Obsolete
 
             // Falls back to the current portal settings when the context has none; throws if
             // neither is available.
-            var portal = context.PortalSettings ?? ((DotNetNuke.Entities.Portals.IPortalController)DotNetNuke.Entities.Portals.PortalController.Instance).GetCurrentSettings() ?? throw new Exception("Invalid portal");
+            var portal = context.PortalSettings ?? DotNetNuke.Entities.Portals.PortalController.Instance.GetCurrentSettings() ?? throw new Exception("Invalid portal");
 
             var user = GetUser(context, portal.PortalId);
             if (user == null)
