@@ -128,8 +128,7 @@ namespace SelteRo.Common.Actions.Communications
                 }
                 else if (context[_fileFieldName + ":FileId"] != null)
                 {
-                    var filename = context[_fileFieldName + ":FileId"].ToString();
-                    filenames.Add(filename);
+                    filenames.Add(context[_fileFieldName + ":FileId"].ToString());
                 }
                 else
                     throw new InternalException(

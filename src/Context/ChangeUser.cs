@@ -32,11 +32,9 @@ namespace SelteRo.Common.Actions.Context
 
         public IActionResult Execute(ActionContext context)
         {
-            var sId = context.ApplyAllTokens(Id, null);
-            var usr = UserService.FindOnPortal(sId, context.Portal.PortalId);
             // The lookup result is assigned even when null, so an unknown id clears the current
             // user.
-            context.User = usr;
+            context.User = UserService.FindOnPortal(context.ApplyAllTokens(Id, null), context.Portal.PortalId);
             return null;
         }
     }

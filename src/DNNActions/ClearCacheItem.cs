@@ -42,8 +42,7 @@ namespace SelteRo.Common.Actions.DNNActions
                 return null;
             }
 
-            var portalIds = new List<int>();
-            portalIds = ParsePortalIds();
+            var portalIds = ParsePortalIds();
 
             RemoveTabsCache(context, portalIds);
 

@@ -274,9 +274,8 @@ namespace SelteRo.Common.Actions.Data
 
         private List<KeyValuePair<string, string>> FormatDataToList(TokenParameters tokenParameters)
         {
-            var postPairs = Data.Split(new[] { "\n" }, StringSplitOptions.RemoveEmptyEntries)
+            return Data.Split(new[] { "\n" }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(line => TokenizeAndExtractPairs(tokenParameters, line)).ToList();
-            return postPairs;
         }
 
         private KeyValuePair<string, string> TokenizeAndExtractPairs(TokenParameters tokenParameters, string line)

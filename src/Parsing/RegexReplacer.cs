@@ -50,9 +50,7 @@ namespace SelteRo.Common.Actions.Parsing
 
                 string ReplaceValue = Setting.GetValue("ReplaceValue", "");
 
-                string Result = Regex.Replace(Input, PatternValue, ReplaceValue, options);
-
-                context[TokenName] = Result;
+                context[TokenName] = Regex.Replace(Input, PatternValue, ReplaceValue, options);
             }
 
             return null;

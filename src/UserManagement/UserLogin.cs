@@ -162,7 +162,6 @@ public class UserLogin : IoCInjectable, IActionImpl
 	private bool IsEmailFormat(string username)
 	{
 		var regex = new Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,})+)$");
-		var match = regex.Match(username);
-		return match.Success;
+		return regex.Match(username).Success;
 	}
 }

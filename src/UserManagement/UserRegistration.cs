@@ -201,8 +201,7 @@ public class UserRegistration : InjectableFeatureLock, IActionImpl
 		if (RandomPass)
 		{
 			password = UserController.GeneratePassword();
-			string key = $"regrandompass";
-			context[key] = password;
+			context["regrandompass"] = password;
 		}
 		else
 		{

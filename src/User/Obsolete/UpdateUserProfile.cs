@@ -98,7 +98,7 @@ namespace SelteRo.Common.Actions.User.Obsolete
                 // Data-store keys with no matching profile definition are skipped, so unrelated
                 // form fields pass through without error.
                 var prop = GetDefinition(user.PortalID, context.Settings, key);
-                if (prop == null || prop.PropertyDefinitionId == -1)
+                if (prop == null || prop.PropertyDefinitionId == Null.NullInteger)
                     continue;
 
 
@@ -252,7 +252,7 @@ namespace SelteRo.Common.Actions.User.Obsolete
             // with portal -1 so the host-level record is the one updated.
             if (user.IsSuperUser && user.PortalID != Null.NullInteger)
             {
-                user = DotNetNuke.Entities.Users.UserController.Instance.GetUserById(-1, user.UserID);
+                user = DotNetNuke.Entities.Users.UserController.Instance.GetUserById(Null.NullInteger, user.UserID);
                 if (user == null)
                     throw new Exception("Invalid super user");
             }
