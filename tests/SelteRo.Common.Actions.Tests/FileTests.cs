@@ -209,9 +209,9 @@ namespace SelteRo.Common.Actions.Tests
                 Action("Documents.SaveFileToDisk", new { InputMode = "Url", Url = server + "f?type=text/plain", Headers = new Dictionary<string, string> { ["X-Order"] = "[Id]" }, Folder = "out", Pattern = "web", FileIdOutputTokenName = "U" })
             });
 
-            var text = FileManager.Instance.GetFile(context["T:Path"].ToString());
-            Assert.Equal("Order 7", Text(text));
-            Assert.Equal(text.FileId.ToString(), context["T:Id"].ToString());
+            var textFile = FileManager.Instance.GetFile(context["T:Path"].ToString());
+            Assert.Equal("Order 7", Text(textFile));
+            Assert.Equal(textFile.FileId.ToString(), context["T:Id"].ToString());
             Assert.Equal($"http://localhost/Portals/{site.Id}/out/order-7.txt", context["T:Abs"].ToString());
             Assert.Equal($"/Portals/{site.Id}/out/logo.png", context["B"].ToString());
             Assert.Equal("order 7", Text(FileManager.Instance.GetFile(int.Parse(context["U"].ToString()))));

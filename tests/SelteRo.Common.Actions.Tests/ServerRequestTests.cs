@@ -25,7 +25,7 @@ namespace SelteRo.Common.Actions.Tests
     public class ServerRequestTests : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
-        private readonly string site;
+        private readonly string server;
 
         /// <summary>
         /// Answers /ok with what it received as JSON in Latin-1 and an X-Reply header,
@@ -33,8 +33,8 @@ namespace SelteRo.Common.Actions.Tests
         /// </summary>
         public ServerRequestTests()
         {
-            site = "http://127.0.0.1:" + FreePort() + "/";
-            listener.Prefixes.Add(site);
+            server = "http://127.0.0.1:" + FreePort() + "/";
+            listener.Prefixes.Add(server);
             listener.Start();
             Task.Run(() =>
             {
@@ -101,8 +101,8 @@ namespace SelteRo.Common.Actions.Tests
             var context = NewContext();
             Run(context, new[]
             {
-                Action("Data.ServerRequest", new { Url = site + "ok?a=1", Data = "q=[Who]\nn = 2", Headers = Map("X-Key", "[Key]"), OutputTokenName = "Get", OutputHeaders = Map("X-Reply", "Reply") }),
-                Action("Data.ServerRequest", new { Url = site + "ok", HttpMethod = "POST", Data = "{\"name\": \"[Who]\"}", Headers = Map("Content-Type", "application/json"), OutputTokenName = "Resp" })
+                Action("Data.ServerRequest", new { Url = server + "ok?a=1", Data = "q=[Who]\nn = 2", Headers = Map("X-Key", "[Key]"), OutputTokenName = "Get", OutputHeaders = Map("X-Reply", "Reply") }),
+                Action("Data.ServerRequest", new { Url = server + "ok", HttpMethod = "POST", Data = "{\"name\": \"[Who]\"}", Headers = Map("Content-Type", "application/json"), OutputTokenName = "Resp" })
             });
 
             dynamic get = JsonConvert.DeserializeObject(context["Get"].ToString());
@@ -125,7 +125,7 @@ namespace SelteRo.Common.Actions.Tests
         [InlineData(null, null, null)]
         public void ServerRequestErrorsGoToOnError(string path, int? code, string body)
         {
-            var url = path == null ? "http://127.0.0.1:" + FreePort() + "/" : site + path;
+            var url = path == null ? "http://127.0.0.1:" + FreePort() + "/" : server + path;
             var onError = new[] { Action("Code.ApplyTokens", new { Tokens = Map("Seen", "[Resp:ErrorResponse]") }) };
             var context = NewContext();
             Run(context, new[] { Action("Data.ServerRequest", new { Url = url, Data = "", DisableReferer = true, OutputTokenName = "Resp", IgnoreErrors = true, OnError = onError }) });
@@ -172,7 +172,7 @@ namespace SelteRo.Common.Actions.Tests
         public void ServerRequestHttpClientSendsGetAndPost()
         {
             var context = NewContext();
-            Client(site + "ok?a=1", data: "q=[Who]", headers: Map("X-Key", "[Key]")).Execute(context);
+            Client(server + "ok?a=1", data: "q=[Who]", headers: Map("X-Key", "[Key]")).Execute(context);
 
             var get = Reply(context);
             Assert.Equal("GET", (string)get.method);
@@ -182,18 +182,18 @@ namespace SelteRo.Common.Actions.Tests
             Assert.Equal(1, (int)get.café);
             Assert.Equal("r1", context["Reply"].ToString());
 
-            Client(site + "ok", "POST", "{\"name\": \"[Who]\"}", Map("Content-Type", "application/json")).Execute(context);
+            Client(server + "ok", "POST", "{\"name\": \"[Who]\"}", Map("Content-Type", "application/json")).Execute(context);
             Assert.Equal("{\"name\": \"Ada \\\"L\\\"\"}", (string)Reply(context).body);
             Assert.StartsWith("application/json", (string)Reply(context).type);
 
-            Client(site + "ok", "PUT", "a=[Who]\nb=2").Execute(context);
+            Client(server + "ok", "PUT", "a=[Who]\nb=2").Execute(context);
             Assert.Equal("a=Ada+%22L%22&b=2", (string)Reply(context).body);
 
-            var portal = new Site();
-            portal.Portal.DefaultPortalAlias = "site.test";
-            context.Portal = portal.Portal;
-            var file = portal.File("up/a.txt", "abc");
-            var upload = Client(site + "ok", "POST");
+            var site = new Site();
+            site.Portal.DefaultPortalAlias = "site.test";
+            context.Portal = site.Portal;
+            var file = site.File("up/a.txt", "abc");
+            var upload = Client(server + "ok", "POST");
             upload.FileIds = file.FileId.ToString();
             upload.Execute(context);
             Assert.Contains("abc", (string)Reply(context).body);
@@ -201,7 +201,7 @@ namespace SelteRo.Common.Actions.Tests
             {
             }
 
-            var refused = Assert.Throws<InternalException>(() => Run(context, new[] { Action("Data.ServerRequestHttpClient", new { Url = site + "ok" }) }));
+            var refused = Assert.Throws<InternalException>(() => Run(context, new[] { Action("Data.ServerRequestHttpClient", new { Url = server + "ok" }) }));
             Assert.Contains("not licensed", refused.Message);
         }
 
@@ -212,7 +212,7 @@ namespace SelteRo.Common.Actions.Tests
             try
             {
                 var context = NewContext();
-                context.Portal.DefaultPortalAlias = site.Substring("http://".Length) + "app";
+                context.Portal.DefaultPortalAlias = server.Substring("http://".Length) + "app";
                 var onError = new[] { Action("Code.ApplyTokens", new { Tokens = Map("Seen", "[Resp:ErrorResponse]") }) };
                 Run(context, new[] { Action("Data.ServerRequest", new { Url = "missing", Data = "", DisableReferer = true, OutputTokenName = "Resp", IgnoreErrors = true, OnError = onError }) });
                 Assert.Equal("no /app/missing", context["Seen"].ToString());
@@ -235,7 +235,7 @@ namespace SelteRo.Common.Actions.Tests
         [InlineData(null, 0)]
         public void ServerRequestHttpClientErrorsGoToOnError(string path, int code)
         {
-            var url = path == null ? "http://127.0.0.1:" + FreePort() + "/" : site + path;
+            var url = path == null ? "http://127.0.0.1:" + FreePort() + "/" : server + path;
             var context = NewContext();
             var action = Client(url);
             action.OnError = Event(new[] { Action("Code.ApplyTokens", new { Tokens = Map("Seen", "[Resp:ErrorResponse]") }) });

@@ -74,8 +74,8 @@ namespace SelteRo.Common.Actions.Tests
 
         public void Property(string name, string dataType)
         {
-            var type = new ListController().AddListEntry(new ListEntryInfo { ListName = "DataType", Value = dataType, Text = dataType });
-            ProfileController.AddPropertyDefinition(new ProfilePropertyDefinition { PortalId = Id, PropertyName = name, DataType = type });
+            var dataTypeId = new ListController().AddListEntry(new ListEntryInfo { ListName = "DataType", Value = dataType, Text = dataType });
+            ProfileController.AddPropertyDefinition(new ProfilePropertyDefinition { PortalId = Id, PropertyName = name, DataType = dataTypeId });
         }
     }
 }

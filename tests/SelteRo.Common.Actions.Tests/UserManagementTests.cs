@@ -62,8 +62,8 @@ namespace SelteRo.Common.Actions.Tests
         private static string Decoded(string file)
         {
             var mail = File.ReadAllText(file);
-            var body = mail.IndexOf("\r\n\r\n") + 4;
-            return mail.Contains("Transfer-Encoding: base64\r\n") ? mail.Substring(0, body) + Encoding.UTF8.GetString(Convert.FromBase64String(mail.Substring(body))) : mail;
+            var bodyStart = mail.IndexOf("\r\n\r\n") + 4;
+            return mail.Contains("Transfer-Encoding: base64\r\n") ? mail.Substring(0, bodyStart) + Encoding.UTF8.GetString(Convert.FromBase64String(mail.Substring(bodyStart))) : mail;
         }
 
         [Theory]

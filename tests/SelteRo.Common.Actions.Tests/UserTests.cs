@@ -123,7 +123,7 @@ namespace SelteRo.Common.Actions.Tests
             var ada = site.User("ada");
             var bob = site.User("bob");
             var writers = site.Role("Writers");
-            var editors = site.Role("Editors");
+            site.Role("Editors");
 
             Exec(new GrantRole { RoleNames = " editors,, Nobody,Editors", RoleId = writers.RoleID.ToString(), GrantToUserIdOrName = bob.Username, RoleExpiration = "" }, site.Context(ada));
 
