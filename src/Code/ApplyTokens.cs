@@ -27,7 +27,7 @@ namespace SelteRo.Common.Actions.Code
             foreach (var item in Tokens)
             {
                 //Perform X number of rescussions!
-                var value = TokenizeWithRecurssion(context, item.Value);
+                var value = TokenizeWithRecursion(context, item.Value);
 
                 //In some cases, names should also be tokenized before variable setting
                 var tokenName = item.Key;
@@ -41,7 +41,7 @@ namespace SelteRo.Common.Actions.Code
             return null;
         }
 
-        private string TokenizeWithRecurssion(ActionContext context, string value)
+        private string TokenizeWithRecursion(ActionContext context, string value)
         {
             for (int i = 0; i < RecursionCount; i++)
             {
